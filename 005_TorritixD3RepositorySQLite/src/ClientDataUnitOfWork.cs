@@ -1,0 +1,12 @@
+/*
+ * Exports the client unit of work to MEF; its behavior comes from ClientDataUnitOfWorkBase.
+ */
+using System.ComponentModel.Composition;
+
+namespace Torritix.D3.Repository.SQLite
+{
+	[Export(typeof(IClientDataUnitOfWork))]
+	public class ClientDataUnitOfWork : ClientDataUnitOfWorkBase, IClientDataUnitOfWork
+	{
+	}
+}

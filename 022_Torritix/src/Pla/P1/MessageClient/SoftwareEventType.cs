@@ -1,0 +1,13 @@
+/*
+ * Software event kinds; the name text is written into event JSON.
+ */
+namespace Torritix.Pla.P1.MessageClient
+{
+    enum SoftwareEventType
+    {
+        HB,
+        OTP,
+        EventCounter,
+        MetricBased
+    }
+}
