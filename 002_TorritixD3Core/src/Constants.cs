@@ -20,6 +20,12 @@ namespace Torritix.D3.Core
         /// </summary>
         public static readonly string RuleContextLoggerKey = "Logger";
 
+        /// <summary>
+        /// The RSA key (XML) that SecurityHelper decrypts with: supplied by the installation's
+        /// appSettings, never held in the code.
+        /// </summary>
+        public static string XMLStringKey => System.Configuration.ConfigurationManager.AppSettings["XMLStringKey"];
+
         
         /// <summary>
         /// Various system-wide constants used throughout the AOD framework
@@ -1252,6 +1258,24 @@ namespace Torritix.D3.Core
         }
 
         #endregion Plugin DLL and Task name keys
+
+        /// <summary>
+        /// Telemetry (Platinum) event names and the parameter keys TelemetryPluginTask reads
+        /// </summary>
+        public static class PlatinumConstants
+        {
+            public const string WinSvcEventName = "WinSvcEventName";
+            public const string ClientId = "ClientId";
+            public const string Version = "Version";
+            public const string MessageId = "MessageId";
+            public const string Message = "Message";
+            public const string EventTrackingCode = "EventTrackingCode";
+
+            public const string TelemetryPluginVersion = "TelemetryPluginVersion";
+            public const string NoUWPDetected = "NoUWPDetected";
+            public const string OobeToLaunchTime = "OobeToLaunchTime";
+            public const string ToastNotificationResponse = "ToastNotificationResponse";
+        }
 
         #region Enum
         /// <summary>

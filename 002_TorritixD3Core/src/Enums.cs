@@ -52,8 +52,9 @@ namespace Torritix.D3.Core
         Md5 = 1 << 1,
     }
 
-    public enum OperatorSlector
+    public enum OperatorEnum
     {
+        NonDefined=0,
         Equal=13,
         NotEqual=35,
         LessThan=20,
@@ -83,5 +84,114 @@ namespace Torritix.D3.Core
         TemplateTwo = 2,
         TemplateThree = 3,
         TemplateFour = 4
+    }
+
+    [Serializable]
+    public enum DataType
+    {
+        String = 0,
+        Number = 1,
+        DateTime = 2,
+        Boolean = 3,
+        Int = 4,
+        Date = 5
+    }
+
+    [Serializable]
+    public enum MetadataScope
+    {
+        InstanceScope = 0
+    }
+
+    /// <summary>
+    /// Status of a message from the server, as stored and reported back.
+    /// </summary>
+    [Serializable]
+    public enum ServerMessageStatus
+    {
+        New = 0,
+        Pending = 1,
+        Queued = 2,
+        InProgress = 3,
+        Downloaded = 4,
+        NotDownloaded = 5,
+        NotInstalled = 6,
+        Expired = 7,
+        Future = 8,
+        Retry = 9,
+        Error = 10,
+        ExecutionError = 11,
+        ErrorCorrected = 12,
+        FailFast = 13,
+        RulesCheckFailed = 14,
+        ReceivedInvalid = 15,
+        VersionUpdated = 16,
+        Cancelled = 17
+    }
+
+    [Serializable]
+    public enum DownloadStatus
+    {
+        Unknown = 0,
+        Pending = 1,
+        DownloadRequest = 2,
+        Active = 3,
+        Downloading = 4,
+        DownloadInProgress = 5,
+        Paused = 6,
+        Complete = 7,
+        DownloadSuccess = 8,
+        Failed = 9,
+        Cancelled = 10,
+        TorritixSignatureCheckFailed = 11
+    }
+
+    [Serializable]
+    public enum HashType
+    {
+        None = 0,
+        SHA256 = 1
+    }
+
+    [Serializable]
+    public enum InstallStatus
+    {
+        Pending = 0,
+        Installing = 1,
+        Installed = 2,
+        InstallFailed = 3,
+        Failed = 4,
+        DownloadFailed = 5,
+        DownloadCompleted = 6,
+        Cancelled = 7
+    }
+
+    [Serializable]
+    public enum ClientApplicationStatus
+    {
+        Available = 0,
+        Pending = 1,
+        Predownloading = 2,
+        ScheduledManualRedeeming = 3,
+        Installing = 4,
+        Installed = 5,
+        InstallFailed = 6,
+        Redeemed = 7,
+        Guiding = 8,
+        Completed = 9
+    }
+
+    [Serializable]
+    public enum PluginState
+    {
+        Enabled = 0,
+        Disabled = 10,
+        Selected = 20
+    }
+
+    [Serializable]
+    public enum UiTemplateTypeEnum
+    {
+        Software = 0
     }
 }

@@ -15,11 +15,11 @@ namespace Torritix.D3.Rules
         /// Main method to check if the OS is in audit mode.
         /// </summary>
         /// <param name="context">Context passed by D3Client.</param>
-        /// <returns>A task that returns status of the rule.</returns>
+        /// <returns>A task that returns status of the rule: Success while the OS is in audit mode.</returns>
         public async Task<RulesetResult> Execute(PluginContext context)
         {
             RulesetResult result = new RulesetResult();
-            result.Outcome = Outcome.Success;
+            result.Outcome = Outcome.Failed;
 
             RegistryKey osImageStateKey = Registry.LocalMachine.OpenSubKey(@"SOFTWARE\Microsoft\Windows\CurrentVersion\Setup\State", false);
 
@@ -35,7 +35,7 @@ namespace Torritix.D3.Rules
                 return result;
             }
 
-            result.Outcome = Outcome.Failed;
+            result.Outcome = Outcome.Success;
             return result;
         }
     }

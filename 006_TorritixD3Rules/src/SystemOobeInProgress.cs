@@ -22,13 +22,13 @@ namespace Torritix.D3.Rules
         /// Main method to check if the OS is in OOBE.
         /// </summary>
         /// <param name="context">Context passed by D3Client.</param>
-        /// <returns>A task that returns status of the rule.</returns>
+        /// <returns>A task that returns status of the rule: Success while OOBE is in progress.</returns>
         public async Task<RulesetResult> Execute(PluginContext context)
         {
             RulesetResult result = new RulesetResult();
 
-            // Set the result to be successful by default
-            result.Outcome = Outcome.Success;
+            // Not in OOBE by default
+            result.Outcome = Outcome.Failed;
 
             IntPtr oobeComplete = IntPtr.Zero;
 
@@ -37,7 +37,7 @@ namespace Torritix.D3.Rules
 
             if (oobeComplete.ToInt32() == 0)
             {
-                result.Outcome = Outcome.Failed;
+                result.Outcome = Outcome.Success;
             }
 
             return result;

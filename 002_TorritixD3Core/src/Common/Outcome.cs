@@ -69,6 +69,17 @@ namespace Torritix.D3.Core.Common
         /// higher priortiy plugin is waiting, and asks the  
         /// plugin itself to stop executing.
         /// </summary>
-        BlockingHigherPriorityMessageExists = 1 << 8
+        BlockingHigherPriorityMessageExists = 1 << 8,
+
+        Success = Passed,
+        Pass = Passed,
+        Fail = Failed,
+        Incomplete = 1 << 9,
+        Complete = 1 << 10,
+        Changed = 1 << 11,
+        Inconclusive = 1 << 12,
+        CriticalFailure = 1 << 13,
+        RecoverableFailure = 1 << 14,
+        PluginDidntRun = 1 << 15
     }
 }

@@ -7,7 +7,7 @@ namespace Torritix.D3.Core.DcfSecurityLib
     /// <summary>
     /// Provides a base class for string-based unordered (case-insensitive) set implementations.
     /// </summary>
-    public abstract class StringSet : IStringSet
+    public abstract class StringSet : IStringSet, IEnumerable<string>
     {
         /// <summary>
         /// The invariant culture with case ignored makes "ABC" and "abc" one entry, independent of

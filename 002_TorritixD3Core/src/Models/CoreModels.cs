@@ -144,15 +144,29 @@ namespace Torritix.D3.Core.Models
         /// </summary>
         Unknown = -1,
 
+        NonDefined = Unknown,
+
+        AlwaysActive = 0,
+
         UpdateNeon = 1,
 
         InstallOrUpdatePlugin = 2,
 
         UpdatePluginTaskExecutionInterval = 10,
 
+        UpdatePluginTaskJobScheduler = UpdatePluginTaskExecutionInterval,
+
         UpdatePluginInformation = 11,
 
+        Plugin = UpdatePluginInformation,
+
         ClientApplicationDelivery = 50,
+
+        WinSvcAgent = 51,
+
+        Guidance = 60,
+
+        Guided = Guidance,
 
         ZeroState = 100,
 

@@ -74,6 +74,12 @@ namespace Torritix.D3.Core.Models
         [ForeignKey("NeonRefId")]
         public List<NeonField> Properties { get; set; }
 
+        public string ProcessedBy { get; set; }
+
+        public string MessageLog { get; set; }
+
+        public DateTime? ResolvedDateTimeUTC { get; set; }
+
         #endregion Message Level
 
         

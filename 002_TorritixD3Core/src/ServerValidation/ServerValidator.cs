@@ -117,7 +117,7 @@ namespace Torritix.D3.Core.ServerValidation
 
             // The security protocol is configured before the request is created; a missing setting
             // is only logged and not treated as a failure.
-            ServicePointManagerSecurityProtocol.UseDefault(logAndSkipIfNotFound: true);
+            ServicePointManagerSecurityProtocol.UseDefault(keepExisting: true);
             // Only absolute https URLs reach this point, because the check above rejects any other
             // scheme.
             HttpWebRequest serverRequest = (HttpWebRequest)WebRequest.CreateHttp(serverUri);

@@ -1,0 +1,59 @@
+using System;
+using System.Diagnostics;
+using Torritix.D3.Core.Logging;
+
+namespace Torritix.D3.Core.Helpers
+{
+    /// <summary>
+    /// Runs work as the signed-in console user. Under Mono the service runs as that user itself
+    /// (there is no session token to take), so the work runs in the service's own identity.
+    /// </summary>
+    public static class ImpersonationHelper
+    {
+        /// <summary>
+        /// Runs the action as the signed-in user; false when it threw.
+        /// </summary>
+        public static bool RunImpersonated(Action action, string actionName)
+        {
+            try
+            {
+                action();
+                return true;
+            }
+            catch (Exception ex)
+            {
+                EventLogHelper.WriteEvent($"RunImpersonated {actionName} failed: {ex.Message}");
+                return false;
+            }
+        }
+
+        /// <summary>
+        /// Starts the process as the signed-in user and waits for it; false when it could not be
+        /// started.
+        /// </summary>
+        public static bool InstallInteractively(ProcessStartInfo startInfo, out int exitCode, IWin32Logging logger)
+        {
+            exitCode = -1;
+            try
+            {
+                startInfo.UseShellExecute = false;
+                using (var process = Process.Start(startInfo))
+                {
+                    process.WaitForExit();
+                    exitCode = process.ExitCode;
+                }
+                return true;
+            }
+            catch (Exception ex)
+            {
+                logger?.Error(new LogMessage { Message = $"InstallInteractively {startInfo.FileName} failed: {ex.Message}", MethodBase = System.Reflection.MethodBase.GetCurrentMethod() });
+                return false;
+            }
+        }
+
+        public static string GetLoggedInUser()
+        {
+            return Environment.UserName;
+        }
+    }
+}
