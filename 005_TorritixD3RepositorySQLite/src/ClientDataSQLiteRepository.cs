@@ -4,7 +4,7 @@
  * tracking state is shared between calls. The constructor prepares the folder chain first. The
  * file helpers all build the same path from SqlitePath, DbName and the SQLite extension. Write
  * methods stamp CreateDate or UpdateDate in UTC before saving. Update methods either copy values
- * onto the stored row or turn the given object into an update of its key. DeleteDatabase retries
+ * onto the stored row or insert the given object when no row has its key. DeleteDatabase retries
  * on IO failure with a pause between tries.
  */
 using D3Constants = Torritix.D3.Core.Constants;
@@ -53,6 +53,7 @@ namespace Torritix.D3.Repository.SQLite
 		public ClientDataSQLiteRepository([Import("DbName")] string dbName)
 		{
 			_dbName = dbName;
+			ClientDatabaseContext.DbName = DbName;
 			EnsureSqliteDirectory();
 		}
 
@@ -92,7 +93,7 @@ namespace Torritix.D3.Repository.SQLite
 			using (var context = new ClientDatabaseContext())
 			{
 				DbSet<T> dataTable = context.Set<T>();
-				IsObjectNull(entity);
+				if (IsObjectNull(entity)) return;
 				// Any CreateDate the caller set is overwritten with the current UTC time.
 				entity.CreateDate = DateTime.UtcNow;
 				var entry = context.Entry(entity);
@@ -123,7 +124,7 @@ namespace Torritix.D3.Repository.SQLite
 		/// </summary>
 		public async Task<T> InsertAsync<T>(T entity) where T : Entity
 		{
-			IsObjectNull(entity);
+			if (IsObjectNull(entity)) return null;
 			entity.CreateDate = DateTime.UtcNow;
 
 			using (var db = new ClientDatabaseContext())
@@ -158,7 +159,7 @@ namespace Torritix.D3.Repository.SQLite
 
 		/// <summary>
 		/// Looks up the stored row by Id. If found, SetValues copies the scalar properties of
-		/// updated onto it before saving. If not, updated is added and then marked Modified. The
+		/// updated onto it before saving. If not, updated is inserted. The
 		/// method returns the found row, now holding the new values, or null when no row had that
 		/// Id. CreateDate is left as given.
 		/// </summary>
@@ -183,9 +184,7 @@ namespace Torritix.D3.Repository.SQLite
 					else
 					{
 						dataTable.Add(updated);
-						// Setting Modified after Add turns the pending insert into an UPDATE of
-						// the row keyed by updated.Id.
-						db.Entry(updated).State = EntityState.Modified;
+						KeepStoredRows(db, updated);
 						await db.SaveChangesAsync();
 					}
 				}
@@ -230,7 +229,7 @@ namespace Torritix.D3.Repository.SQLite
 					else
 					{
 						dataTable.Add(updated);
-						db.Entry(updated).State = EntityState.Modified;
+						KeepStoredRows(db, updated);
 						await db.SaveChangesAsync();
 					}
 				}
@@ -276,7 +275,7 @@ namespace Torritix.D3.Repository.SQLite
 					else
 					{
 						dataTable.Add(updated);
-						db.Entry(updated).State = EntityState.Modified;
+						KeepStoredRows(db, updated);
 						db.SaveChanges();
 					}
 				}
@@ -296,7 +295,7 @@ namespace Torritix.D3.Repository.SQLite
 		/// </summary>
 		public void Delete<T>(T entity) where T : Entity
 		{
-			IsObjectNull(entity);
+			if (IsObjectNull(entity)) return;
 
 			using (var context = new ClientDatabaseContext())
 			{
@@ -330,7 +329,7 @@ namespace Torritix.D3.Repository.SQLite
 		/// </summary>
 		public async void DeleteAsync<T>(T entity) where T : Entity
 		{
-			IsObjectNull(entity);
+			if (IsObjectNull(entity)) return;
 
 			using (var db = new ClientDatabaseContext())
 			{
@@ -410,6 +409,17 @@ namespace Torritix.D3.Repository.SQLite
 			{
 				List<T> result = await db.Set<T>().ToListAsync();
 				return result;
+			}
+		}
+
+		/// <summary>
+		/// Returns the first row matching the predicate, or null.
+		/// </summary>
+		public async Task<T> Get<T>(Expression<Func<T, bool>> predicate) where T : Entity
+		{
+			using (var db = new ClientDatabaseContext())
+			{
+				return await db.Set<T>().FirstOrDefaultAsync(predicate);
 			}
 		}
 
@@ -551,6 +561,17 @@ namespace Torritix.D3.Repository.SQLite
 		private bool IsObjectNull(object entity)
 		{
 			return entity == null;
+		}
+
+		/// <summary>
+		/// Add also adds every row that updated refers to. Those with an Id are already stored (the
+		/// update helpers write children first), so they are saved as updates, which also writes
+		/// the keys that link them to updated; only updated itself is inserted.
+		/// </summary>
+		private static void KeepStoredRows(DbContext db, Entity updated)
+		{
+			foreach (var entry in db.ChangeTracker.Entries<Entity>().Where(e => e.Entity != updated && e.Entity.Id != 0).ToList())
+				entry.State = EntityState.Modified;
 		}
 
 		/// <summary>

@@ -51,9 +51,9 @@ namespace Torritix.D3.Scheduler.QuartzNet
                         repository.Update(config);
                     }
                 }
-                // Only tasks with an interval, a selected plugin and the right side are kept: UI
+                // Only tasks with an interval, an enabled plugin and the right side are kept: UI
                 // tasks when isService is false, non-UI tasks when it is true.
-                if (config != null && config.ExecutingInterval != null && plugin != null && plugin.PluginState == PluginState.Selected && task.IsUiTask != isService)
+                if (config != null && config.ExecutingInterval != null && plugin != null && plugin.PluginState == PluginState.Enabled && task.IsUiTask != isService)
                 {
                     var taskSchedule = new TaskSchedule
                     {

@@ -14,8 +14,8 @@ using Torritix.D3.WinSvc.Controller;
 using Torritix.D3.Core.Extensions;
 using Torritix.D3.Core.Helpers;
 using Microsoft.Win32;
-using Torritix.D3.Core.Constants;
-using Torritix.D3.Core.Requests;
+using static Torritix.D3.Core.Constants;
+using Torritix.D3.Core;
 
 namespace Torritix.D3.Scheduler.QuartzNet
 {

@@ -35,7 +35,7 @@ namespace Torritix.D3.Scheduler.QuartzNet
 
                 // Cast to ISimpleTrigger. If the trigger is missing, the null leads to an
                 // exception, which is handled as a RecoverableFailure.
-                var trigger = (ISimpleTrigger)await scheduler.GetTrigger(new TriggerKey("Neon.Plugins.MessageSyncPlugin.MessageSyncPluginTaskTrigger", "ScheduleTasksGroup"));
+                var trigger = (ISimpleTrigger)await scheduler.GetTrigger(new TriggerKey($"{MessageSyncPluginTask}Trigger", "ScheduleTasksGroup"));
 
                 var currentInterval = trigger.RepeatInterval.TotalMinutes;
 

@@ -4,7 +4,7 @@ using System.Linq;
 using System.Reflection;
 using System.Threading.Tasks;
 using Torritix.D3.Core;
-using Torritix.D3.Core.Constants;
+using static Torritix.D3.Core.Constants;
 using Torritix.D3.Core.Extensions;
 using Torritix.D3.Core.Logging;
 using Torritix.D3.Core.Models;
@@ -44,7 +44,7 @@ namespace Torritix.D3.Scheduler.QuartzNet
 
                 Logger?.Debug(new LogMessage {Message = "Execute UpdatePluginInformationJob", MethodBase = MethodBase.GetCurrentMethod()});
 
-                var messages = await ProcessMessages();
+                var messages = await GetMessagesFromRepo();
                 await UpdatePluginInformation(messages);
             }
             catch (Exception exception)

@@ -8,11 +8,9 @@ namespace Torritix.D3.Scheduler.QuartzNet
     using global::Quartz;
     using global::Quartz.Impl.Matchers;
 
-    using Torritix.D3.Common;
-    using Torritix.D3.Common.Functions;
     using Torritix.D3.Core;
     using Torritix.D3.Core.Common;
-    using Torritix.D3.Core.Constants;
+    using static Torritix.D3.Core.Constants;
     using Torritix.D3.Core.Extensions;
     using Torritix.D3.Core.Logging;
     using Torritix.D3.Core.Models;
@@ -99,15 +97,15 @@ namespace Torritix.D3.Scheduler.QuartzNet
                     pluginTaskConfig.ExecutingInterval = Convert.ToDouble(executionInterval);
                     var updateSvcResult = await Repository.UpdateAsync(pluginTaskConfig).ConfigureAwait(false);
 
-                    message.MessageStatus = (updateSvcResult.Result == RuleResult.Success ? ServerMessageStatus.ErrorCorrected : ServerMessageStatus.Error);
+                    message.MessageStatus = (updateSvcResult != null ? ServerMessageStatus.ErrorCorrected : ServerMessageStatus.Error);
                     message.ProcessedBy = "UpdateSchedulerJob - ProcessMessages";
-                    message.MessageLog = updateSvcResult.Result == RuleResult.Success ?
+                    message.MessageLog = updateSvcResult != null ?
                         (message.MessageLog == null ? $"{DateTime.UtcNow}: UpdateSchedulerJob :: ProcessMessages; Plugin Task config updated." : $"{message.MessageLog}\n{DateTime.UtcNow}: UpdateSchedulerJob :: ProcessMessages; Plugin Task config updated.") :
                         (message.MessageLog == null ? $"{DateTime.UtcNow}: UpdateSchedulerJob :: ProcessMessages; Plugin Task config update failed." : $"{message.MessageLog}\n{DateTime.UtcNow}: UpdateSchedulerJob :: ProcessMessages; Plugin Task config update failed.");
 
                     // A failed update leaves the message in Error with the default date as its
                     // resolved time.
-                    message.ResolvedDateTimeUTC = (updateSvcResult.Result == RuleResult.Success ? DateTime.UtcNow : NeonSettings.DefaultGenericDateTime);
+                    message.ResolvedDateTimeUTC = (updateSvcResult != null ? DateTime.UtcNow : DateTime.MinValue);
                 }
             }
 

@@ -4,7 +4,6 @@ namespace Torritix.D3.WinSvc
     using System.ServiceProcess;
 
     using Torritix.D3.Core.Logging;
-    using Torritix.D3.Core.Logging.LoggerBackend;
     using Torritix.D3.WinSvc.Controller;
 
     /// <summary>

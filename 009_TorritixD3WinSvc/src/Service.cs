@@ -12,7 +12,7 @@
  */
 using Torritix.D3.Core;
 using Torritix.D3.Core.Common;
-using Torritix.D3.Core.Constants;
+using static Torritix.D3.Core.Constants;
 using Torritix.D3.Core.Extensions;
 using Torritix.D3.Core.Helpers;
 using Torritix.D3.Core.Hsa;
@@ -24,7 +24,6 @@ using Torritix.D3.SchedulerBase;
 using Torritix.D3.WinSvc.Controller;
 using Torritix.D3.WinSvc.MetadataManager;
 using Torritix.D3.WinSvc.PluginManager;
-using Torritix.D3.WinSvc.Security;
 using System;
 using System.Collections.Generic;
 using System.ServiceProcess;
@@ -482,7 +481,7 @@ namespace Torritix.D3.WinSvc
                 // The network monitor is attached when either the entitlement or the guidance
                 // setting reads 0, so a later change in network availability can retry whichever
                 // check has not been recorded as done.
-                if (RegistryHelper.GetSetting<int>(RegistrySettings.EntitlementCheckComplete) == 0 || RegistryHelper.GetSetting<int>(RegistrySettings.SWAGuidanceCheckComplete) == 0)
+                if (RegistryHelper.GetSetting(RegistrySettings.EntitlementCheckComplete, 0) == 0 || RegistryHelper.GetSetting(RegistrySettings.SWAGuidanceCheckComplete, 0) == 0)
                 {
                       Logger?.Info(new LogMessage { Message = "Initialize Network Availability Monitor", MethodBase = MethodBase.GetCurrentMethod() });
                       NetworkInterfaceWrapper.NetworkAvailabilityChanged += OnNetworkAvailabilityChanged;
@@ -651,7 +650,7 @@ namespace Torritix.D3.WinSvc
         {
             if (e.IsAvailable)
             {
-                if (RegistryHelper.GetSetting<int>(RegistrySettings.EntitlementCheckComplete) == 0)
+                if (RegistryHelper.GetSetting(RegistrySettings.EntitlementCheckComplete, 0) == 0)
                 {
                     Logger?.Debug(new LogMessage { Message = "OnNetworkAvailabilityChanged - Network Available - Forcing Entitlement Check", MethodBase = MethodBase.GetCurrentMethod() });
                     // A value of 0 indicates that the EntitlementCheckComplete setting is not actually in the registry.
@@ -662,7 +661,7 @@ namespace Torritix.D3.WinSvc
                     "Torritix.D3.WinSvc.Plugins.CirrusPlugin.CirrusPluginTask");
                 }
 
-                if (RegistryHelper.GetSetting<int>(RegistrySettings.SWAGuidanceCheckComplete) == 0)
+                if (RegistryHelper.GetSetting(RegistrySettings.SWAGuidanceCheckComplete, 0) == 0)
                 {
                     Logger?.Debug(new LogMessage { Message = "OnNetworkAvailabilityChanged - Network Available - Forcing Guidance Entitlement Check", MethodBase = MethodBase.GetCurrentMethod() });
                     // A value of 0 indicates that the SWAGuidanceCheckComplete setting is not actually in the registry.
@@ -916,7 +915,7 @@ namespace Torritix.D3.WinSvc
                 {
                     var version = Assembly.GetExecutingAssembly().GetName().Version.ToString();
                     var otpsettingName = RegistrySettings.LoggedOneTimePing + "_" + version;
-                    if (RegistryHelper.GetSetting<int>(otpsettingName) == 0)
+                    if (RegistryHelper.GetSetting(otpsettingName, 0) == 0)
                     {
                         Logger?.Debug(new LogMessage { Message = "Log OneTimePing", MethodBase = MethodBase.GetCurrentMethod() });
                         EventLogHelper.WriteEvent("ENTERING : OTP check.");
@@ -956,11 +955,11 @@ namespace Torritix.D3.WinSvc
             lock (_lockLogServiceVersion)
             {
                 var settingName = RegistrySettings.LogServiceVersion + "_" + version;
-                if (RegistryHelper.GetSetting<int>(settingName) == 0)
+                if (RegistryHelper.GetSetting(settingName, 0) == 0)
                 {
                     Logger?.Info(new LogMessage
                     {
-                        Message = "Log ApplicationVersion Platinum event",
+                        Message = "Log ServiceVersion Platinum event",
                         MethodBase = MethodBase.GetCurrentMethod()
                     });
 
@@ -978,7 +977,7 @@ namespace Torritix.D3.WinSvc
                     };
                     OnSendEventToTelemetry(context);
 
-                    EventLogHelper.WriteEvent("LEAVING : ApplicationVersion check.");
+                    EventLogHelper.WriteEvent("LEAVING : ServiceVersion check.");
 
                     RegistryHelper.SaveSetting(settingName, 1);
                 }
@@ -1012,7 +1011,7 @@ namespace Torritix.D3.WinSvc
                     var version = assemblyName.Version;
 
                     var settingName = RegistrySettings.LogTelemetryPluginVersion + "_" + version;
-                    if (RegistryHelper.GetSetting<int>(settingName) == 0)
+                    if (RegistryHelper.GetSetting(settingName, 0) == 0)
                     {
                         Logger?.Info(new LogMessage
                         {
@@ -1078,7 +1077,7 @@ namespace Torritix.D3.WinSvc
                     var settingName = RegistrySettings.LogApplicationVersion + "_" + version;
                     // The test here is for 1 rather than 0, so any value other than 1, including
                     // an absent setting, lets the event be sent.
-                    if (RegistryHelper.GetSetting<int>(settingName) == 1)
+                    if (RegistryHelper.GetSetting(settingName, 0) == 1)
                     {
                         return;
                     }
@@ -1595,7 +1594,7 @@ namespace Torritix.D3.WinSvc
         {
             // Restarts the scheduler with firstRun set before the base class completes the
             // continue.
-            Scheduler.OnStart(firstRun: true);
+            Scheduler.OnStart(isService: true);
             base.OnContinue();
         }
 

@@ -110,7 +110,8 @@ namespace Torritix.D3.WinSvc.MetadataManager
                         DataType = DataType.String,
                         CreateDate = System.DateTime.UtcNow
                     }
-                }
+                },
+                ValueHasChanged = motherboardId.ValueHasChanged
             };
             // Only a record whose ValueHasChanged is true is added to the result.
             if (obj2.ValueHasChanged) { result.Add(obj2); }
@@ -138,7 +139,8 @@ namespace Torritix.D3.WinSvc.MetadataManager
                         DataType = DataType.String,
                         CreateDate = System.DateTime.UtcNow
                     }
-                }
+                },
+                ValueHasChanged = uuid.ValueHasChanged
             };
             // Only a record whose ValueHasChanged is true is added to the result.
             if (obj3.ValueHasChanged) { result.Add(obj3); }

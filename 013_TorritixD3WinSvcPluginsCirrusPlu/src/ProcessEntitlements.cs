@@ -2,7 +2,7 @@ using Torritix.CDA.DigitalFulfillment.Contracts;
 using Torritix.CDA.Entitlement.Contracts.Enums;
 using Torritix.CDA.Entitlement.Contracts.Models;
 using Torritix.D3.Core.Common;
-using Torritix.D3.Core.Constants;
+using static Torritix.D3.Core.Constants;
 using Torritix.D3.Core.Extensions;
 using Torritix.D3.Core.Helpers;
 using Torritix.D3.Core.Logging;

@@ -4,7 +4,7 @@ using System.ComponentModel.Composition;
 using System.Linq;
 using System.Threading.Tasks;
 using Torritix.D3.Core.Common;
-using Torritix.D3.Core.Constants;
+using static Torritix.D3.Core.Constants;
 using Torritix.D3.Core.Logging;
 using Torritix.D3.Core.Models;
 using Torritix.D3.Repository;

@@ -6,7 +6,7 @@ using System.Reflection;
 using System.Threading.Tasks;
 using Torritix.D3.Core;
 using Torritix.D3.Core.Common;
-using Torritix.D3.Core.Constants;
+using static Torritix.D3.Core.Constants;
 using Torritix.D3.Core.Extensions;
 using Torritix.D3.Core.Logging;
 using Torritix.D3.Core.Models;

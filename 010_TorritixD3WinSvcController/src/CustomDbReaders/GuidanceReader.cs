@@ -5,7 +5,7 @@ using System.IO;
 using System.Linq;
 using System.Reflection;
 using Torritix.D3.Core;
-using Torritix.D3.Core.Constants;
+using static Torritix.D3.Core.Constants;
 using Torritix.D3.Core.Extensions;
 using Torritix.D3.Core.Hsa;
 using Torritix.D3.Core.Logging;

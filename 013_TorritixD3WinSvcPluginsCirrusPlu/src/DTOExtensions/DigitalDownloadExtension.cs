@@ -1,6 +1,6 @@
 using Torritix.CDA.DigitalFulfillment.Contracts;
 using Torritix.CDA.Entitlement.Contracts.Models;
-using Torritix.D3.Core.Constants;
+using static Torritix.D3.Core.Constants;
 using Torritix.D3.Core.Logging;
 using System;
 using System.Collections.Generic;

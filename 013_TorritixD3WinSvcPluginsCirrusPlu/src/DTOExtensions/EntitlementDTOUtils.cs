@@ -1,5 +1,5 @@
 using Torritix.CDA.Entitlement.Contracts.Models;
-using Torritix.D3.Core.Constants;
+using static Torritix.D3.Core.Constants;
 using Torritix.D3.Core.Logging;
 using System;
 using System.Collections.Generic;

@@ -1,6 +1,6 @@
 using System.Collections.Generic;
 using System.IO;
-using Torritix.D3.Core.Constants;
+using static Torritix.D3.Core.Constants;
 using Torritix.CDA.Entitlement.Contracts.Models;
 using Torritix.CDA.Entitlement.Contracts.Enums;
 using Torritix.CDA.DigitalFulfillment.Contracts;

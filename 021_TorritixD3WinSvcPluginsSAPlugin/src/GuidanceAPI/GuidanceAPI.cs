@@ -14,7 +14,7 @@ using System.Net.Http.Headers;
 using System.Reflection;
 using System.Text;
 using System.Threading.Tasks;
-using Torritix.D3.Core.Constants;
+using static Torritix.D3.Core.Constants;
 using Torritix.D3.Core.Helpers;
 using Torritix.D3.Core.Logging;
 using Torritix.D3.Core.ServerValidation;
