@@ -1,6 +1,6 @@
 using Torritix.D3.ClientServerCommunication.Models;
 using Torritix.D3.Core;
-using Torritix.D3.Core.Ioc;
+using Torritix.D3.Azure.Entities;
 using Torritix.D3.Core.Logging;
 using Torritix.D3.Core.Models;
 using Microsoft.ServiceBus.Messaging;

@@ -9,15 +9,12 @@ using System.Runtime.Serialization.Json;
 using Torritix.D3.ClientServerCommunication.Models;
 using Newtonsoft.Json;
 using Torritix.D3.Core.Common;
-using Torritix.D3.Core.Ioc;
 using Torritix.D3.Repository;
 using System.ComponentModel.Composition;
 using System.Threading.Tasks;
 using System.Configuration;
-using Torritix.D3.Core.ExtensionMethods;
 using Torritix.D3.Core.Logging;
 using Torritix.D3.Core.Models;
-using Torritix.D3.Core.Extension.GetClientResponse;
 using Torritix.D3.Azure.Security.WebApi;
 using Torritix.D3.Azure.Entities;
 

@@ -5,8 +5,6 @@ using System.Threading.Tasks;
 using Torritix.D3.Core;
 using Torritix.D3.ClientServerCommunication.Models;
 using Torritix.D3.Core.Common;
-using Torritix.D3.Core.Helper;
-using Torritix.D3.Core.Ioc;
 using Torritix.D3.Core.Logging;
 using Torritix.D3.Core.Models;
 using Torritix.D3.Repository;

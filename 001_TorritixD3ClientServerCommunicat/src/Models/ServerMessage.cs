@@ -17,7 +17,7 @@ namespace Torritix.D3.ClientServerCommunication.Models
         }
         public string Name { get; set; }
         public MessageTemplate Template { get; set; }
-        public List<ManifestItem> ManifestItems;
+        public List<Torritix.D3.Core.Models.ManifestItem> ManifestItems;
         public bool HideFromMessageHistory { get; set; }        
         public bool HideNavigation { get; set; }
         public bool RequiresClickToProceed { get; set; }

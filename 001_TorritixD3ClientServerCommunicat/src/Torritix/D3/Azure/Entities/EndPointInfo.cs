@@ -1,6 +1,6 @@
 using System;
 
-namespace Torritix.D3.ClientServerCommunication
+namespace Torritix.D3.Azure.Entities
 {
     public class EndPointInfo
     {
@@ -30,6 +30,8 @@ namespace Torritix.D3.ClientServerCommunication
 
 
         public int Priority { get; set; }
+
+        public string GetClientResponseURL { get; set; }
 
         public override string ToString()
         {
