@@ -9,6 +9,7 @@ using Torritix.D3.Core.Extensions;
 using Torritix.D3.Core.Helpers;
 using Torritix.D3.Core.Logging;
 using Torritix.D3.Repository;
+using Torritix.Pla.P1.Common;
 using Torritix.Pla.P1.MessageClient;
 using Torritix.Pla.P1.MessageClient.Exceptions;
 using Quartz;
@@ -31,6 +32,7 @@ namespace Torritix.D3.Platinum
             ApiKey = ConfigurationManager.AppSettings["PlaWebSvcApiKey"],
             WebSvcEndPoint = ConfigurationManager.AppSettings["PlaWebSvcEndPoint"],
             SecretKey = ConfigurationManager.AppSettings["PlaWebSvcSecretKey"],
+            FolderPath = ConfigurationManager.AppSettings["PlatinumFolderPath"],
             ApplicationVersion = Assembly.GetExecutingAssembly().GetName().Version.ToString(),
             Timeout = 600
         };

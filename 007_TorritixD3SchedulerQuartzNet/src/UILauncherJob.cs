@@ -87,7 +87,7 @@ namespace Torritix.D3.Scheduler.QuartzNet
 
                     var exitCode = -1;
                     string File = string.Empty;
-                    string UILauncherPath = Path.Combine(AssemblyDirectory, "Torritix.D3.WinSvc.UILauncher");
+                    string UILauncherPath = Path.Combine(AssemblyDirectory, Constants.Uwp.UILauncherCommand);
                     var filePath = Path.Combine(Constants.File.ProgramDataResourcesPath, Constants.File.ManualInstallBatchFileName);
 
                     var debugMessage = "UILauncherProcessName: Torritix.D3.WinSvc.UILauncher and command : " + _uiShortcutArgs;
@@ -104,12 +104,11 @@ namespace Torritix.D3.Scheduler.QuartzNet
                         outputFile.Close();
                     }
 
-                    // FileName receives the whole command line, with the arguments already
-                    // appended, and Arguments repeats the verb. InstallInteractively decides how
-                    // the two are combined.
+                    // FileName is the launcher itself and Arguments the verb; the batch file
+                    // keeps the whole command line.
                     var processStartInfo = new ProcessStartInfo
                     {
-                        FileName = File,
+                        FileName = UILauncherPath,
                         Arguments = _uiShortcutArgs,
                         WorkingDirectory = Constants.File.ProgramDataResourcesPath,
                         CreateNoWindow = true,
@@ -130,7 +129,7 @@ namespace Torritix.D3.Scheduler.QuartzNet
                         outputFile.Close();
                     }
                     processStartInfo.Arguments = _uiToastArgs;
-                    processStartInfo.FileName = File;
+                    processStartInfo.FileName = UILauncherPath;
                     ImpersonationHelper.InstallInteractively(processStartInfo, out exitCode, Logger);
                     // The toast gets 10 s, after which any UILauncher process still alive is
                     // killed before the shortcut is removed.
@@ -151,7 +150,7 @@ namespace Torritix.D3.Scheduler.QuartzNet
                     File = UILauncherPath.Contains(" ") ? "\"" + UILauncherPath + "\"" : UILauncherPath;
                     File = File + " deleteshortcut";
                     processStartInfo.Arguments = "deleteshortcut";
-                    processStartInfo.FileName = File;
+                    processStartInfo.FileName = UILauncherPath;
                     ImpersonationHelper.InstallInteractively(processStartInfo, out exitCode, Logger);
                 }
             }

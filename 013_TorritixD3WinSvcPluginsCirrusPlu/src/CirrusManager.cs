@@ -144,7 +144,7 @@ namespace Torritix.D3.WinSvc.Plugins.CirrusPlugin
                     {
                         // Assumes a configuration row with the plugin's id exists; if there is
                         // none, task is null and the next line throws into the caller's catch.
-                        var task = (await Repository.SelectAsync<PluginTaskConfiguration>().ConfigureAwait(false)).FirstOrDefault(ptc => ptc.Id == cirrusPlugin.Id);
+                        var task = (await Repository.SelectAsync<PluginTaskConfiguration>().ConfigureAwait(false)).FirstOrDefault(ptc => ptc.Id == cirrusPlugin.ConfigurationId);
                         task.ExecutingInterval = config.SlowPollingFrequencyMin;
                         await Repository.UpdateAsync(task).ConfigureAwait(false);
                     }

@@ -271,7 +271,7 @@ namespace Torritix.D3.WinSvc.Plugins.CirrusPlugin
                     }
                     else
                     {
-                        var entitlement = entitlements.FindEntitlementByPackageId(download.PackageID);
+                        var entitlement = EntitlementDTOUtils.FindEntitlementByPackageId(entitlements, download.PackageID);
 
                         if(entitlement.DownloadStatus == EnumDownloadStatus.Installed)
                         {

@@ -8,6 +8,7 @@ namespace Torritix.D3.WinSvc.Plugins.GarbageCollectionPlugin
     [Export(typeof(Plugin))]
     public sealed class GarbageCollectionPlugin : Plugin
     {
+        [ImportingConstructor]
         public GarbageCollectionPlugin(IClientDataRepository repository, IWin32Logging logger) :
             base(repository, logger)
         {

@@ -12,6 +12,7 @@ using Torritix.D3.Core.Models;
 using Torritix.D3.Repository;
 using Newtonsoft.Json;
 using System.Reflection;
+using DataType = Torritix.D3.Core.DataType;
 
 namespace Torritix.D3.WinSvc.Plugins.MessageSyncPlugin
 {

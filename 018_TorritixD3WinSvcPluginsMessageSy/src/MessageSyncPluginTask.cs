@@ -17,6 +17,7 @@ using System.Globalization;
 using Torritix.D3.Core.Extensions;
 using Torritix.D3.RulesEngine;
 using Torritix.D3.WinSvc.Plugins;
+using OperatorEnum = Torritix.D3.Core.OperatorEnum;
 
 namespace Torritix.D3.WinSvc.Plugins.MessageSyncPlugin
 {
@@ -351,7 +352,7 @@ namespace Torritix.D3.WinSvc.Plugins.MessageSyncPlugin
                             message.EnvelopePluginRules.Add(m1);
                         }
 
-                        var plugins = await Repository.SelectAsync<Plugin>().ConfigureAwait(false);
+                        var plugins = await Repository.SelectAsync<Core.Models.Plugin>().ConfigureAwait(false);
                         foreach (var plugin in plugins)
                         {
                             var pluginMetadata = await DatabaseHelper.PluginDataToNeonField(plugin);

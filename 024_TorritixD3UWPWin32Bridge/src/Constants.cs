@@ -1,5 +1,6 @@
 using System;
 using Windows.Storage;
+using Torritix.D3.Core.Helpers;
 
 namespace Torritix.D3.UWP.Win32Bridge
 {
@@ -33,7 +34,7 @@ namespace Torritix.D3.UWP.Win32Bridge
             public static readonly string IsServiceInstalled = "IsServiceInstalled";
             public static readonly string IsServiceDisabled = "IsServiceDisabled";
             public static readonly string IsServiceStopped = "IsServiceStopped";
-            public static string AppName = Program.IsCyberel() ? "Cyberel Digital Delivery Services" : "Torritix Digital Delivery Services";
+            public static string AppName = CyberelHelper.IsCyberel() ? "Cyberel Digital Delivery Services" : "Torritix Digital Delivery Services";
         }
         #endregion
     }

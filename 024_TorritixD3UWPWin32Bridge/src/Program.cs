@@ -7,6 +7,7 @@ using System.Net;
 using System.IO;
 using System.Diagnostics;
 using System.Collections.ObjectModel;
+using System.Configuration;
 using Microsoft.Win32;
 using System.Globalization;
 using Windows.Storage;
@@ -356,7 +357,7 @@ namespace Torritix.D3.UWP.Win32Bridge
 
                             if (_serviceTag != string.Empty)
                             {
-                                _serviceTag = _serviceTag.Split('/', '.', ',')[1];
+                                _serviceTag = _serviceTag.Split('/', '.', ',')[2];
 
                                 break;
                             }
@@ -729,7 +730,7 @@ namespace Torritix.D3.UWP.Win32Bridge
             {
                 string tempDir = Path.GetTempPath();
                 Version version = Assembly.GetExecutingAssembly().GetName().Version;
-                string url = Path.Combine("https://updater.example/non_du/D3/Installers/" + version + "/Torritix.D3.Installer." + version + ".msi"); // D3 Service WiX Installer
+                string url = Path.Combine(ConfigurationManager.AppSettings["InstallerEndPoint"] + version + "/Torritix.D3.Installer." + version + ".msi"); // D3 Service WiX Installer
                 msiInstallerPath = Path.Combine(tempDir, "D3_installer.msi");
                 using (WebClient client = new WebClient())
                 {

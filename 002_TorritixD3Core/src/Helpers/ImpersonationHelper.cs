@@ -37,6 +37,10 @@ namespace Torritix.D3.Core.Helpers
             try
             {
                 startInfo.UseShellExecute = false;
+                // MONO_IOMAP does not reach the child's working directory: a Windows path's
+                // backslashes become the platform's separator here.
+                if (!string.IsNullOrEmpty(startInfo.WorkingDirectory))
+                    startInfo.WorkingDirectory = startInfo.WorkingDirectory.Replace('\\', System.IO.Path.DirectorySeparatorChar);
                 using (var process = Process.Start(startInfo))
                 {
                     process.WaitForExit();

@@ -14,7 +14,11 @@ namespace Torritix.D3.Core.Hsa
     /// </summary>
     public static class HSAInterface
     {
-        public const string PipeName = "8801C71E-EBFC-49DF-B3F8-5A045E963D4F";
+        /// <summary>
+        /// The pipe the service's start trigger and the bridge name; tests set another before
+        /// StartInterface.
+        /// </summary>
+        public static string PipeName { get; set; } = "8801C71E-EBFC-49DF-B3F8-5A045E963D4F";
 
         private static readonly object _sync = new object();
         private static Thread _listener;

@@ -49,9 +49,16 @@ namespace Torritix.D3.Core.Hsa
         Resume
     }
 
+    /// <summary>
+    /// A command for the download of the client application with MessageId; replies carry the
+    /// download's Status and DownloadProgress.
+    /// </summary>
     public class DownloadMessage
     {
         public DownloadCommand DownloadCommand { get; set; }
+        public Guid MessageId { get; set; }
+        public DownloadStatus Status { get; set; }
+        public int DownloadProgress { get; set; }
     }
 
     public enum InstallCommand
@@ -62,15 +69,25 @@ namespace Torritix.D3.Core.Hsa
         Error
     }
 
+    /// <summary>
+    /// Install and InstallAgain name the client application by MessageId; replies carry the
+    /// Install row's Id, which progress checks name.
+    /// </summary>
     public class InstallMessage
     {
         public InstallCommand InstallCommand { get; set; }
         public int Id { get; set; }
+        public Guid MessageId { get; set; }
+        public InstallStatus Status { get; set; }
+        public int InstallProgress { get; set; }
     }
 
     public class TemplateMessage
     {
         public Guid MessageId { get; set; }
+        public MessageTemplate MessageTemplate { get; set; }
+        public List<UIProperty> Properties { get; set; }
+        public List<AssetsManifestModel> Assets { get; set; }
     }
 
     public class GuidanceMessage
@@ -102,14 +119,22 @@ namespace Torritix.D3.Core.Hsa
 
     public class DefaultViewMessage
     {
+        public List<PluginModel> Plugins { get; set; }
     }
 
     public class TemplateClientAssetsMessage
     {
+        public List<ClientApplicationModel> ClientApplications { get; set; }
     }
 
+    /// <summary>
+    /// The new state of the client application with MessageId.
+    /// </summary>
     public class UpdateClientAppMessage
     {
+        public Guid MessageId { get; set; }
+        public ClientApplicationStatus ApplicationStatus { get; set; }
+        public bool NotificationDisplayed { get; set; }
     }
 
     public class ResetMessage
@@ -124,6 +149,7 @@ namespace Torritix.D3.Core.Hsa
 
     public class LoginUserDetails
     {
+        public string UserName { get; set; }
     }
 
     public class StopServiceMessage

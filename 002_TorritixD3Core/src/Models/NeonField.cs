@@ -29,7 +29,8 @@ namespace Torritix.D3.Core.Models
         public DataType DataType { get; set; }
 
         /// <summary>
-        /// Maps DataType to a CLR type; Number maps to double. Any other value gives null.
+        /// Maps DataType to a CLR type; Number and Int map to double (018 reads its Int fields as
+        /// double), Date to DateTime. Any other value gives null.
         /// </summary>
         public Type ValueType()
         {
@@ -37,7 +38,9 @@ namespace Torritix.D3.Core.Models
             {
                 case DataType.Boolean: return typeof(Boolean);
                 case DataType.Number: return typeof(double);
+                case DataType.Int: return typeof(double);
                 case DataType.DateTime: return typeof(DateTime);
+                case DataType.Date: return typeof(DateTime);
                 case DataType.String: return typeof(String);
                 default: return null;
             }

@@ -98,6 +98,19 @@ namespace Torritix.D3.Core.ServerValidation
                 return false;
             }
 
+            // The debug setting Debug_DisableCertValidation=1 (set by a tester, for a test server)
+            // turns the server check off.
+            if (_registryHelper.GetSetting(Constants.RegistrySettings.DisableCertValidation, 0) == 1)
+            {
+                _Logger?.Info(new LogMessage
+                {
+                    Message = "Server validation skipped for " + url + ": " + Constants.RegistrySettings.DisableCertValidation + " is set",
+                    MethodBase = MethodBase.GetCurrentMethod()
+                });
+
+                return true;
+            }
+
             // first check if this is a valid uri
             if (!Uri.TryCreate(url, UriKind.Absolute, out Uri serverUri)
                 || serverUri.Scheme != Uri.UriSchemeHttps)

@@ -281,11 +281,25 @@ namespace Torritix.D3.WinSvc.Plugins.SAPlugin.GuidanceAPI
         }
 
         /// <summary>
-        /// Always returns the production base URL constant and logs it at Info level.
+        /// Returns the production base URL constant, or the one Debug_UseSWAServerEnv names, and logs
+        /// it at Info level.
         /// </summary>
         public string GetConnectionString() 
         {
             string baseUrl = GuidanceConstants.SWABaseUrl; 
+
+            switch (_registryHelper.GetSetting(GuidanceConstants.ConfigKey.Debug_UseSWAServerEnv, string.Empty).ToUpperInvariant())
+            {
+                case "TEST":
+                    baseUrl = GuidanceConstants.SWABaseUrlTest;
+                    break;
+                case "DEV":
+                    baseUrl = GuidanceConstants.SWABaseUrlDev;
+                    break;
+                case "LOCALMOCK":
+                    baseUrl = GuidanceConstants.SWABaseUrlLocalMock;
+                    break;
+            }
 
             _logger.Info(new LogMessage()
                              {

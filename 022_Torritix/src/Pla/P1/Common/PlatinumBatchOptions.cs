@@ -48,6 +48,11 @@ namespace Torritix.Pla.P1.Common
         public int MaxStoredMessages { get; set; } = 1000;
 
         /// <summary>
+        /// Timestamp format of the event fields.
+        /// </summary>
+        internal const string LOGD = "yyyy-MM-dd HH:mm:ss.fff";
+
+        /// <summary>
         /// Handle singleton pattern
         /// </summary>
         public static PlatinumBatchOptions _instance;

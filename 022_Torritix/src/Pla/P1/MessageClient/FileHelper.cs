@@ -34,6 +34,7 @@ namespace Torritix.Pla.P1.MessageClient
         /// will not be found.
         /// </summary>
         internal static string Date_Folder_Format = "MMddyyyy";
+        internal static string Date_Time_Format = "yyyy-MM-dd HH:mm:ss.fff";
 
         /// <summary>
         /// Is file exist

@@ -220,7 +220,7 @@ namespace Torritix.Pla.P1.MessageClient
 
                 SDKLogger.Info("Device profile refreshed");
             }
-            catch (WmiException wex)
+            catch (SDKPlatformWrapper.Exceptions.DeviceProfileQueryException wex)
             {
                 SDKLogger.Error("Building Device Profile: WMI exception", wex);
             }
@@ -455,7 +455,7 @@ namespace Torritix.Pla.P1.MessageClient
             bool enableRead = true;
             EventHubClient eventHubClient = null;
             List<string> protocolOrder = new List<string>() { HTTP_PROTOCOL, AMQP_PROTOCOL };
-            EventDataBatch batch = new EventDataBatch(maxSize: BATCH_MEMORY_SIZE);
+            EventDataBatch batch = new EventDataBatch(maxSizeInBytes: BATCH_MEMORY_SIZE);
             try
             {
                 track = "Build File Paths";
@@ -563,7 +563,7 @@ namespace Torritix.Pla.P1.MessageClient
 
                         do
                         {
-                            batch = new EventDataBatch(maxSize: BATCH_MEMORY_SIZE);
+                            batch = new EventDataBatch(maxSizeInBytes: BATCH_MEMORY_SIZE);
                             List<EventData> eventsList = new List<EventData>();
                             track = "Get next event details for sending";
                             var nextTelemetryBatch = FileHelper.GetNextEventFileDetails(batchSize, rootFolder);

@@ -1,6 +1,5 @@
 using Torritix.Pla.P1.Common;
 using Torritix.Pla.P1.Common.Dto;
-using Torritix.Pla.P1.Common.Request;
 using Torritix.Pla.P1.MessageClient.Exceptions;
 using Torritix.Pla.SDKPlatformWrapper;
 using Torritix.Pla.SDKPlatformWrapper.Factory;

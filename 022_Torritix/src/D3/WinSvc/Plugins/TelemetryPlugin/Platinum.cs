@@ -111,7 +111,7 @@ namespace Torritix.D3.WinSvc.Plugins.TelemetryPlugin
 
                             // Proxy settings must be put on _config before this call, or the
                             // client is built without them.
-                            _client = QueueMessageClient.GetInstance(_config);
+                            _client = QueueMessageClient.GetInstance(_config, null);
 
                             _client.ExceptionEvent += ClientExceptionEvent;
 

@@ -1,5 +1,4 @@
 using Torritix.D3.Core.Common;
-using Torritix.D3.Core.Framework.Extension;
 using Torritix.D3.Core.Helpers;
 using Torritix.D3.Core.Logging;
 using Torritix.D3.Core.Models;

@@ -8,6 +8,7 @@ using System;
 using System.Security.Cryptography;
 using System.Text;
 using Torritix.Pla.P1.Common.Dto;
+using Torritix.D3.Azure.Security.WebApi;
 using System.Collections.Specialized;
 using System.Linq;
 using System.Runtime.InteropServices;

@@ -1,0 +1,26 @@
+using System;
+using Torritix.D3.Core.Helpers;
+using Torritix.D3.WinSvc.Plugins.CirrusPlugin.Fulfillment.Client;
+
+namespace Torritix.D3.WinSvc.Plugins.CirrusPlugin.Fulfillment
+{
+    public static class FulfillmentServiceUtils
+    {
+        /// <summary>
+        /// A connection to the live services, or to the test server when the registry setting
+        /// Debug_UseTestServerServices holds its base URL (e.g. http://127.0.0.1:8731/).
+        /// </summary>
+        public static IFulfillmentConnection CreateConnection()
+        {
+            var baseUrl = CirrusConstants.TorritixServicesBaseUrl;
+            var testServer = new RegistryHelper().GetSetting(CirrusConstants.ConfigKey.Debug_UseTestServerServices, string.Empty);
+
+            if (Uri.IsWellFormedUriString(testServer, UriKind.Absolute))
+            {
+                baseUrl = testServer;
+            }
+
+            return new FulfillmentConnection(baseUrl);
+        }
+    }
+}

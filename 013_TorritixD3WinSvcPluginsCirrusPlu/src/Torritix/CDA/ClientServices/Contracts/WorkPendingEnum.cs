@@ -1,0 +1,8 @@
+namespace Torritix.CDA.ClientServices.Contracts
+{
+    public enum WorkPendingEnum
+    {
+        NoWork,
+        WorkPending
+    }
+}

@@ -1,0 +1,8 @@
+namespace Torritix.CDA.DigitalFulfillment.Contracts
+{
+    public enum DownloadCategory
+    {
+        Application,
+        Executable
+    }
+}

@@ -1,0 +1,9 @@
+namespace Torritix.CDA.DigitalFulfillment.Contracts
+{
+    public enum InstructType
+    {
+        SilentParameters,
+        InstallPackageCommand,
+        RegistryKeyPath
+    }
+}

@@ -1,0 +1,11 @@
+namespace Torritix.CDA.Entitlement.Contracts.Enums
+{
+    public enum EnumDownloadStatus
+    {
+        Downloading,
+        Failed,
+        Installing,
+        InstallFailed,
+        Installed
+    }
+}

@@ -1,0 +1,8 @@
+namespace Torritix.CDA.Entitlement.Contracts.Models
+{
+    public class EntitlementAttributeDTO
+    {
+        public string Name { get; set; }
+        public string Value { get; set; }
+    }
+}
