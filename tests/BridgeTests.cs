@@ -25,16 +25,33 @@ namespace Torritix.D3.Tests
         private static readonly string BridgeFolder = Path.GetDirectoryName(BridgeExe);
 
         /// <summary>
-        /// Writes the flags into the LocalSettings file of the bridge in the given folder and runs
-        /// its exe in an application domain of its own (fresh statics, its own .exe.config or the
-        /// one given), then reads the file back.
+        /// The bridge as it is installed: its exe, .exe.config, the assemblies it references, the
+        /// native stand-in and wmi.xml, copied into a folder of its own, so that its
+        /// LocalSettings.txt is the test's alone.
         /// </summary>
-        private static Dictionary<string, string> RunBridge(string folder, string configFile, params string[] flags)
+        private static string CopyBridge()
+        {
+            var folder = Path.Combine(Path.GetTempPath(), "BridgeTests" + Guid.NewGuid().ToString("N"));
+            Directory.CreateDirectory(folder);
+            foreach (var file in new[] { Path.GetFileName(BridgeExe), Path.GetFileName(BridgeExe) + ".config", "libtorritix_winstubs.so", "wmi.xml" }
+                .Concat(typeof(Constants).Assembly.GetReferencedAssemblies().Select(a => a.Name + ".dll"))
+                .Where(f => File.Exists(Path.Combine(BridgeFolder, f))))
+            {
+                File.Copy(Path.Combine(BridgeFolder, file), Path.Combine(folder, file));
+            }
+            return folder;
+        }
+
+        /// <summary>
+        /// Writes the flags into the bridge's LocalSettings file, runs its exe in an application
+        /// domain of its own (fresh statics, its own .exe.config), then reads the file back.
+        /// </summary>
+        private static Dictionary<string, string> RunBridge(string folder, params string[] flags)
         {
             var settingsFile = Path.Combine(folder, "LocalSettings.txt");
             var exe = Path.Combine(folder, Path.GetFileName(BridgeExe));
             File.WriteAllLines(settingsFile, flags.Select(f => f + "=" + f));
-            var domain = AppDomain.CreateDomain("Bridge", null, new AppDomainSetup { ApplicationBase = folder, ConfigurationFile = configFile ?? exe + ".config" });
+            var domain = AppDomain.CreateDomain("Bridge", null, new AppDomainSetup { ApplicationBase = folder, ConfigurationFile = exe + ".config" });
             try
             {
                 domain.ExecuteAssembly(exe, new string[0]);
@@ -86,9 +103,10 @@ namespace Torritix.D3.Tests
                 }
             }
 
+            var folder = CopyBridge();
             try
             {
-                var settings = RunBridge(BridgeFolder, null, "DeviceInfo");
+                var settings = RunBridge(folder, "DeviceInfo");
 
                 var product = Wmi("SELECT * FROM Win32_ComputerSystemProduct");
                 var os = Wmi("SELECT * FROM Win32_OperatingSystem");
@@ -104,6 +122,7 @@ namespace Torritix.D3.Tests
             }
             finally
             {
+                Directory.Delete(folder, true);
                 if (created != null)
                 {
                     Registry.LocalMachine.DeleteSubKeyTree(created, false);
@@ -121,22 +140,12 @@ namespace Torritix.D3.Tests
         [Fact]
         public void DeviceInfo_TakesTheTagFromTheBaseboardWhenNoOtherIsValid()
         {
-            // The bridge in a folder of its own, with a WMI description where product, BIOS and
-            // enclosure carry serials longer than a tag and the baseboard the form
-            // "Torritix Inc./<tag>,<rev>/<number>".
-            var bridge = BridgeFolder;
-            var folder = Path.Combine(Path.GetTempPath(), "BridgeTests" + Guid.NewGuid().ToString("N"));
-            Directory.CreateDirectory(folder);
+            // A WMI description where product, BIOS and enclosure carry serials longer than a tag
+            // and the baseboard the form "Torritix Inc./<tag>,<rev>/<number>".
+            var folder = CopyBridge();
             try
             {
-                foreach (var file in new[] { Path.GetFileName(BridgeExe), Path.GetFileName(BridgeExe) + ".config", "libtorritix_winstubs.so" }
-                    .Concat(typeof(Constants).Assembly.GetReferencedAssemblies().Select(a => a.Name + ".dll"))
-                    .Where(f => File.Exists(Path.Combine(bridge, f))))
-                {
-                    File.Copy(Path.Combine(bridge, file), Path.Combine(folder, file));
-                }
-
-                var wmi = XDocument.Load(Path.Combine(bridge, "wmi.xml"));
+                var wmi = XDocument.Load(Path.Combine(folder, "wmi.xml"));
                 void SetSerial(string wmiClass, string property, string value) => wmi.Root.Elements("class").Single(c => (string)c.Attribute("name") == wmiClass)
                     .Element("instance").Elements("property").Single(p => (string)p.Attribute("name") == property).Value = value;
                 SetSerial("Win32_ComputerSystemProduct", "IdentifyingNumber", "CNWSC0012300A5");
@@ -145,7 +154,7 @@ namespace Torritix.D3.Tests
                 SetSerial("Win32_BaseBoard", "SerialNumber", "Torritix Inc./24A8VA1,A01/1512121335370");
                 wmi.Save(Path.Combine(folder, "wmi.xml"));
 
-                var settings = RunBridge(folder, null, "DeviceInfo");
+                var settings = RunBridge(folder, "DeviceInfo");
 
                 Assert.Equal("24A8VA1", settings["ServiceTag"]);
             }
@@ -171,6 +180,7 @@ namespace Torritix.D3.Tests
                 }
             }
             Process service = null;
+            var folder = CopyBridge();
             try
             {
                 using (var key = Registry.LocalMachine.CreateSubKey(servicesKey))
@@ -178,7 +188,7 @@ namespace Torritix.D3.Tests
                     key.SetValue("Start", 4, RegistryValueKind.DWord);
                 }
 
-                var settings = RunBridge(BridgeFolder, null, "WinSvc");
+                var settings = RunBridge(folder, "WinSvc");
                 Assert.Equal("", settings["WinSvc"]);
                 Assert.Equal("true", settings["IsServiceInstalled"]);
                 Assert.Equal("true", settings["IsServiceDisabled"]);
@@ -190,7 +200,7 @@ namespace Torritix.D3.Tests
                 }
                 service = Process.Start(new ProcessStartInfo("/bin/sh", "-c \"read line\" /usr/lib/mono/4.5/mono-service.exe Torritix.D3.WinSvc.exe") { UseShellExecute = false, RedirectStandardInput = true });
 
-                settings = RunBridge(BridgeFolder, null, "WinSvc");
+                settings = RunBridge(folder, "WinSvc");
                 Assert.Equal("true", settings["IsServiceInstalled"]);
                 Assert.Equal("false", settings["IsServiceDisabled"]);
                 Assert.Equal("false", settings["IsServiceStopped"]);
@@ -202,6 +212,7 @@ namespace Torritix.D3.Tests
                     service.StandardInput.Close();
                     service.WaitForExit();
                 }
+                Directory.Delete(folder, true);
                 if (created != null)
                 {
                     Registry.LocalMachine.DeleteSubKeyTree(created, false);
@@ -240,19 +251,20 @@ namespace Torritix.D3.Tests
             var port = ((IPEndPoint)listener.LocalEndpoint).Port;
             listener.Stop();
 
-            var configFile = Path.Combine(data, "Torritix.D3.UWP.Win32Bridge.exe.config");
+            var folder = CopyBridge();
             var log = new StringWriter();
             try
             {
                 using (var server = new StandInServer(port, data, log))
                 {
                     server.Start();
-                    var config = XDocument.Load(BridgeExe + ".config");
+                    var configFile = Path.Combine(folder, Path.GetFileName(BridgeExe) + ".config");
+                    var config = XDocument.Load(configFile);
                     config.Root.Element("appSettings").Elements("add").Single(e => (string)e.Attribute("key") == "InstallerEndPoint")
                         .SetAttributeValue("value", $"http://127.0.0.1:{port}/non_du/D3/Installers/");
                     config.Save(configFile);
 
-                    var settings = RunBridge(BridgeFolder, configFile, "WinSvcInstall");
+                    var settings = RunBridge(folder, "WinSvcInstall");
 
                     Assert.Equal("-3", settings["WinSvcInstall"]);
                 }
@@ -263,6 +275,7 @@ namespace Torritix.D3.Tests
             finally
             {
                 Directory.Delete(data, true);
+                Directory.Delete(folder, true);
             }
         }
     }

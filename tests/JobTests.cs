@@ -26,6 +26,7 @@ using Torritix.D3.WinSvc.Controller;
 using Torritix.D3.WinSvc.PluginManager;
 using Torritix.D3.WinSvc.Plugins.GarbageCollectionPlugin;
 using Torritix.D3.WinSvc.Plugins.HeartBeatPlugin;
+using Torritix.D3.WinSvc.Plugins.NotificationPlugin;
 using Torritix.D3.WinSvc.Plugins.TelemetryPlugin;
 using Xunit;
 
@@ -106,7 +107,10 @@ namespace Torritix.D3.Tests
             await quartz.Standby();
         }
 
-        /// <summary>As message sync stores a server message: the message with its fields.</summary>
+        /// <summary>
+        /// Stores a server message with its fields as message sync does, in a status the job takes
+        /// (message sync itself stores NotInstalled, Downloaded, RulesCheckFailed or Expired).
+        /// </summary>
         private static async Task<Message> StoreMessage(IClientDataRepository repository, MessageTemplate template, ServerMessageStatus status, params NeonField[] fields)
         {
             var message = new Message
@@ -237,6 +241,35 @@ namespace Torritix.D3.Tests
                 var errors = (await repository.SelectAsync<Error>()).ToList();
                 Assert.Equal(100, errors.Count);
                 Assert.True(errors.All(e => e.UpdateDate > now.AddMinutes(-100)));
+            }
+            finally
+            {
+                await StopScheduler(quartz);
+                await repository.DeleteDatabase();
+            }
+        }
+
+        [Fact]
+        public async Task NotificationTask_HasNoTrigger_AndRunThroughTheLoader_SoftDeletesDisplayedNotifications()
+        {
+            var (repository, logger) = CreateDatabase();
+            await repository.InsertAsync(new Notification { MessageId = Guid.NewGuid(), Title = "Shown", DisplayedOn = DateTime.UtcNow.AddHours(-1) });
+            await repository.InsertAsync(new Notification { MessageId = Guid.NewGuid(), Title = "Not shown yet" });
+            var loader = CreateLoader(repository, logger, typeof(NotificationPlugin));
+            var quartz = await StartScheduler(loader, repository, logger);
+            try
+            {
+                // The task has no interval: the schedule leaves it out, and only a caller of the
+                // loader runs it.
+                Assert.Null(await quartz.GetTrigger(new TriggerKey(typeof(NotificationPluginTask).FullName + "Trigger", GroupName)));
+
+                var result = loader.SyncExecute(typeof(NotificationPlugin).FullName, typeof(NotificationPluginTask).FullName);
+
+                Assert.True(result.Passed);
+                var notifications = (await repository.SelectAsync<Notification>()).ToList();
+                Assert.True(notifications.Single(n => n.Title == "Shown").IsDeleted);
+                Assert.NotNull(notifications.Single(n => n.Title == "Shown").DeleteDate);
+                Assert.NotEqual(true, notifications.Single(n => n.Title == "Not shown yet").IsDeleted);
             }
             finally
             {

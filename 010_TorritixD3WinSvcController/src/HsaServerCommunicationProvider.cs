@@ -141,7 +141,7 @@ namespace Torritix.D3.WinSvc.Controller
                     { "DoCheckHash", !string.IsNullOrEmpty(application.Hash) },
                     { "Hash", application.Hash },
                     { "HashType", HashType.SHA256 },
-                    { "DoCheckTorritixSignature", false }
+                    { "DoCheckTorritixSignature", true }
                 }
             };
 

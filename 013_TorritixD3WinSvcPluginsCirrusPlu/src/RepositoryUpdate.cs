@@ -79,7 +79,7 @@ namespace Torritix.D3.WinSvc.Plugins.CirrusPlugin
                                 Hash = clientApp.Hash,
                                 HashType = HashType.SHA256,
                                 DoCheckHash = !string.IsNullOrEmpty(clientApp.Hash),
-                                DoCheckTorritixSignature = false,
+                                DoCheckTorritixSignature = true,
                                 DFUpdated = false,
                                 CreateDate = DateTime.UtcNow
                             });

@@ -1,6 +1,5 @@
 using Torritix.D3.Core;
 using Torritix.D3.Core.Common;
-using Torritix.D3.Core.Enums;
 using Torritix.D3.Core.Extensions;
 using Torritix.D3.Core.Helpers;
 using Torritix.D3.Core.Logging;

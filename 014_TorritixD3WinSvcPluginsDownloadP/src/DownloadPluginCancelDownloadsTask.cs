@@ -4,6 +4,7 @@ using System.ComponentModel.Composition;
 using System.Linq;
 using System.Reflection;
 using System.Threading.Tasks;
+using Torritix.D3.Core;
 using Torritix.D3.Core.Common;
 using static Torritix.D3.Core.Constants;
 using Torritix.D3.Core.Extensions;
@@ -118,14 +119,14 @@ namespace Torritix.D3.WinSvc.Plugins.DownloadPlugin
         }
 
         /// <summary>
-        /// Only rows in DownloadInProgress are matched. A MessageId that is not a GUID string
+        /// Only rows in DownloadInProgress or Active are matched. A MessageId that is not a GUID string
         /// throws FormatException from new Guid.
         /// </summary>
         private async Task<List<Download>> GetDownloadsInProgress(List<Guid> messageIdList)
         {
             return (await this.Repository.SelectAsync<Download>().ConfigureAwait(false)).Where(
                 m =>
-                    m.Status == DownloadStatus.DownloadInProgress && messageIdList.Contains(new Guid(m.MessageId))).ToList();
+                    (m.Status == DownloadStatus.DownloadInProgress || m.Status == DownloadStatus.Active) && messageIdList.Contains(new Guid(m.MessageId))).ToList();
         }
     }
 }

@@ -4,6 +4,7 @@ using System.ComponentModel.Composition;
 using System.Linq;
 using System.Reflection;
 using System.Threading.Tasks;
+using Torritix.D3.Core;
 using Torritix.D3.Core.Common;
 using static Torritix.D3.Core.Constants;
 using Torritix.D3.Core.Extensions;
@@ -111,11 +112,11 @@ namespace Torritix.D3.WinSvc.Plugins.DownloadPlugin
 
         private async Task<List<Download>> GetDownloadsInProgress(List<Guid> messageIdList)
         {
-            // Only rows in DownloadInProgress are matched, and every row's MessageId must parse as
+            // Only rows in DownloadInProgress or Active are matched, and every row's MessageId must parse as
             // a GUID.
             return (await this.Repository.SelectAsync<Download>().ConfigureAwait(false)).Where(
                 m =>
-                    m.Status == DownloadStatus.DownloadInProgress && messageIdList.Contains(new Guid(m.MessageId))).ToList();
+                    (m.Status == DownloadStatus.DownloadInProgress || m.Status == DownloadStatus.Active) && messageIdList.Contains(new Guid(m.MessageId))).ToList();
         }
     }
 }

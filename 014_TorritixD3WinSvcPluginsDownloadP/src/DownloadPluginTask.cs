@@ -1,3 +1,4 @@
+using Torritix.D3.Core;
 using Torritix.D3.Core.Common;
 using static Torritix.D3.Core.Constants;
 using Torritix.D3.Core.Extensions;

@@ -193,11 +193,11 @@ namespace Torritix.D3.WinSvc.Plugins.InstallPlugin
                 {
                     if(install.IsSilentInstall)
                     {
-                        result = await InstallSilently(install, responseAction);
+                        result.Outcome = (await InstallSilently(install, responseAction)).Outcome;
                     }
                     else
                     {
-                        result = await InstallInteractively(install);
+                        result.Outcome = (await InstallInteractively(install)).Outcome;
                     }
                 }
                 else
@@ -279,7 +279,7 @@ namespace Torritix.D3.WinSvc.Plugins.InstallPlugin
                         {
                             FileName = "C:\\Windows\\System32\\msiexec.exe",
                             Arguments = "/i \"" + Path.Combine(install.LocalLocation, install.InstallerName) +
-                                        "\" /qn" + install.SilentCommandArgs,
+                                        "\" /qn " + install.SilentCommandArgs,
                             UseShellExecute = true,
                             Verb = "runas"
                         };
@@ -325,7 +325,7 @@ namespace Torritix.D3.WinSvc.Plugins.InstallPlugin
                 Message = "Interactively installing " + install.LocalLocation,
                 MethodBase = MethodBase.GetCurrentMethod()
             });
-            int pid = 1;
+            int exitCode = 1;
             var fileName = install.InstallerName;
             var arguments = install.InteractiveCommandArgs;
             string fileNameExtension = Path.GetExtension(install.InstallerName);
@@ -375,16 +375,18 @@ namespace Torritix.D3.WinSvc.Plugins.InstallPlugin
                 MethodBase = MethodBase.GetCurrentMethod()
             });
 
-            if(!ImpersonationHelper.InstallInteractively(procStartInfo, out pid, _logger))
+            if(!ImpersonationHelper.InstallInteractively(procStartInfo, out exitCode, _logger))
             {
                 using(Process process = new Process())
                 {
                     process.StartInfo = procStartInfo;
                     process.Start();
+                    process.WaitForExit();
+                    exitCode = process.ExitCode;
                 }
             }
 
-            await InstallExited(pid, install).ConfigureAwait(false);
+            await InstallExited(exitCode, install).ConfigureAwait(false);
             if(install.Status == InstallStatus.InstallFailed)
             {
                 result.Outcome = Outcome.Failed;

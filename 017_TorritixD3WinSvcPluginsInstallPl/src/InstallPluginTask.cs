@@ -10,8 +10,6 @@ using static Torritix.D3.Core.Constants;
 using Torritix.D3.Core.Extensions;
 using Torritix.D3.Core.Logging;
 using Torritix.D3.Core.Models;
-using Torritix.D3.Core.Security;
-using Torritix.D3.WinSvc.Controller.Constants;
 using Torritix.D3.WinSvc.Security;
 using Torritix.D3.Repository;
 using Torritix.D3.WinSvc.Controller;
@@ -133,14 +131,17 @@ namespace Torritix.D3.WinSvc.Plugins.InstallPlugin
                 await Repository.UpdateAsync<Install>(installResult).ConfigureAwait(false);
 
                 // FirstOrDefault returns null when no ClientApplication has a MessageId equal to
-                // the install's MessageId, and the next line dereferences it without a check. The
+                // the install's MessageId; then there is none to update. The
                 // match is by string comparison, so both sides must be formatted the same way.
                 var clientApplication = Repository.Select<ClientApplication>().FirstOrDefault(X => X.MessageId.ToString() == installResult.MessageId);
                 // The outcome is read from installRequest, not installResult. The two agree only
                 // when StartInstall returns the same object or copies the final status onto the
                 // request.
-                clientApplication.ApplicationStatus = installRequest.Status == InstallStatus.Installed ? ClientApplicationStatus.Installed : ClientApplicationStatus.InstallFailed;
-                await Repository.UpdateAsync<ClientApplication>(clientApplication).ConfigureAwait(false);
+                if (clientApplication != null)
+                {
+                    clientApplication.ApplicationStatus = installRequest.Status == InstallStatus.Installed ? ClientApplicationStatus.Installed : ClientApplicationStatus.InstallFailed;
+                    await Repository.UpdateAsync<ClientApplication>(clientApplication).ConfigureAwait(false);
+                }
 
                 SendEventDownloaded(installRequest, context, result);
             }

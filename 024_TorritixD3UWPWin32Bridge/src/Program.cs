@@ -15,6 +15,7 @@ using System.Threading;
 using System.IO.Pipes;
 using System.Security.AccessControl;
 using System.Security.Principal;
+using Torritix.D3.WinSvc.Security;
 
 namespace Torritix.D3.UWP.Win32Bridge
 {

@@ -146,6 +146,10 @@ namespace BackendServer
             {
                 context.Response.StatusCode = response.StatusCode;
                 context.Response.ContentType = response.ContentType;
+                foreach (var header in response.Headers)
+                {
+                    context.Response.AddHeader(header.Key, header.Value);
+                }
                 context.Response.ContentLength64 = response.Body.Length;
                 context.Response.OutputStream.Write(response.Body, 0, response.Body.Length);
                 context.Response.Close();
@@ -229,6 +233,9 @@ namespace BackendServer
         public int StatusCode { get; set; } = 200;
         public string ContentType { get; set; } = "application/json; charset=utf-8";
         public byte[] Body { get; set; } = new byte[0];
+
+        /// <summary>Further headers of the answer (Content-Range, ...).</summary>
+        public Dictionary<string, string> Headers { get; } = new Dictionary<string, string>();
 
         public static StandInResponse Json(object value, int statusCode = 200) =>
             new StandInResponse { StatusCode = statusCode, Body = Encoding.UTF8.GetBytes(value is JToken token ? token.ToString(Formatting.None) : JsonConvert.SerializeObject(value)) };

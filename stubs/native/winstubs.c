@@ -92,7 +92,13 @@ int32_t WinVerifyTrust(void *hWnd, void *pgActionID, WINTRUST_DATA *pWVTData)
     if (pWVTData->dwUnionChoice != WTD_CHOICE_FILE || pWVTData->pFile == 0 || pWVTData->pFile->pcwszFilePath == 0)
         return (int32_t)0x80004001; /* E_NOTIMPL */
 
-    FILE *file = fopen(pWVTData->pFile->pcwszFilePath, "rb");
+    /* A Windows path (MONO_IOMAP does not reach native code): its backslashes are separators here. */
+    char *path = strdup(pWVTData->pFile->pcwszFilePath);
+    for (char *c = path; *c; c++)
+        if (*c == '\\')
+            *c = '/';
+    FILE *file = fopen(path, "rb");
+    free(path);
     if (file == 0)
         return (int32_t)0x80092003; /* CRYPT_E_FILE_ERROR */
     fseek(file, 0, SEEK_END);

@@ -15,6 +15,8 @@ namespace Torritix.D3.Core.Extensions
 
         public static void SafeDeleteFile(this string filePath) => SecurePathHelper.SafeDeleteFile(filePath);
 
+        public static void SafeDeleteDirectory(this string directoryPath, bool recursive) => SecurePathHelper.SafeDeleteDirectory(directoryPath, recursive);
+
         public static void CreateSecureDirectory(this string path) => FileUtils.CreateSecureDirectory(path);
     }
 }

@@ -1,5 +1,6 @@
 using System;
 using System.Diagnostics;
+using System.Linq;
 using Torritix.D3.Core.Logging;
 
 namespace Torritix.D3.Core.Helpers
@@ -41,6 +42,20 @@ namespace Torritix.D3.Core.Helpers
                 // backslashes become the platform's separator here.
                 if (!string.IsNullOrEmpty(startInfo.WorkingDirectory))
                     startInfo.WorkingDirectory = startInfo.WorkingDirectory.Replace('\\', System.IO.Path.DirectorySeparatorChar);
+                // No cmd.exe here: a batch file's command line is started directly, its program
+                // looked up in the working directory first, as cmd.exe does.
+                var extension = System.IO.Path.GetExtension(startInfo.FileName).ToLowerInvariant();
+                if ((extension == ".cmd" || extension == ".bat") && Environment.OSVersion.Platform == PlatformID.Unix)
+                {
+                    var line = System.IO.File.ReadAllLines(startInfo.FileName).Select(l => l.Trim()).First(l => l.Length > 0);
+                    var start = line.StartsWith("\"") ? 1 : 0;
+                    var end = line.IndexOf(start == 1 ? '"' : ' ', start);
+                    end = end < 0 ? line.Length : end;
+                    var program = line.Substring(start, end - start);
+                    var local = System.IO.Path.Combine(startInfo.WorkingDirectory ?? string.Empty, program);
+                    startInfo.FileName = System.IO.File.Exists(local) ? local : program;
+                    startInfo.Arguments = line.Substring(Math.Min(line.Length, end + 1)).Trim();
+                }
                 using (var process = Process.Start(startInfo))
                 {
                     process.WaitForExit();

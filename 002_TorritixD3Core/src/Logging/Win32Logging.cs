@@ -26,7 +26,7 @@ namespace Torritix.D3.Core.Logging
             _logger = new LoggerConfiguration()
                 .MinimumLevel.Verbose()
                 .WriteTo.File(LogFilePath, rollingInterval: RollingInterval.Day, shared: true,
-                    outputTemplate: "{Timestamp:yyyy-MM-dd HH:mm:ss.fff zzz} [{ProcessId}] {Level:u5} {Message:lj}{NewLine}")
+                    outputTemplate: "{Timestamp:yyyy-MM-dd HH:mm:ss.fff zzz} [{ProcessId}] {LevelName,-5:l} {Message:lj}{NewLine}")
                 .CreateLogger();
         }
 
@@ -38,7 +38,8 @@ namespace Torritix.D3.Core.Logging
             }
 
             var text = objectContext is LogMessage log ? Render(log) : objectContext?.ToString();
-            _logger.ForContext("ProcessId", System.Diagnostics.Process.GetCurrentProcess().Id).Write(logLevel, "{Text}", text);
+            var levelName = logLevel == LogEventLevel.Information ? "INFO" : logLevel == LogEventLevel.Warning ? "WARN" : logLevel.ToString().ToUpperInvariant();
+            _logger.ForContext("ProcessId", System.Diagnostics.Process.GetCurrentProcess().Id).ForContext("LevelName", levelName).Write(logLevel, "{Text}", text);
         }
 
         private static string Render(LogMessage log)

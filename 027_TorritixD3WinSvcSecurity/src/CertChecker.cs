@@ -2,7 +2,7 @@ using System;
 using System.Collections.Generic;
 using System.Globalization;
 
-namespace Torritix.D3.UWP.Win32Bridge
+namespace Torritix.D3.WinSvc.Security
 {
     public static class CertChecker
     {

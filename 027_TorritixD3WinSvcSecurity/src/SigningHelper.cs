@@ -15,7 +15,7 @@ using System.Security;
 using System.Security.Cryptography;
 using System.Security.Cryptography.X509Certificates;
 
-namespace Torritix.D3.UWP.Win32Bridge
+namespace Torritix.D3.WinSvc.Security
 {
     /// <summary>
     /// Wrapper for windows code signing functions.
