@@ -256,32 +256,5 @@ namespace Torritix.D3.Tests
             {
             }
         }
-
-        private sealed class RecordingNgaNotification : INGAPluginNotification
-        {
-            public int Calls { get; private set; }
-
-            public void NGAPluginRegistryNotification() => Calls++;
-        }
-
-        private sealed class MemoryRegistry : IRegistryHelper
-        {
-            private readonly Dictionary<string, object> _settings = new Dictionary<string, object>();
-
-            public string GetFullRootKeyPath() => "Test";
-            public void EnsureDefaultSubKeyExists() { }
-            public bool SettingExists(string settingName) => _settings.ContainsKey(settingName);
-            public void DeleteSetting(string settingName) => _settings.Remove(settingName);
-            public void SaveSetting(string settingName, int settingValue) => _settings[settingName] = settingValue;
-            public void SaveSetting(string settingName, DateTime settingValue) => _settings[settingName] = settingValue;
-            public string GetSetting(string settingName, string defaultValue) => _settings.TryGetValue(settingName, out var value) ? (string)value : defaultValue;
-            public int GetSetting(string settingName, int defaultValue) => _settings.TryGetValue(settingName, out var value) ? (int)value : defaultValue;
-            public DateTime GetSetting(string settingName, DateTime defaultValue) => _settings.TryGetValue(settingName, out var value) ? (DateTime)value : defaultValue;
-            public object GetValue(RegistryKey baseKey, string subKey, string valueName) => null;
-            public bool SystemIsInAuditMode() => false;
-            public DateTime GetOobeCompleteDateInUtc() => DateTime.MinValue;
-            public bool SystemOobeIsInProgress() => false;
-            public bool ValueExists(RegistryKey baseKey, string subKey, string valueName) => false;
-        }
     }
 }

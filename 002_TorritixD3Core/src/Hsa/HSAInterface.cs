@@ -93,7 +93,11 @@ namespace Torritix.D3.Core.Hsa
             }
         }
 
-        private static string Read(Stream pipe)
+        /// <summary>
+        /// Reads one message as it is framed on the pipe: its length as 4 bytes, then its UTF-8 XML;
+        /// null when the pipe closed.
+        /// </summary>
+        public static string Read(Stream pipe)
         {
             var length = ReadExactly(pipe, 4);
             if (length == null)
