@@ -1,4 +1,4 @@
-/* Stand-in for the Windows DLL entry points (kernel32, wintrust, Slwga) that the service's start-up and the UWP bridge reach under Mono; mapped by <dllmap> in the calling assembly's .dll.config / .exe.config. */
+/* Stand-in for the Windows DLL entry points (kernel32, wintrust) that the service's start-up and the UWP bridge reach under Mono; mapped by <dllmap> in the calling assembly's .dll.config / .exe.config. */
 #include <stdint.h>
 #include <stdio.h>
 #include <stdlib.h>
@@ -109,14 +109,4 @@ int32_t WinVerifyTrust(void *hWnd, void *pgActionID, WINTRUST_DATA *pWVTData)
     free(data);
     fclose(file);
     return signed_file ? (int32_t)0x800B0004 /* TRUST_E_SUBJECT_NOT_TRUSTED */ : (int32_t)0x800B0100 /* TRUST_E_NOSIGNATURE */;
-}
-
-/* Slwga SLIsGenuineLocal(GUID*, SL_GENUINE_STATE*, void*): Windows here is genuine
-   (SL_GEN_STATE_IS_GENUINE); a fact about the device, not a licence of this product. */
-int32_t SLIsGenuineLocal(const void *pAppId, int32_t *pGenuineState, void *pUIOptions)
-{
-    if (pAppId == 0 || pGenuineState == 0)
-        return (int32_t)0x80070057; /* E_INVALIDARG */
-    *pGenuineState = 0;
-    return 0;
 }
