@@ -78,15 +78,6 @@ namespace Torritix.D3.Tests
             return folder;
         }
 
-        private static int FreePort()
-        {
-            var listener = new TcpListener(IPAddress.Loopback, 0);
-            listener.Start();
-            var port = ((IPEndPoint)listener.LocalEndpoint).Port;
-            listener.Stop();
-            return port;
-        }
-
         private static ClientDataSQLiteRepository CreateDatabase()
         {
             var repository = new ClientDataSQLiteRepository("CirrusTests" + Guid.NewGuid().ToString("N"));
@@ -123,7 +114,7 @@ namespace Torritix.D3.Tests
             var log = new StringWriter();
             var keyPath = @"SOFTWARE\" + Constants.File.ManufacturerName + @"\" + Constants.File.AppName;
             using (var key = Registry.LocalMachine.CreateSubKey(keyPath))
-            using (var server = new StandInServer(FreePort(), data, log))
+            using (var server = new StandInServer(TestSupport.FreePort(), data, log))
             {
                 var former = key.GetValue(CirrusConstants.ConfigKey.Debug_UseTestServerServices);
                 key.SetValue(CirrusConstants.ConfigKey.Debug_UseTestServerServices, server.BaseUrl);

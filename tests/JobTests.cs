@@ -278,15 +278,6 @@ namespace Torritix.D3.Tests
             }
         }
 
-        private static int FreePort()
-        {
-            var listener = new TcpListener(IPAddress.Loopback, 0);
-            listener.Start();
-            var port = ((IPEndPoint)listener.LocalEndpoint).Port;
-            listener.Stop();
-            return port;
-        }
-
         [Fact]
         public async Task HeartBeatTask_SendsItsEvent_ThroughTheTelemetryPluginToTheStandIn()
         {
@@ -306,7 +297,7 @@ namespace Torritix.D3.Tests
             }));
 
             // The telemetry plug-in's settings, pointed at the stand-in.
-            var port = FreePort();
+            var port = TestSupport.FreePort();
             var settings = (ApplicationSettingsBase)typeof(TelemetryPlugin).Assembly
                 .GetType("Torritix.D3.WinSvc.Plugins.TelemetryPlugin.Properties.Settings")
                 .GetProperty("Default").GetValue(null);

@@ -98,15 +98,6 @@ namespace Torritix.D3.Tests
         /// <summary>The port of WebSvcEndPoint in tests/app.config (the settings the task reads).</summary>
         private const int Port = 8739;
 
-        private static int FreePort()
-        {
-            var listener = new TcpListener(IPAddress.Loopback, 0);
-            listener.Start();
-            var port = ((IPEndPoint)listener.LocalEndpoint).Port;
-            listener.Stop();
-            return port;
-        }
-
         private static ClientDataSQLiteRepository CreateDatabase(Guid clientId)
         {
             var repository = new ClientDataSQLiteRepository("MessageSyncTests" + Guid.NewGuid().ToString("N"));
@@ -220,7 +211,7 @@ namespace Torritix.D3.Tests
         public async Task StandIn_ChecksTheEndpointLookupHmacAsTheClientSignsIt()
         {
             var data = CreateDataFolder();
-            var port = FreePort();
+            var port = TestSupport.FreePort();
             try
             {
                 using (var server = new StandInServer(port, data, TextWriter.Null))

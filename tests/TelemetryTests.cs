@@ -35,15 +35,6 @@ namespace Torritix.D3.Tests
         private const string ApiKey = "telemetry-test-api-key";
         private const string SecretKey = "telemetry-test-secret-key";
 
-        private static int FreePort()
-        {
-            var listener = new TcpListener(IPAddress.Loopback, 0);
-            listener.Start();
-            var port = ((IPEndPoint)listener.LocalEndpoint).Port;
-            listener.Stop();
-            return port;
-        }
-
         private static string CreateDataFolder()
         {
             var folder = Path.Combine(Path.GetTempPath(), "TelemetryTests" + Guid.NewGuid().ToString("N"));
@@ -150,7 +141,7 @@ namespace Torritix.D3.Tests
         [Fact]
         public async Task EventGivenToTheTelemetryTask_ReachesTheStandIn_WithTheDeviceProfileMergedIn()
         {
-            var port = FreePort();
+            var port = TestSupport.FreePort();
             var platinumFolder = SetSettings(port);
             var logger = new Win32Logging();
             var repository = CreateDatabase();
@@ -204,7 +195,7 @@ namespace Torritix.D3.Tests
         [Fact]
         public async Task EventSentWhileTheStandInIsDown_IsQueuedOnDisk_AndSentByTheBatchJobOnceItIsUp()
         {
-            var port = FreePort();
+            var port = TestSupport.FreePort();
             var platinumFolder = SetSettings(port);
             var logger = new Win32Logging();
             var repository = CreateDatabase();

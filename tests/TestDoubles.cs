@@ -1,11 +1,26 @@
 using System;
 using System.Collections.Generic;
+using System.Net;
+using System.Net.Sockets;
 using Microsoft.Win32;
 using Torritix.D3.Core.Helpers;
 using Torritix.D3.WinSvc.Controller.NGAPluginControl;
 
 namespace Torritix.D3.Tests
 {
+    internal static class TestSupport
+    {
+        /// <summary>A loopback port no one listens on, for a stand-in server the test starts.</summary>
+        public static int FreePort()
+        {
+            var listener = new TcpListener(IPAddress.Loopback, 0);
+            listener.Start();
+            var port = ((IPEndPoint)listener.LocalEndpoint).Port;
+            listener.Stop();
+            return port;
+        }
+    }
+
     internal sealed class RecordingNgaNotification : INGAPluginNotification
     {
         public int Calls { get; private set; }

@@ -156,41 +156,13 @@ namespace BackendServer
         /// An Event Hubs SAS token: "SharedAccessSignature sr=&lt;resource&gt;&amp;sig=&lt;HMAC-SHA256 of
         /// resource\nexpiry&gt;&amp;se=&lt;expiry&gt;&amp;skn=&lt;key name&gt;" for the publisher's resource.
         /// </summary>
-        private static string Token(StandInServer server, string hub, string publisher, DateTime expires)
-        {
-            var expiry = ((long)(expires - new DateTime(1970, 1, 1, 0, 0, 0, DateTimeKind.Utc)).TotalSeconds).ToString(CultureInfo.InvariantCulture);
-            return "SharedAccessSignature sr=" + WebUtility.UrlEncode(Resource(server, hub, publisher)) +
-                   "&sig=" + WebUtility.UrlEncode(Signature(server, hub, publisher, expiry)) +
-                   "&se=" + expiry + "&skn=" + server.Setting("EventHubKeyName");
-        }
+        private static string Token(StandInServer server, string hub, string publisher, DateTime expires) =>
+            SasToken.Create(Resource(server, hub, publisher), server.Setting("EventHubKey"), server.Setting("EventHubKeyName"), expires);
 
-        private static bool CheckToken(StandInServer server, string token, string hub, string publisher)
-        {
-            const string prefix = "SharedAccessSignature ";
-            if (token == null || !token.StartsWith(prefix))
-            {
-                return false;
-            }
-
-            var parts = token.Substring(prefix.Length).Split('&')
-                .Select(p => p.Split(new[] { '=' }, 2))
-                .Where(p => p.Length == 2)
-                .ToDictionary(p => p[0], p => WebUtility.UrlDecode(p[1]));
-            return parts.TryGetValue("se", out var expiry) && parts.TryGetValue("sig", out var sig) &&
-                   long.TryParse(expiry, out var seconds) &&
-                   DateTimeOffset.FromUnixTimeSeconds(seconds) > DateTimeOffset.UtcNow &&
-                   sig == Signature(server, hub, publisher, expiry);
-        }
+        private static bool CheckToken(StandInServer server, string token, string hub, string publisher) =>
+            SasToken.Check(token, Resource(server, hub, publisher), server.Setting("EventHubKey"));
 
         private static string Resource(StandInServer server, string hub, string publisher) =>
             $"{server.BaseUrl}eventhub/{hub}/publishers/{publisher}".ToLowerInvariant();
-
-        private static string Signature(StandInServer server, string hub, string publisher, string expiry)
-        {
-            using (var hmac = new HMACSHA256(Encoding.UTF8.GetBytes(server.Setting("EventHubKey"))))
-            {
-                return Convert.ToBase64String(hmac.ComputeHash(Encoding.UTF8.GetBytes(Resource(server, hub, publisher) + "\n" + expiry)));
-            }
-        }
     }
 }
