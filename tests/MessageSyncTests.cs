@@ -168,6 +168,8 @@ namespace Torritix.D3.Tests
                 Assert.Equal(ServerMessageStatus.Downloaded, matching.MessageStatus);
                 Assert.Equal(MessageTemplate.SingleOffer, matching.MessageTemplate);
                 Assert.Equal("Matching message", matching.MessageName);
+                var title = (await repository.WhereAsync<NeonField>(f => f.NeonRefId == matching.Id)).Single();
+                Assert.Equal(("Title", "Matching"), (title.Name, title.Value));
                 Assert.Equal(ServerMessageStatus.RulesCheckFailed, messages.Single(m => m.MessageId == FailingMessageId).MessageStatus);
 
                 // The errors sent are remembered, so the next sync sends only newer ones.

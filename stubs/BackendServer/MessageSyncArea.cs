@@ -107,7 +107,9 @@ namespace BackendServer
         /// request's RandomString) keyed with the device's shared secret (hex SHA-256 of the client
         /// id; 027 Torritix.D3.WinSvc.Security.HmacHelper). Answers the envelopes of
         /// data/messagesync/envelopes.json meant for this client (no ClientIds, or this client among
-        /// them).
+        /// them). A message's Properties and ManifestItems are Core's [Serializable] NeonField and
+        /// ManifestItem, which the client's JSON formatter reads by their fields, so they are written
+        /// that way: each key K as "&lt;K&gt;k__BackingField".
         /// </summary>
         private static StandInResponse GetClientResponse(StandInRequest request)
         {
@@ -130,6 +132,14 @@ namespace BackendServer
                 {
                     var copy = (JObject)e.DeepClone();
                     copy.Remove("ClientIds");
+                    foreach (var list in (copy["Messages"] as JArray ?? new JArray()).SelectMany(m => new[] { m["Properties"], m["ManifestItems"] }).OfType<JArray>())
+                    {
+                        foreach (var item in list.OfType<JObject>().ToList())
+                        {
+                            item.Replace(new JObject(item.Properties().Select(p => new JProperty($"<{p.Name}>k__BackingField", p.Value))));
+                        }
+                    }
+
                     return copy;
                 }));
 
