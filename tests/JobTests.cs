@@ -28,6 +28,7 @@ using Torritix.D3.WinSvc.Plugins.GarbageCollectionPlugin;
 using Torritix.D3.WinSvc.Plugins.HeartBeatPlugin;
 using Torritix.D3.WinSvc.Plugins.NotificationPlugin;
 using Torritix.D3.WinSvc.Plugins.TelemetryPlugin;
+using Windows.Management.Deployment;
 using Xunit;
 
 namespace Torritix.D3.Tests
@@ -348,6 +349,29 @@ namespace Torritix.D3.Tests
                     await StopScheduler(quartz);
                 platinum?.Quit();
                 await repository.DeleteDatabase();
+            }
+        }
+
+        [Fact]
+        public async Task UILauncherJob_WithTheUiPackageInstalled_DoesNotLaunch_AndStopsItsRuns()
+        {
+            // The package manager's list (stubs/Windows.Management.Deployment) names the UI package.
+            File.WriteAllText(PackageManager.InstalledPackagesFile, Constants.Uwp.UIPACKAGENAME + "=1.2.3.0\n");
+            var (repository, logger) = CreateDatabase(uiLauncherCount: 0);
+            var quartz = await StartScheduler(CreateLoader(repository, logger), repository, logger);
+            try
+            {
+                await quartz.TriggerJob(new JobKey("UILauncherJob", GroupName));
+
+                // A launch would count 1; the installed UI pins the count at 3, which ends the job's runs.
+                var application = await WaitFor(async () => (await repository.SelectAsync<Application>()).Single(), a => a.UILauncherCount != 0);
+                Assert.Equal(3, application.UILauncherCount);
+            }
+            finally
+            {
+                await StopScheduler(quartz);
+                await repository.DeleteDatabase();
+                File.Delete(PackageManager.InstalledPackagesFile);
             }
         }
 

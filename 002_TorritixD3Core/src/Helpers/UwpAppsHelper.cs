@@ -1,22 +1,33 @@
-// Stands in for the UWP package lookup (Windows.Management.Deployment.PackageManager): answers as a
-// machine on which the UWP client package is not installed.
+using System.Linq;
 using System.Threading.Tasks;
+using Windows.ApplicationModel;
+using Windows.Management.Deployment;
 
 namespace Torritix.D3.Core.Helpers
 {
     /// <summary>
-    /// No UWP package is installed here, so every lookup reports the package as absent.
+    /// Asks the Windows package manager for the packages installed for the current user (the
+    /// callers run it impersonated). A package matches by its family name (no version) or its full
+    /// name (with the version). The lookup runs before the task is returned: Service reads the
+    /// version set inside an async lambda that RunImpersonated does not await.
     /// </summary>
     public class UwpAppsHelper : IUwpAppsHelper
     {
         public Task<bool> IsAppInstalledAsync(string packageName)
         {
-            return Task.FromResult(false);
+            return Task.FromResult(Find(packageName) != null);
         }
 
         public Task<string> GetAppInstalledVersionAsync(string packageName)
         {
-            return Task.FromResult(string.Empty);
+            var version = Find(packageName)?.Id.Version;
+            return Task.FromResult(version == null ? string.Empty : $"{version.Value.Major}.{version.Value.Minor}.{version.Value.Build}.{version.Value.Revision}");
+        }
+
+        private static Package Find(string packageName)
+        {
+            return new PackageManager().FindPackagesForUser(string.Empty)
+                .FirstOrDefault(p => p.Id.FamilyName == packageName || p.Id.FullName == packageName);
         }
     }
 }
