@@ -104,20 +104,37 @@ namespace Torritix.D3.Tests
             return container.GetExportedValue<ILoader>();
         }
 
+        private static readonly string KeyPath = @"SOFTWARE\" + Constants.File.ManufacturerName + @"\" + Constants.File.AppName;
+
+        /// <summary>Sets a registry setting of the service, or deletes it for null.</summary>
+        private static void SetSetting(string name, object value)
+        {
+            using (var key = Registry.LocalMachine.CreateSubKey(KeyPath))
+            {
+                if (value != null)
+                    key.SetValue(name, value);
+                else
+                    key.DeleteValue(name, false);
+            }
+        }
+
         /// <summary>
         /// Runs the test with the stand-in on a free port, named in the service's registry setting
-        /// as a user sets it; the setting's former value comes back afterwards.
+        /// as a user sets it, with Debug_DisableCertValidation=1 (the stand-in is plain HTTP); the
+        /// settings' former values come back afterwards.
         /// </summary>
         private static async Task WithStandIn(Func<StandInServer, StringWriter, Task> test)
         {
             var data = CreateDataFolder();
             var log = new StringWriter();
-            var keyPath = @"SOFTWARE\" + Constants.File.ManufacturerName + @"\" + Constants.File.AppName;
-            using (var key = Registry.LocalMachine.CreateSubKey(keyPath))
+            var names = new[] { CirrusConstants.ConfigKey.Debug_UseTestServerServices, Constants.RegistrySettings.DisableCertValidation };
+            Dictionary<string, object> formers;
+            using (var key = Registry.LocalMachine.CreateSubKey(KeyPath))
+                formers = names.ToDictionary(n => n, n => key.GetValue(n));
             using (var server = new StandInServer(TestSupport.FreePort(), data, log))
             {
-                var former = key.GetValue(CirrusConstants.ConfigKey.Debug_UseTestServerServices);
-                key.SetValue(CirrusConstants.ConfigKey.Debug_UseTestServerServices, server.BaseUrl);
+                SetSetting(names[0], server.BaseUrl);
+                SetSetting(names[1], 1);
                 try
                 {
                     server.Start();
@@ -125,14 +142,8 @@ namespace Torritix.D3.Tests
                 }
                 finally
                 {
-                    if (former != null)
-                    {
-                        key.SetValue(CirrusConstants.ConfigKey.Debug_UseTestServerServices, former);
-                    }
-                    else
-                    {
-                        key.DeleteValue(CirrusConstants.ConfigKey.Debug_UseTestServerServices, false);
-                    }
+                    foreach (var former in formers)
+                        SetSetting(former.Key, former.Value);
                     Directory.Delete(data, true);
                 }
             }
@@ -149,6 +160,14 @@ namespace Torritix.D3.Tests
                 await WithStandIn(async (server, log) =>
                 {
                     var loader = CreateLoader(repository, registry, nga);
+
+                    // Without Debug_DisableCertValidation the server check (https, pinned chain)
+                    // refuses the plain-HTTP stand-in before any call: nothing asked, nothing stored.
+                    SetSetting(Constants.RegistrySettings.DisableCertValidation, null);
+                    loader.SyncExecute(typeof(CirrusPlugin).FullName, typeof(CirrusPluginTask).FullName);
+                    Assert.DoesNotContain("entitlements for", log.ToString());
+                    Assert.Empty(await repository.SelectAsync<ClientApplication>());
+                    SetSetting(Constants.RegistrySettings.DisableCertValidation, 1);
 
                     // As the service runs it at start-up: no context.
                     loader.SyncExecute(typeof(CirrusPlugin).FullName, typeof(CirrusPluginTask).FullName);

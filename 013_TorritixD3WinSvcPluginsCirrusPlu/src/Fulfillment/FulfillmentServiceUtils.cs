@@ -1,5 +1,7 @@
 using System;
 using Torritix.D3.Core.Helpers;
+using Torritix.D3.Core.ServerValidation;
+using Torritix.D3.WinSvc.Controller;
 using Torritix.D3.WinSvc.Plugins.CirrusPlugin.Fulfillment.Client;
 
 namespace Torritix.D3.WinSvc.Plugins.CirrusPlugin.Fulfillment
@@ -8,7 +10,8 @@ namespace Torritix.D3.WinSvc.Plugins.CirrusPlugin.Fulfillment
     {
         /// <summary>
         /// A connection to the live services, or to the test server when the registry setting
-        /// Debug_UseTestServerServices holds its base URL (e.g. http://127.0.0.1:8731/).
+        /// Debug_UseTestServerServices holds its base URL (e.g. http://127.0.0.1:8731/); its calls
+        /// are checked by the program's server validator.
         /// </summary>
         public static IFulfillmentConnection CreateConnection()
         {
@@ -20,7 +23,7 @@ namespace Torritix.D3.WinSvc.Plugins.CirrusPlugin.Fulfillment
                 baseUrl = testServer;
             }
 
-            return new FulfillmentConnection(baseUrl);
+            return new FulfillmentConnection(baseUrl, DependencyInjector.GetDependency<IServerValidator>());
         }
     }
 }

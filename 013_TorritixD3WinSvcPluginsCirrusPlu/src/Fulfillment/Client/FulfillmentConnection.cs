@@ -1,6 +1,7 @@
 using System;
 using System.Collections.Generic;
 using System.IO;
+using System.Net;
 using System.Net.Http;
 using System.Text;
 using ClientContracts;
@@ -11,6 +12,7 @@ using Torritix.CDA.DigitalFulfillment.Contracts;
 using Torritix.CDA.Entitlement.Contracts.Enums;
 using Torritix.CDA.Entitlement.Contracts.Models;
 using Torritix.D3.Core.Helpers;
+using Torritix.D3.Core.ServerValidation;
 using Torritix.D3.WinSvc.Plugins.CirrusPlugin.Contracts;
 
 namespace Torritix.D3.WinSvc.Plugins.CirrusPlugin.Fulfillment.Client
@@ -18,15 +20,19 @@ namespace Torritix.D3.WinSvc.Plugins.CirrusPlugin.Fulfillment.Client
     /// <summary>
     /// The fulfilment calls as plain HTTP with JSON bodies (enums as names) below the base URL.
     /// Every request carries the device's service tag plus (X-Torritix-STP) and the plug-in's
-    /// version (X-Torritix-CirrusClientVersion); a status other than 2xx throws.
+    /// version (X-Torritix-CirrusClientVersion); a status other than 2xx throws. Before each call
+    /// the server at the base URL is validated (ValidateCirrus); a failed check throws and nothing
+    /// is sent.
     /// </summary>
     public class FulfillmentConnection : IFulfillmentConnection
     {
         private static readonly JsonSerializerSettings JsonSettings = new JsonSerializerSettings { Converters = { new StringEnumConverter() } };
         private readonly HttpClient _client;
+        private readonly IServerValidator _serverValidator;
 
-        public FulfillmentConnection(string baseUrl)
+        public FulfillmentConnection(string baseUrl, IServerValidator serverValidator)
         {
+            _serverValidator = serverValidator;
             _client = new HttpClient { BaseAddress = new Uri(baseUrl) };
             _client.MaxResponseContentBufferSize = CirrusConstants.BindingMaxBufferSize;
         }
@@ -69,6 +75,12 @@ namespace Torritix.D3.WinSvc.Plugins.CirrusPlugin.Fulfillment.Client
 
         private T Send<T>(HttpMethod method, string path, HttpContent content)
         {
+            _serverValidator.CirrusBaseUrl = _client.BaseAddress.ToString();
+            if (!_serverValidator.ValidateCirrus())
+            {
+                throw new WebException("Failed Certificate Validation", WebExceptionStatus.SecureChannelFailure);
+            }
+
             using (var request = new HttpRequestMessage(method, path) { Content = content })
             {
                 request.Headers.Add(CirrusConstants.HttpHeader.ServiceTagPlus, ServiceTagHelper.GetServiceTagPlus());
