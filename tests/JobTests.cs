@@ -102,10 +102,15 @@ namespace Torritix.D3.Tests
             return (IScheduler)field.GetValue(null);
         }
 
+        /// <summary>
+        /// Clears the schedule and waits for the jobs still running (a task fired at start, say),
+        /// so that none of them opens the test's database again after the test has deleted it.
+        /// </summary>
         private static async Task StopScheduler(IScheduler quartz)
         {
             await quartz.Clear();
             await quartz.Standby();
+            await WaitFor(() => quartz.GetCurrentlyExecutingJobs(), jobs => jobs.Count == 0, 60);
         }
 
         /// <summary>

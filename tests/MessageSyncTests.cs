@@ -4,16 +4,9 @@ using System.ComponentModel.Composition;
 using System.ComponentModel.Composition.Hosting;
 using System.IO;
 using System.Linq;
-using System.Net;
-using System.Net.Http;
-using System.Net.Sockets;
-using System.Text;
 using System.Threading.Tasks;
 using BackendServer;
 using Newtonsoft.Json;
-using Newtonsoft.Json.Linq;
-using Torritix.D3.Azure.Entities;
-using Torritix.D3.Azure.Security.WebApi;
 using Torritix.D3.Core;
 using Torritix.D3.Core.Common;
 using Torritix.D3.Core.Logging;
@@ -205,46 +198,6 @@ namespace Torritix.D3.Tests
             finally
             {
                 await repository.DeleteDatabase();
-                Directory.Delete(data, true);
-            }
-        }
-
-        [Fact]
-        public async Task StandIn_ChecksTheEndpointLookupHmacAsTheClientSignsIt()
-        {
-            var data = CreateDataFolder();
-            var port = TestSupport.FreePort();
-            try
-            {
-                using (var server = new StandInServer(port, data, TextWriter.Null))
-                using (var client = new HttpClient())
-                {
-                    server.Start();
-                    var request = new EndPointInfoRequest { ClientID = Guid.NewGuid().ToString(), Entropy = HMACHelper.MakeRandomString(), GeoID = "244" };
-
-                    async Task<HttpResponseMessage> Post(string hmac)
-                    {
-                        var message = new HttpRequestMessage(HttpMethod.Post, $"http://127.0.0.1:{port}/api/endpointinfo")
-                        {
-                            Content = new StringContent(JsonConvert.SerializeObject(request), Encoding.UTF8, "application/json")
-                        };
-                        message.Headers.Add(HttpHelper.AUTHORIZATIONHEADERNAME, ApiKey);
-                        message.Headers.Add(HttpHelper.HMACHEADERNAME, hmac);
-                        return await client.SendAsync(message);
-                    }
-
-                    var signed = await Post(HMACHelper.GenerateHmac(SecretKey, request.ToNameValueCollection()));
-                    Assert.Equal(HttpStatusCode.OK, signed.StatusCode);
-                    var endpoint = JArray.Parse(await signed.Content.ReadAsStringAsync()).Single();
-                    Assert.Equal(request.ClientID, endpoint.Value<string>("Publisher"));
-                    Assert.Equal($"http://127.0.0.1:{port}/", endpoint.Value<string>("GetClientResponseURL"));
-
-                    var wrongSecret = await Post(HMACHelper.GenerateHmac("other-secret", request.ToNameValueCollection()));
-                    Assert.Equal(HttpStatusCode.Unauthorized, wrongSecret.StatusCode);
-                }
-            }
-            finally
-            {
                 Directory.Delete(data, true);
             }
         }

@@ -959,7 +959,7 @@ namespace Torritix.D3.WinSvc
                 {
                     Logger?.Info(new LogMessage
                     {
-                        Message = "Log ServiceVersion Platinum event",
+                        Message = "Log ApplicationVersion Platinum event",
                         MethodBase = MethodBase.GetCurrentMethod()
                     });
 
@@ -977,7 +977,7 @@ namespace Torritix.D3.WinSvc
                     };
                     OnSendEventToTelemetry(context);
 
-                    EventLogHelper.WriteEvent("LEAVING : ServiceVersion check.");
+                    EventLogHelper.WriteEvent("LEAVING : ApplicationVersion check.");
 
                     RegistryHelper.SaveSetting(settingName, 1);
                 }
@@ -1592,8 +1592,7 @@ namespace Torritix.D3.WinSvc
         /// </summary>
         protected override void OnContinue()
         {
-            // Restarts the scheduler with firstRun set before the base class completes the
-            // continue.
+            // Restarts the scheduler as a service before the base class completes the continue.
             Scheduler.OnStart(isService: true);
             base.OnContinue();
         }

@@ -142,8 +142,8 @@ namespace Torritix.D3.WinSvc.Plugins.CirrusPlugin
                     var cirrusPlugin = plugins.FirstOrDefault(pt => pt.Name == "Torritix.D3.WinSvc.Plugins.CirrusPlugin.CirrusPluginTask");
                     if (cirrusPlugin != null)
                     {
-                        // Assumes a configuration row with the plugin's id exists; if there is
-                        // none, task is null and the next line throws into the caller's catch.
+                        // The task's configuration row, by its ConfigurationId; if there is none,
+                        // task is null and the next line throws into the caller's catch.
                         var task = (await Repository.SelectAsync<PluginTaskConfiguration>().ConfigureAwait(false)).FirstOrDefault(ptc => ptc.Id == cirrusPlugin.ConfigurationId);
                         task.ExecutingInterval = config.SlowPollingFrequencyMin;
                         await Repository.UpdateAsync(task).ConfigureAwait(false);

@@ -1,7 +1,7 @@
 /*
  * Base addresses of the guidance service for each environment, each ending in a slash because
- * request paths are appended directly. GetConnectionString uses SWABaseUrl, and ConfigKey holds a
- * configuration key name.
+ * request paths are appended directly. GetConnectionString picks one (SWABaseUrl unless the
+ * setting that ConfigKey names selects another), and ConfigKey holds a configuration key name.
  */
 using System.Diagnostics.CodeAnalysis;
 
