@@ -1,15 +1,31 @@
 /* Stand-in for the Windows DLL entry points (kernel32, wintrust) that the service's start-up and the UWP bridge reach under Mono; mapped by <dllmap> in the calling assembly's .dll.config / .exe.config. */
+#define _GNU_SOURCE
 #include <stdint.h>
 #include <stdio.h>
 #include <stdlib.h>
 #include <string.h>
 
-/* kernel32 OOBEComplete(PBOOL): a finished machine has completed OOBE. */
+/* kernel32 OOBEComplete(PBOOL): answers from the machine's state where this machine keeps Windows'
+   settings, Mono's registry (the machine store, MONO_REGISTRY_PATH or /etc/mono/registry, a folder
+   per key in lower case with the values in values.xml): OOBE is in progress while
+   HKLM\SYSTEM\Setup holds OOBEInProgress other than 0; complete with no key, no value, or 0. */
 int32_t OOBEComplete(int32_t *isOOBEComplete)
 {
     if (isOOBEComplete == 0)
         return 0;
-    *isOOBEComplete = 1;
+    const char *store = getenv("MONO_REGISTRY_PATH");
+    char path[4096];
+    snprintf(path, sizeof(path), "%s/LocalMachine/system/setup/values.xml", store ? store : "/etc/mono/registry");
+    char values[65536] = { 0 };
+    FILE *file = fopen(path, "rb");
+    if (file)
+    {
+        fread(values, 1, sizeof(values) - 1, file);
+        fclose(file);
+    }
+    const char *value = strcasestr(values, "name=\"OOBEInProgress\"");
+    value = value ? strchr(value, '>') : 0;
+    *isOOBEComplete = !(value && strtol(value + 1, 0, 10) != 0);
     return 1;
 }
 
