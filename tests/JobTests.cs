@@ -383,16 +383,11 @@ namespace Torritix.D3.Tests
         [Fact]
         public async Task UILauncherJob_RunsTheLauncherAsTheUser_CreateShortcutToastDeleteShortcut()
         {
-            // The UI launcher is a host-side program, not in the repository; a stand-in script in
-            // its place (beside the tests, left there) records the arguments it is started with in
-            // the file that the environment, inherited from this process, names.
+            // The UI launcher's stand-in (stubs/UILauncher) beside the service records each start
+            // in its log beside it.
             var launcher = Path.Combine(Path.GetDirectoryName(typeof(UILauncherJob).Assembly.Location), Constants.Uwp.UILauncherCommand);
-            var calls = Path.Combine(Path.GetTempPath(), "JobTestsLauncher" + Guid.NewGuid().ToString("N") + ".txt");
-            Environment.SetEnvironmentVariable("JOBTESTS_LAUNCHER_CALLS", calls);
-            const string script = "#!/bin/sh\necho \"$@\" >> \"$JOBTESTS_LAUNCHER_CALLS\"\n";
-            if (!File.Exists(launcher) || File.ReadAllText(launcher) != script)
-                File.WriteAllText(launcher, script);
-            Process.Start("chmod", $"+x \"{launcher}\"").WaitForExit();
+            var calls = Path.ChangeExtension(launcher, ".log");
+            File.Delete(calls);
 
             var (repository, logger) = CreateDatabase(uiLauncherCount: 0);
             var quartz = await StartScheduler(CreateLoader(repository, logger), repository, logger);
@@ -407,7 +402,7 @@ namespace Torritix.D3.Tests
 
                 // The job waits 20 s after the shortcut and 10 s after the toast.
                 var lines = await WaitFor(() => Task.FromResult(File.Exists(calls) ? File.ReadAllLines(calls) : new string[0]), l => l.Length >= 3, 60);
-                Assert.Equal(new[] { "createshortcut", "toast", "deleteshortcut" }, lines);
+                Assert.Equal(new[] { "createshortcut", "toast", "deleteshortcut" }, lines.Select(l => l.Split(' ')[1]));
 
                 Assert.Equal(1, (await repository.SelectAsync<Application>()).Single().UILauncherCount);
                 var batchFile = Path.Combine(Constants.File.ProgramDataResourcesPath, Constants.File.ManualInstallBatchFileName);
