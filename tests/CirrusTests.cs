@@ -106,18 +106,6 @@ namespace Torritix.D3.Tests
 
         private static readonly string KeyPath = @"SOFTWARE\" + Constants.File.ManufacturerName + @"\" + Constants.File.AppName;
 
-        /// <summary>Sets a registry setting of the service, or deletes it for null.</summary>
-        private static void SetSetting(string name, object value)
-        {
-            using (var key = Registry.LocalMachine.CreateSubKey(KeyPath))
-            {
-                if (value != null)
-                    key.SetValue(name, value);
-                else
-                    key.DeleteValue(name, false);
-            }
-        }
-
         /// <summary>
         /// Runs the test with the stand-in on a free port, named in the service's registry setting
         /// as a user sets it, with Debug_DisableCertValidation=1 (the stand-in is plain HTTP); the
@@ -127,14 +115,12 @@ namespace Torritix.D3.Tests
         {
             var data = CreateDataFolder();
             var log = new StringWriter();
-            var names = new[] { CirrusConstants.ConfigKey.Debug_UseTestServerServices, Constants.RegistrySettings.DisableCertValidation };
-            Dictionary<string, object> formers;
+            using (new RegistrySnapshot(new[] { (KeyPath, CirrusConstants.ConfigKey.Debug_UseTestServerServices), (KeyPath, Constants.RegistrySettings.DisableCertValidation) }))
             using (var key = Registry.LocalMachine.CreateSubKey(KeyPath))
-                formers = names.ToDictionary(n => n, n => key.GetValue(n));
             using (var server = new StandInServer(TestSupport.FreePort(), data, log))
             {
-                SetSetting(names[0], server.BaseUrl);
-                SetSetting(names[1], 1);
+                key.SetValue(CirrusConstants.ConfigKey.Debug_UseTestServerServices, server.BaseUrl);
+                key.SetValue(Constants.RegistrySettings.DisableCertValidation, 1);
                 try
                 {
                     server.Start();
@@ -142,8 +128,6 @@ namespace Torritix.D3.Tests
                 }
                 finally
                 {
-                    foreach (var former in formers)
-                        SetSetting(former.Key, former.Value);
                     Directory.Delete(data, true);
                 }
             }
@@ -163,11 +147,13 @@ namespace Torritix.D3.Tests
 
                     // Without Debug_DisableCertValidation the server check (https, pinned chain)
                     // refuses the plain-HTTP stand-in before any call: nothing asked, nothing stored.
-                    SetSetting(Constants.RegistrySettings.DisableCertValidation, null);
+                    using (var key = Registry.LocalMachine.CreateSubKey(KeyPath))
+                        key.DeleteValue(Constants.RegistrySettings.DisableCertValidation);
                     loader.SyncExecute(typeof(CirrusPlugin).FullName, typeof(CirrusPluginTask).FullName);
                     Assert.DoesNotContain("entitlements for", log.ToString());
                     Assert.Empty(await repository.SelectAsync<ClientApplication>());
-                    SetSetting(Constants.RegistrySettings.DisableCertValidation, 1);
+                    using (var key = Registry.LocalMachine.CreateSubKey(KeyPath))
+                        key.SetValue(Constants.RegistrySettings.DisableCertValidation, 1);
 
                     // As the service runs it at start-up: no context.
                     loader.SyncExecute(typeof(CirrusPlugin).FullName, typeof(CirrusPluginTask).FullName);

@@ -52,38 +52,6 @@ namespace Torritix.D3.Tests
             Constants.RegistrySettings.D3HasEntitlementsToShow
         };
 
-        /// <summary>The registry values the test changes, with their kinds, to be put back.</summary>
-        private sealed class RegistrySnapshot : IDisposable
-        {
-            private readonly List<(string Key, string Name, object Value, RegistryValueKind Kind)> _values = new List<(string, string, object, RegistryValueKind)>();
-
-            public RegistrySnapshot()
-            {
-                foreach (var (key, name) in SettingNames.Select(n => (SettingsKey, n)).Append((OobeStats, "EndTimeStamp")))
-                {
-                    using (var k = Registry.LocalMachine.CreateSubKey(key))
-                    {
-                        var value = k.GetValue(name);
-                        _values.Add((key, name, value, value == null ? RegistryValueKind.Unknown : k.GetValueKind(name)));
-                    }
-                }
-            }
-
-            public void Dispose()
-            {
-                foreach (var (key, name, value, kind) in _values)
-                {
-                    using (var k = Registry.LocalMachine.CreateSubKey(key))
-                    {
-                        if (value == null)
-                            k.DeleteValue(name, false);
-                        else
-                            k.SetValue(name, value, kind);
-                    }
-                }
-            }
-        }
-
         /// <summary>
         /// The settings a tester sets to point the plug-in at the stand-in, no check done yet, and
         /// the OOBE end time as Windows keeps it (a SYSTEMTIME in UTC) for a machine set up ten
@@ -206,7 +174,7 @@ namespace Torritix.D3.Tests
             var log = new StringWriter();
             var repository = CreateDatabase();
             var logger = DependencyInjector.GetDependency<IWin32Logging>();
-            using (new RegistrySnapshot())
+            using (new RegistrySnapshot(SettingNames.Select(n => (SettingsKey, n)).Append((OobeStats, "EndTimeStamp"))))
             {
                 try
                 {
@@ -290,7 +258,7 @@ namespace Torritix.D3.Tests
             var repository = CreateDatabase();
             var logger = DependencyInjector.GetDependency<IWin32Logging>();
             var registry = DependencyInjector.GetDependency<IRegistryHelper>();
-            using (new RegistrySnapshot())
+            using (new RegistrySnapshot(SettingNames.Select(n => (SettingsKey, n)).Append((OobeStats, "EndTimeStamp"))))
             {
                 try
                 {

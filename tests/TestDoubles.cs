@@ -21,6 +21,38 @@ namespace Torritix.D3.Tests
         }
     }
 
+    /// <summary>Registry values (HKLM key, name) that a test changes, with their kinds, to be put back.</summary>
+    internal sealed class RegistrySnapshot : IDisposable
+    {
+        private readonly List<(string Key, string Name, object Value, RegistryValueKind Kind)> _values = new List<(string, string, object, RegistryValueKind)>();
+
+        public RegistrySnapshot(IEnumerable<(string Key, string Name)> values)
+        {
+            foreach (var (key, name) in values)
+            {
+                using (var k = Registry.LocalMachine.CreateSubKey(key))
+                {
+                    var value = k.GetValue(name);
+                    _values.Add((key, name, value, value == null ? RegistryValueKind.Unknown : k.GetValueKind(name)));
+                }
+            }
+        }
+
+        public void Dispose()
+        {
+            foreach (var (key, name, value, kind) in _values)
+            {
+                using (var k = Registry.LocalMachine.CreateSubKey(key))
+                {
+                    if (value == null)
+                        k.DeleteValue(name, false);
+                    else
+                        k.SetValue(name, value, kind);
+                }
+            }
+        }
+    }
+
     internal sealed class RecordingNgaNotification : INGAPluginNotification
     {
         public int Calls { get; private set; }

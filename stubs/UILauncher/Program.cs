@@ -6,11 +6,9 @@ namespace UILauncher
 {
     public static class Program
     {
-        public static string LogFile => Path.Combine(AppDomain.CurrentDomain.BaseDirectory, "Torritix.D3.WinSvc.UILauncher.log");
-
         public static int Main(string[] args)
         {
-            File.AppendAllText(LogFile, $"{DateTime.Now:o} {string.Join(" ", args)}{Environment.NewLine}");
+            File.AppendAllText(Path.Combine(AppDomain.CurrentDomain.BaseDirectory, "Torritix.D3.WinSvc.UILauncher.log"), $"{DateTime.Now:o} {string.Join(" ", args)}{Environment.NewLine}");
             return 0;
         }
     }
