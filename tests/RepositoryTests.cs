@@ -2,6 +2,7 @@ using System;
 using System.Collections.Generic;
 using System.ComponentModel.Composition;
 using System.ComponentModel.Composition.Hosting;
+using System.Data;
 using System.Linq;
 using System.Threading.Tasks;
 using Torritix.D3.Core.Models;
@@ -87,6 +88,32 @@ namespace Torritix.D3.Tests
             Assert.Equal(task.ConfigurationId, field.PluginTaskConfigurationId);
             Assert.Equal("30", field.Value);
             Assert.Single(repository.Select<PluginTaskConfiguration>());
+
+            await repository.DeleteDatabase();
+        }
+
+        [Fact]
+        public async Task Repository_ReportsAFailedSaveAndStoresANewRowOnUpdate()
+        {
+            var repository = CreateDatabase();
+            var tooLong = new string('1', 46);
+
+            // An update of a row not yet stored inserts it and returns it.
+            var application = await repository.UpdateAsync(new Application { Name = "Torritix Digital Delivery", Version = "1.0.0.0" });
+            Assert.Equal("1.0.0.0", repository.GetById<Application>(application.Id).Version);
+
+            // A Version over its 45 characters fails the save.
+            Assert.ThrowsAny<DataException>(() => repository.Insert(new Application { Name = "Other", Version = tooLong }));
+            await Assert.ThrowsAnyAsync<DataException>(() => repository.InsertAsync(new Application { Name = "Other", Version = tooLong }));
+            application.Version = tooLong;
+            Assert.Null(await repository.UpdateAsync(application));
+            Assert.Null(repository.Update(application));
+            Assert.Single(repository.Select<Application>());
+
+            // Deleting a row that is gone affects none, which fails the save.
+            repository.Delete(application);
+            Assert.ThrowsAny<DataException>(() => repository.Delete(application));
+            await Assert.ThrowsAnyAsync<DataException>(() => repository.DeleteAsync(application));
 
             await repository.DeleteDatabase();
         }

@@ -29,9 +29,9 @@ namespace Torritix.D3.Repository
         Task<T> UpdateAsync<T>(T entity) where T : Entity;
         void Delete<T>(T entity) where T : Entity;
         /// <summary>
-        /// Returns void, so callers cannot await it the way they await the other Async members.
+        /// Returns a task, so callers await it the way they await the other Async members.
         /// </summary>
-        void DeleteAsync<T>(T entity) where T : Entity;
+        Task DeleteAsync<T>(T entity) where T : Entity;
         IEnumerable<T> Select<T>() where T : Entity;
         Task<IEnumerable<T>> SelectAsync<T>() where T : Entity;
         /// <summary>

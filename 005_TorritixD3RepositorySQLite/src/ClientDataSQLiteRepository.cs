@@ -112,7 +112,7 @@ namespace Torritix.D3.Repository.SQLite
 					}
 					catch (Exception ex)
 					{
-						return;
+						throw;
 					}
 				}
 			}
@@ -149,7 +149,7 @@ namespace Torritix.D3.Repository.SQLite
 					}
 					catch (Exception ex)
 					{
-						return result;
+						throw;
 					}
 				}
 
@@ -160,8 +160,8 @@ namespace Torritix.D3.Repository.SQLite
 		/// <summary>
 		/// Looks up the stored row by Id. If found, SetValues copies the scalar properties of
 		/// updated onto it before saving. If not, updated is inserted. The
-		/// method returns the found row, now holding the new values, or null when no row had that
-		/// Id. CreateDate is left as given.
+		/// method returns the found row, now holding the new values, or updated when no row had that
+		/// Id, and null when the save failed. CreateDate is left as given.
 		/// </summary>
 		public async Task<T> UpdateIncludesAsync<T>(T updated) where T : Entity
 		{
@@ -190,10 +190,10 @@ namespace Torritix.D3.Repository.SQLite
 				}
 				catch (Exception ex)
 				{
-
+					return null;
 				}
 
-				return existing;
+				return existing ?? updated;
 			}
 		}
 
@@ -235,16 +235,16 @@ namespace Torritix.D3.Repository.SQLite
 				}
 				catch (Exception ex)
 				{
-
+					return null;
 				}
 
-				return existing;
+				return existing ?? updated;
 			}
 		}
 
 		/// <summary>
 		/// Synchronous form of UpdateAsync. It returns the row found by Id, updated in place, or
-		/// null when none existed.
+		/// updated when none existed, and null when the save failed.
 		/// </summary>
 		public T Update<T>(T updated) where T : Entity
 		{
@@ -281,10 +281,10 @@ namespace Torritix.D3.Repository.SQLite
 				}
 				catch (Exception ex)
 				{
-
+					return null;
 				}
 
-				return existing;
+				return existing ?? updated;
 			}
 		}
 
@@ -318,16 +318,15 @@ namespace Torritix.D3.Repository.SQLite
 				}
 				catch (Exception ex)
 				{
-					return;
+					throw;
 				}
 			}
 		}
 
 		/// <summary>
-		/// Same steps as Delete with an asynchronous save. Because it returns void, callers
-		/// continue as soon as the save starts and cannot await its completion.
+		/// Same steps as Delete with an asynchronous save; the returned task carries a failed save.
 		/// </summary>
-		public async void DeleteAsync<T>(T entity) where T : Entity
+		public async Task DeleteAsync<T>(T entity) where T : Entity
 		{
 			if (IsObjectNull(entity)) return;
 
@@ -352,7 +351,7 @@ namespace Torritix.D3.Repository.SQLite
 				}
 				catch (Exception ex)
 				{
-					return;
+					throw;
 				}
 			}
 		}
