@@ -29,6 +29,7 @@ namespace Torritix.D3.Rules
             }
 
             string imageStateValue = (string)osImageStateKey.GetValue("ImageState");
+            osImageStateKey.Close();
 
             if (imageStateValue != null && imageStateValue == ImageStateComplete)
             {

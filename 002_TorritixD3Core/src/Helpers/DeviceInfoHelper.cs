@@ -314,7 +314,7 @@ namespace Torritix.D3.Core.Helpers
           Message = "Error getting service tag.",
           MethodBase = MethodInfo.GetCurrentMethod()
         });
-        Serilog.Log.Error("Error getting service tag.", ex);
+        Serilog.Log.Error(ex, "Error getting service tag.");
       }
 
       return serviceTag;

@@ -1,4 +1,5 @@
 using System;
+using System.ComponentModel;
 using System.Diagnostics;
 using Torritix.D3.Core.Logging;
 using Torritix.D3.Core.Extensions;
@@ -40,12 +41,19 @@ namespace Torritix.D3.Core.Helpers
             // An empty or unmatched name yields an empty array, so nothing is killed.
             var processes = Process.GetProcessesByName(parameters.ProcessName);
             if (processes.Length != 0)
-                foreach (var pr in processes) pr.Kill();
+                foreach (var pr in processes)
+                    using (pr)
+                    {
+                        // One that exited since the listing, or that cannot be stopped, does not
+                        // keep Command from starting.
+                        try { pr.Kill(); } catch (InvalidOperationException) { } catch (Win32Exception) { }
+                    }
             // Shell execute is turned off so that CreateNoWindow takes effect.
             pi.UseShellExecute = false;
             pi.CreateNoWindow = true;
             // Start can return null, in which case there is nothing to wait for.
-            Process.Start(pi)?.WaitForExit();
+            using (var started = Process.Start(pi))
+                started?.WaitForExit();
         }
     }
 }

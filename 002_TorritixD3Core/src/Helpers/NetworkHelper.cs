@@ -383,8 +383,10 @@ namespace Torritix.D3.Core.Helpers
         {
             var sid = "";
 
-            var searcher = new ManagementObjectSearcher("SELECT * FROM Win32_Process");
-            foreach (ManagementObject obj in searcher.Get())
+            using (var searcher = new ManagementObjectSearcher("SELECT * FROM Win32_Process"))
+            using (var processes = searcher.Get())
+            foreach (ManagementObject obj in processes)
+            using (obj)
             {
                 if (obj["ExecutablePath"] != null)
                 {

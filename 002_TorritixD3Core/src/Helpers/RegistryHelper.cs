@@ -74,7 +74,7 @@ namespace Torritix.D3.Core.Helpers
                 {
                     if (subkey == null)
                     {
-                        _defaultBaseKey.CreateSubKey(_defaultSubKey);
+                        _defaultBaseKey.CreateSubKey(_defaultSubKey)?.Dispose();
                     }
                 }
             }
