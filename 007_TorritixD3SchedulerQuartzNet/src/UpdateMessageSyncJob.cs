@@ -21,8 +21,8 @@ namespace Torritix.D3.Scheduler.QuartzNet
         public async Task Execute(IJobExecutionContext context)
         {
             var result = new RulesetResult();
-            // The result starts as CriticalFailure and is only changed by the catch. A run that
-            // succeeds is still reported as CriticalFailure.
+            // The result starts as CriticalFailure; a run that gets through is reported as
+            // Success, one that throws as RecoverableFailure.
             result.Outcome = Outcome.CriticalFailure;
 
             var jobDataMap = context.JobDetail.JobDataMap;
@@ -61,6 +61,8 @@ namespace Torritix.D3.Scheduler.QuartzNet
                     // The rebuilt trigger keeps the old key, so RescheduleJob swaps it in place.
                     await scheduler.RescheduleJob(trigger.Key, newTrigger);
                 }
+
+                result.Outcome = Outcome.Success;
             }
             catch (Exception)
             {
