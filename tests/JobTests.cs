@@ -204,7 +204,7 @@ namespace Torritix.D3.Tests
                 await quartz.TriggerJob(new JobKey("UpdatePluginInformationJob", GroupName));
 
                 var stored = await WaitFor(async () => (await repository.SelectAsync<Message>()).Single(m => m.Id == message.Id), m => m.MessageStatus != ServerMessageStatus.New);
-                Assert.Equal(ServerMessageStatus.FailFast, stored.MessageStatus);
+                Assert.Equal(ServerMessageStatus.ErrorCorrected, stored.MessageStatus);
                 plugin = (await repository.SelectAsync<Plugin>()).Single(p => p.Id == plugin.Id);
                 Assert.Equal(PluginState.Disabled, plugin.PluginState);
                 Assert.Equal("Clean-up", plugin.DisplayName);

@@ -174,8 +174,10 @@ namespace Torritix.D3.Scheduler.QuartzNet
                 
                 // The status is written only after all plugin updates for this message. If
                 // anything throws earlier, the message keeps its old status. The catch in Execute
-                // then ends the whole loop, so the remaining messages wait for the next run.
-                message.MessageStatus = ServerMessageStatus.FailFast;
+                // then ends the whole loop, so the remaining messages wait for the next run. A
+                // message applied in full is closed as ErrorCorrected, as UpdateSchedulerJob
+                // closes the messages it applies.
+                message.MessageStatus = ServerMessageStatus.ErrorCorrected;
                 await EntityUpdateHelper.UpdateMessageEntityAsync(Repository, message).ConfigureAwait(false);
             }
         }
