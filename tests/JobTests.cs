@@ -414,5 +414,62 @@ namespace Torritix.D3.Tests
                 File.Delete(calls);
             }
         }
+
+        [Fact]
+        public async Task UpdateSchedulerJob_ClosesAMessageForATaskWithoutConfiguration_AsError()
+        {
+            var (repository, logger) = CreateDatabase();
+            var quartz = await StartScheduler(CreateLoader(repository, logger, typeof(GarbageCollectionPlugin)), repository, logger);
+            try
+            {
+                var plugin = (await repository.SelectAsync<Plugin>()).Single(p => p.Name == typeof(GarbageCollectionPlugin).FullName);
+                // The task's first run (at start) saves its row; its configuration is taken away after it.
+                await WaitFor(async () => (await repository.SelectAsync<PluginLog>()).ToList(), l => l.Any());
+                var task = (await repository.SelectAsync<Core.Models.PluginTask>()).Single(t => t.PluginTaskRefId == plugin.Id);
+                task.ConfigurationId = -1;
+                await repository.UpdateAsync(task);
+                var message = await StoreMessage(repository, MessageTemplate.UpdatePluginTaskJobScheduler, ServerMessageStatus.Queued,
+                    new NeonField("PluginName", plugin.Name, "String"),
+                    new NeonField("PluginVersion", plugin.Version, "String"),
+                    new NeonField("PluginTaskName", task.Name, "String"),
+                    new NeonField("ExecutionInterval", "60", "Number"));
+
+                await quartz.TriggerJob(new JobKey("UpdateSchedulerJob", GroupName));
+
+                var stored = await WaitFor(async () => (await repository.SelectAsync<Message>()).Single(m => m.Id == message.Id), m => m.MessageStatus != ServerMessageStatus.Queued);
+                Assert.Equal(ServerMessageStatus.Error, stored.MessageStatus);
+                Assert.EndsWith("Plugin Task config update failed.", stored.MessageLog);
+            }
+            finally
+            {
+                await StopScheduler(quartz);
+                await repository.DeleteDatabase();
+            }
+        }
+
+        [Fact]
+        public async Task UpdateSchedulerJob_UnschedulesADisabledTask_WhoseNameIsPartOfAnotherTasksTriggerName()
+        {
+            var (repository, logger) = CreateDatabase();
+            var loader = CreateLoader(repository, logger, typeof(SchedulerTestPlugin), typeof(SchedulerLaterPlugin));
+            var quartz = await StartScheduler(loader, repository, logger);
+            try
+            {
+                var triggerKey = new TriggerKey(typeof(SchedulerTestTask).FullName + "Trigger", GroupName);
+                var laterTriggerKey = new TriggerKey(typeof(SchedulerTestTaskLater).FullName + "Trigger", GroupName);
+                Assert.NotNull(await quartz.GetTrigger(triggerKey));
+                loader.DisablePlugin(typeof(SchedulerTestPlugin).FullName);
+
+                await quartz.TriggerJob(new JobKey("UpdateSchedulerJob", GroupName));
+
+                Assert.Null(await WaitFor(() => quartz.GetTrigger(triggerKey), t => t == null));
+                Assert.NotNull(await quartz.GetTrigger(laterTriggerKey));
+            }
+            finally
+            {
+                await StopScheduler(quartz);
+                await repository.DeleteDatabase();
+            }
+        }
     }
 }

@@ -57,6 +57,22 @@ namespace Torritix.D3.Tests
         }
     }
 
+    /// <summary>A task whose name has SchedulerTestTask's name in it, and so its trigger's name too.</summary>
+    public class SchedulerTestTaskLater : SchedulerTestTask
+    {
+        public SchedulerTestTaskLater(IClientDataRepository repository, IWin32Logging logger) : base(repository, logger) { }
+    }
+
+    [Export(typeof(Plugin))]
+    public class SchedulerLaterPlugin : Plugin
+    {
+        [ImportingConstructor]
+        public SchedulerLaterPlugin(IClientDataRepository repository, IWin32Logging logger) : base(repository, logger)
+        {
+            Tasks = new List<PluginTask> { new SchedulerTestTaskLater(repository, logger) };
+        }
+    }
+
     [Collection("Database")]
     public class SchedulerTests
     {

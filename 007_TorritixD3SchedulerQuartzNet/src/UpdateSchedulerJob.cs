@@ -87,14 +87,17 @@ namespace Torritix.D3.Scheduler.QuartzNet
                     message.MessageStatus = ServerMessageStatus.ErrorCorrected;
                     message.ProcessedBy = "UpdateSchedulerJob - ProcessMessages";
                     message.MessageLog = message.MessageLog == null
-                        ? $"{DateTime.UtcNow}: UpdateSchedulerJob :: ProcessMessages; Plugin Task not {(plugin == null ? "" : (pluginTask == null ? "found" : ""))}."
-                        : $"{message.MessageLog}\n{DateTime.UtcNow}: UpdateSchedulerJob :: ProcessMessages; {(plugin == null ? "" : (pluginTask == null ? "Plugin Task not found" : ""))}.";
+                        ? $"{DateTime.UtcNow}: UpdateSchedulerJob :: ProcessMessages; {(plugin == null ? "Plugin not found" : "Plugin Task not found")}."
+                        : $"{message.MessageLog}\n{DateTime.UtcNow}: UpdateSchedulerJob :: ProcessMessages; {(plugin == null ? "Plugin not found" : "Plugin Task not found")}.";
                     message.ResolvedDateTimeUTC = DateTime.UtcNow;
                 }
                 else
                 {
                     var pluginTaskConfig = (await Repository.WhereAsync<PluginTaskConfiguration>(ptc => ptc.Id == pluginTask.ConfigurationId).ConfigureAwait(false)).FirstOrDefault();
-                    pluginTaskConfig.ExecutingInterval = Convert.ToDouble(executionInterval);
+                    // Without a configuration row there is nothing to update: UpdateAsync(null)
+                    // gives null, so the message is closed as Error below.
+                    if (pluginTaskConfig != null)
+                        pluginTaskConfig.ExecutingInterval = Convert.ToDouble(executionInterval);
                     var updateSvcResult = await Repository.UpdateAsync(pluginTaskConfig).ConfigureAwait(false);
 
                     message.MessageStatus = (updateSvcResult != null ? ServerMessageStatus.ErrorCorrected : ServerMessageStatus.Error);
@@ -176,9 +179,9 @@ namespace Torritix.D3.Scheduler.QuartzNet
                     continue;
 
                 var plugin = (await this.Repository.WhereAsync<Plugin>(p => p.Id == pluginTask.PluginTaskRefId).ConfigureAwait(false)).FirstOrDefault();
-                // SingleOrDefault throws when two trigger names contain this task name, which
-                // aborts the whole pass and is logged by Execute as JOBSCHED-440.
-                var trigger = triggers.SingleOrDefault(t => t.Name.Contains(pluginTask.Name));
+                // The task's trigger is the one Converter named after it, so a task whose name is
+                // part of another task's trigger name still finds only its own.
+                var trigger = triggers.SingleOrDefault(t => t.Name == $"{pluginTask.Name}Trigger");
                 if (trigger == null)
                 {
                     // A new trigger is created only for enabled plugins; tasks of disabled plugins
