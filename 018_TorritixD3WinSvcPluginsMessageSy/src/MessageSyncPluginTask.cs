@@ -289,9 +289,11 @@ namespace Torritix.D3.WinSvc.Plugins.MessageSyncPlugin
             var newMessages = new List<Message>();
 
             // build up our ready list of messages to process, and map our response entity model to production model. 
-            envelopes.ForEach(envelope =>
+            // Each message is handled in turn and awaited, so newMessages is complete before it is
+            // saved below.
+            foreach (var envelope in envelopes)
             {
-                envelope.Messages?.ForEach(async m =>
+                foreach (var m in envelope.Messages ?? new List<ServerMessage>())
                 {
                     if (!Enum.IsDefined(typeof(MessageTemplate), m.Template))
                     {
@@ -375,8 +377,8 @@ namespace Torritix.D3.WinSvc.Plugins.MessageSyncPlugin
                     {
                         Logger?.Debug(new LogMessage { Message = $"Message {m.MessageId} exists in database, ignore", MethodBase = System.Reflection.MethodInfo.GetCurrentMethod() });
                     }
-                });
-            });
+                }
+            }
 
             Logger?.Debug(new LogMessage { Message = $"Insert {newMessages.Count} messages to the database", MethodBase = System.Reflection.MethodInfo.GetCurrentMethod() });
 
