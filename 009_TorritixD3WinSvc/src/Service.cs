@@ -324,9 +324,9 @@ namespace Torritix.D3.WinSvc
 
             try
             {
-                //nonblocking - if audit mode is not complete, wait until it is to continue.  This is to avoid scheduling
+                //blocking - if audit mode is not complete, wait until it is to continue.  This is to avoid scheduling
                 //issues with updates via modern device management (MDM).
-                AuditModeMonitor();
+                AuditModeMonitor().Wait();
             }
             catch (Exception err)
             {
@@ -343,7 +343,7 @@ namespace Torritix.D3.WinSvc
             try
             {
                 //blocking - if OOBE is in progress, wait until it is to continue.
-                OobeRunning();
+                OobeRunning().Wait();
             }
             catch (Exception err)
             {
@@ -790,7 +790,7 @@ namespace Torritix.D3.WinSvc
         /// set StopEventReceived. When the first check already reports no audit mode, it only
         /// writes the entry and leave entries.
         /// </summary>
-        private async void AuditModeMonitor()
+        private async Task AuditModeMonitor()
         {
             EventLogHelper.WriteEvent("ENTERING : Audit mode check.");
             var auditMode = await IsSystemInAuditMode().ConfigureAwait(false);
@@ -852,7 +852,7 @@ namespace Torritix.D3.WinSvc
         /// continues. When OOBE was not running at the first check, neither field changes and there
         /// is no pause.
         /// </summary>
-        private async void OobeRunning()
+        private async Task OobeRunning()
         {
             EventLogHelper.WriteEvent("ENTERING : Oobe check.");
             var context = new PluginContext();
@@ -1067,9 +1067,9 @@ namespace Torritix.D3.WinSvc
             lock (_lockLogApplicationVersion)
             {
                 var version = string.Empty;
-                ImpersonationHelper.RunImpersonated(async () =>
+                ImpersonationHelper.RunImpersonated(() =>
                 {
-                    version = await UwpAppsHelper.GetAppInstalledVersionAsync(Constants.Uwp.UIPACKAGENAME);
+                    version = UwpAppsHelper.GetAppInstalledVersionAsync(Constants.Uwp.UIPACKAGENAME).Result;
                 }, nameof(LogApplicationVersion));
 
                 if (false == string.IsNullOrEmpty(version))

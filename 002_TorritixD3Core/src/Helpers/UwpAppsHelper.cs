@@ -8,8 +8,7 @@ namespace Torritix.D3.Core.Helpers
     /// <summary>
     /// Asks the Windows package manager for the packages installed for the current user (the
     /// callers run it impersonated). A package matches by its family name (no version) or its full
-    /// name (with the version). The lookup runs before the task is returned: Service reads the
-    /// version set inside an async lambda that RunImpersonated does not await.
+    /// name (with the version). The lookup runs before the task is returned.
     /// </summary>
     public class UwpAppsHelper : IUwpAppsHelper
     {
