@@ -46,7 +46,7 @@ namespace Torritix.Pla.P1.Common
                 }
                 else
                 {
-                    return Directory.CreateDirectory(path);
+                    return Directory.CreateDirectory(path, sec);
                 }
             }
 
@@ -57,7 +57,7 @@ namespace Torritix.Pla.P1.Common
                 // Delete is non-recursive, so for a link it removes the link itself rather than
                 // its target, and a real directory is then created at the same path.
                 dir.Delete();
-                return Directory.CreateDirectory(path);
+                return Directory.CreateDirectory(path, sec);
             }
 
             return dir;
@@ -107,9 +107,11 @@ namespace Torritix.Pla.P1.Common
 
             #endregion
 
-            // FileMode.Create truncates an existing regular file or creates a new one; the caller
+            // An existing regular file is deleted as well, and FileMode.CreateNew fails on any file
+            // or link put at the path since, so the open never writes through a link; the caller
             // owns the returned stream and must dispose it.
-            var createdFile = File.Open(path, FileMode.Create);
+            File.Delete(path);
+            var createdFile = File.Open(path, FileMode.CreateNew);
             return createdFile;
 
         }
