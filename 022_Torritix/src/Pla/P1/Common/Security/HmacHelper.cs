@@ -58,8 +58,10 @@ namespace Torritix.Pla.P1.Common.Security
 
         public static bool MessageHmacMatch(SecurityRequest model, string hmacIn, string secretKey)
         {
-            // Uses a plain case-sensitive string comparison; a null hmacIn returns false.
-            return GenerateHmac(secretKey, model.ToNameValueCollection()).Equals(hmacIn);
+            // A case-sensitive comparison that looks at every character whatever the first
+            // difference, so its time does not tell how much matches; a null hmacIn returns false.
+            string hmac = GenerateHmac(secretKey, model.ToNameValueCollection());
+            return hmacIn != null && hmac.Length == hmacIn.Length && hmac.Zip(hmacIn, (a, b) => a ^ b).Aggregate(0, (diff, x) => diff | x) == 0;
         }
 
         public static string MakeRandomString()
