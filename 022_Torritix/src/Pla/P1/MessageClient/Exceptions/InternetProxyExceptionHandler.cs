@@ -46,7 +46,10 @@ namespace Torritix.Pla.P1.MessageClient.Exceptions
                     WebException exc;
                     if (exception.GetBaseException().GetType() == typeof(WebException) || exception.GetBaseException().GetType() == typeof(SocketException))
                     {                       
-                        exc = (WebException)exception;
+                        // The exception itself or the nearest one it wraps; a socket error that no
+                        // WebException wraps leaves exc null, and the method returns.
+                        exc = null;
+                        for (var e = exception; e != null && exc == null; e = e.InnerException) exc = e as WebException;
                     }
                     else
                     {
@@ -56,7 +59,7 @@ namespace Torritix.Pla.P1.MessageClient.Exceptions
                     // For connection and name-resolution failures: no network available gives
                     // NoInternetException, a configured proxy gives ProxySettingException, and a
                     // network with no proxy makes the method return.
-                    if (exc.Status == WebExceptionStatus.ConnectFailure || exc.Status == WebExceptionStatus.NameResolutionFailure)
+                    if (exc?.Status == WebExceptionStatus.ConnectFailure || exc?.Status == WebExceptionStatus.NameResolutionFailure)
                     {     
                         if (!NetworkInterface.GetIsNetworkAvailable())
                         {
@@ -67,7 +70,7 @@ namespace Torritix.Pla.P1.MessageClient.Exceptions
                             throw new ProxySettingException(exc.Message, exc);
                         }
                     }
-                    else if ((exc?.Response != null && ((HttpWebResponse)exc.Response).StatusCode == HttpStatusCode.ProxyAuthenticationRequired) || exc.Status == WebExceptionStatus.ProxyNameResolutionFailure)
+                    else if ((exc?.Response != null && ((HttpWebResponse)exc.Response).StatusCode == HttpStatusCode.ProxyAuthenticationRequired) || exc?.Status == WebExceptionStatus.ProxyNameResolutionFailure)
                     {
                         // A 407 proxy response, or a failure to resolve the proxy name, counts as
                         // a proxy problem whether or not proxySettings is set.
@@ -107,7 +110,7 @@ namespace Torritix.Pla.P1.MessageClient.Exceptions
                         // The code has to parse as an integer and be a member of
                         // HttpNativeErrorCode. A code such as 5 is ignored, while a listed code
                         // leads to the same network-then-proxy checks as above.
-                        if (dict.ContainsKey(NATIVE_ERROR_CODE) && Int32.TryParse(dict[NATIVE_ERROR_CODE].ToString(), out code) && Enum.IsDefined(typeof(HttpNativeErrorCode), code))
+                        if (dict != null && dict.ContainsKey(NATIVE_ERROR_CODE) && Int32.TryParse(dict[NATIVE_ERROR_CODE].ToString(), out code) && Enum.IsDefined(typeof(HttpNativeErrorCode), code))
                         {
                             if (!NetworkInterface.GetIsNetworkAvailable())
                             {
