@@ -402,14 +402,14 @@ namespace Torritix.D3.WinSvc.Security
                     // the CLOSE call.
                     try
                     {
+                        // Re-reads the unmanaged block to pick up the hWVTStateData handle the
+                        // verifier stored there, also for a failed verify, so CLOSE releases it.
+                        winTrustData = (WINTRUST_DATA)Marshal.PtrToStructure(pWintrustData, typeof(WINTRUST_DATA));
                         if (hr != 0)
                         {
                             throw new Exception(string.Format("WinVerifyTrust returned 0x{0:x8} for signature index {1}", hr, i));
                         }
 
-                        // Re-reads the unmanaged block to pick up the hWVTStateData handle the
-                        // verifier stored there.
-                        winTrustData = (WINTRUST_DATA)Marshal.PtrToStructure(pWintrustData, typeof(WINTRUST_DATA));
                         var provData = WTHelperProvDataFromStateData(winTrustData.hWVTStateData);
 
                         // Provider data for the signature at index i; csSigners bounds the inner
