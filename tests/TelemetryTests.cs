@@ -247,5 +247,24 @@ namespace Torritix.D3.Tests
                 Directory.Delete(platinumFolder, true);
             }
         }
+
+        [Fact]
+        public void PlaHttpHelper_ReadsHeadersWhoseNamesArriveInAnotherCase()
+        {
+            var request = new HttpRequestMessage();
+            request.Headers.Add("platinumauthorizationkey", ApiKey);
+            request.Headers.Add("platinumhmac", "signature");
+
+            Assert.Equal(ApiKey, PlaHttpHelper.HeaderApiKey(request.Headers));
+            Assert.Equal("signature", PlaHttpHelper.HeaderHmac(request.Headers));
+        }
+
+        [Fact]
+        public void MessageTransformer_GivesAnEmptyObjectForNoFields()
+        {
+            var fields = MessageTransformer.EventValueToFields("{}");
+
+            Assert.Empty(JObject.Parse(MessageTransformer.FieldsToMessage(fields)));
+        }
     }
 }

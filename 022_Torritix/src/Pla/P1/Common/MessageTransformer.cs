@@ -221,7 +221,7 @@ namespace Torritix.Pla.P1.Common
 
             var strbld = sb.ToString().Trim();
 
-            strbld = strbld.Substring(0, strbld.Length - 1);
+            strbld = strbld.Substring(0, Math.Max(strbld.Length - 1, 0));
             strbld = $"{{ {strbld} }}";
 
             return strbld;

@@ -21,7 +21,7 @@ namespace Torritix.Pla.P1.Common
 
             if (headers != null && headers.Contains(PlaHttpHelper.AuthorizationHeaderName))
             {
-                apiKeyResult = (from m in headers where m.Key == PlaHttpHelper.AuthorizationHeaderName select m.Value).FirstOrDefault().FirstOrDefault();
+                apiKeyResult = (from m in headers where string.Equals(m.Key, PlaHttpHelper.AuthorizationHeaderName, StringComparison.OrdinalIgnoreCase) select m.Value).FirstOrDefault().FirstOrDefault();
             }
 
             return apiKeyResult;
@@ -35,7 +35,7 @@ namespace Torritix.Pla.P1.Common
             // request carrying only the HMAC header gives an empty string.
             if (headers != null && headers.Contains(AuthorizationHeaderName) && headers.Contains(HmacHeaderName))
             {
-                hmacResult = (from m in headers where m.Key == HmacHeaderName select m.Value).FirstOrDefault().FirstOrDefault();
+                hmacResult = (from m in headers where string.Equals(m.Key, HmacHeaderName, StringComparison.OrdinalIgnoreCase) select m.Value).FirstOrDefault().FirstOrDefault();
             }
 
             return hmacResult;
