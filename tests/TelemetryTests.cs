@@ -200,7 +200,7 @@ namespace Torritix.D3.Tests
             var logger = new Win32Logging();
             var repository = CreateDatabase();
             var options = PlatinumBatchOptions.GetInstance(new PlatinumBatchOptions());
-            var delayedStart = options.DelayedStartInSeconds;
+            var (delayedStart, threshold) = (options.DelayedStartInSeconds, options.SendThresholdInSeconds);
             var data = CreateDataFolder();
             Platinum platinum = null;
             try
@@ -208,7 +208,8 @@ namespace Torritix.D3.Tests
                 platinum = RestartClient(repository, logger);
 
                 // Nothing listens on the port: the send fails and the event is queued.
-                SendEvent(CreateLoader(repository, logger), "QueuedWhileDown", "2.0.0.0");
+                var loader = CreateLoader(repository, logger);
+                SendEvent(loader, "QueuedWhileDown", "2.0.0.0");
                 string[] queued = null;
                 for (var i = 0; i < 120 && (queued = QueuedFiles(platinumFolder)).Length == 0; i++)
                 {
@@ -217,12 +218,24 @@ namespace Torritix.D3.Tests
                 Assert.Single(queued);
                 Assert.DoesNotContain("QueuedWhileDown", File.ReadAllText(queued[0]));
 
+                // Five more of about 60 kB each: together more than one batch (256000 bytes) holds.
+                for (var i = 0; i < 5; i++)
+                {
+                    SendEvent(loader, "BatchFull" + i, new string('7', 60000));
+                }
+                for (var i = 0; i < 120 && QueuedFiles(platinumFolder).Length < 6; i++)
+                {
+                    await Task.Delay(250);
+                }
+
                 using (var server = new StandInServer(port, data, TextWriter.Null))
                 {
                     server.Start();
 
-                    // The batch job: its first run comes once the delayed start has passed.
+                    // The batch job: its first run comes once the delayed start has passed, and it
+                    // goes on while files are queued.
                     options.DelayedStartInSeconds = 1;
+                    options.SendThresholdInSeconds = 0;
                     platinum.Client.ScheduleStart();
 
                     var received = await WaitForEvent(server.BaseUrl, "QueuedWhileDown", 60);
@@ -230,6 +243,10 @@ namespace Torritix.D3.Tests
                     Assert.Equal("Batch", received["_Received"].Value<string>("Mode"));
                     Assert.Equal("2.0.0.0", received["EV"].Value<string>("Version"));
                     Assert.Equal("7TQK2M3", received.Value<string>("SN"));
+                    for (var i = 0; i < 5; i++)
+                    {
+                        Assert.NotNull(await WaitForEvent(server.BaseUrl, "BatchFull" + i, 60));
+                    }
 
                     for (var i = 0; i < 40 && QueuedFiles(platinumFolder).Length > 0; i++)
                     {
@@ -240,7 +257,7 @@ namespace Torritix.D3.Tests
             }
             finally
             {
-                options.DelayedStartInSeconds = delayedStart;
+                (options.DelayedStartInSeconds, options.SendThresholdInSeconds) = (delayedStart, threshold);
                 platinum?.Quit();
                 await repository.DeleteDatabase();
                 Directory.Delete(data, true);

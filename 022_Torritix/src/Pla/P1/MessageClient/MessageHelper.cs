@@ -668,10 +668,10 @@ namespace Torritix.Pla.P1.MessageClient
                                                 else
                                                 {
                                                     // Once the batch is full, the loop stops taking
-                                                    // files. Files already moved to the working folder
-                                                    // but not added stay there. They are neither in
-                                                    // temporaryArchiveFileList nor in unquaifiredList,
-                                                    // so they are not deleted after a successful send.
+                                                    // files. The file just moved to the working folder
+                                                    // but not added goes back to the send folder, so a
+                                                    // later pass sends it.
+                                                    File.Move(workingEventFile, eventFile);
                                                     break;
                                                 }
                                             }
