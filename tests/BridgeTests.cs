@@ -1,7 +1,6 @@
 using System;
 using System.Collections.Generic;
 using System.Diagnostics;
-using System.Globalization;
 using System.IO;
 using System.Linq;
 using System.Management;
@@ -104,24 +103,27 @@ namespace Torritix.D3.Tests
             }
 
             var folder = CopyBridge();
+            var locale = Environment.GetEnvironmentVariable("LC_ALL");
             try
             {
+                // A display language of another country than the location (the kernel32 stand-in's, 244).
+                Environment.SetEnvironmentVariable("LC_ALL", "de_DE.UTF-8");
                 var settings = RunBridge(folder, "DeviceInfo");
 
                 var product = Wmi("SELECT * FROM Win32_ComputerSystemProduct");
                 var os = Wmi("SELECT * FROM Win32_OperatingSystem");
-                var culture = CultureInfo.CurrentUICulture.Name;
                 Assert.Equal("", settings["DeviceInfo"]);
                 Assert.Equal(product["IdentifyingNumber"], settings["ServiceTag"]);
                 Assert.Equal(product["Name"], settings["PlatformName"]);
                 Assert.Equal(os["Version"], settings["OsVersion"]);
                 Assert.Equal(os["OperatingSystemSKU"].ToString(), settings["OsSKU"]);
-                Assert.Equal(culture, settings["LanguageCultureName"]);
-                Assert.Equal(culture == "" ? "" : new RegionInfo(culture).GeoId.ToString(), settings["GeoId"]);
+                Assert.Equal("de-DE", settings["LanguageCultureName"]);
+                Assert.Equal("244", settings["GeoId"]);
                 Assert.Equal($"{BitConverter.ToInt16(endTimeStamp, 0)}-{BitConverter.ToInt16(endTimeStamp, 2)}-{BitConverter.ToInt16(endTimeStamp, 6)}", settings["OCD"]);
             }
             finally
             {
+                Environment.SetEnvironmentVariable("LC_ALL", locale);
                 Directory.Delete(folder, true);
                 if (created != null)
                 {

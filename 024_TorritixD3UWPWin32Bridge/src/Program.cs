@@ -68,6 +68,11 @@ namespace Torritix.D3.UWP.Win32Bridge
         [DllImport("Slwga.dll", CharSet = CharSet.Ansi, CallingConvention = CallingConvention.StdCall)]
         public static extern int SLIsGenuineLocal(ref Guid pAppId, ref _SL_GENUINE_STATE pGenuineState, IntPtr pUIOptions);
 
+        [DllImport("kernel32.dll")]
+        private static extern int GetUserGeoID(int geoClass);
+
+        private const int GEOCLASS_NATION = 16;
+
         static void Main(string[] args)
         {
             if (LocalSettings?.Values["DeviceInfo"] != null && LocalSettings?.Values["DeviceInfo"].ToString() == "DeviceInfo")
@@ -508,7 +513,7 @@ namespace Torritix.D3.UWP.Win32Bridge
         }
 
         /// <summary>
-        /// Gets country geo id from culture settings.
+        /// Gets country geo id from the user's location setting.
         /// Geo id represents the country/region from which the operating system is being run.
         /// </summary>
         private static string GetGeoId()
@@ -517,7 +522,7 @@ namespace Torritix.D3.UWP.Win32Bridge
             {
                 if (_geoId == string.Empty)
                 {
-                    _geoId = new RegionInfo(CultureInfo.CurrentUICulture.Name).GeoId.ToString();
+                    _geoId = GetUserGeoID(GEOCLASS_NATION).ToString();
                 }
             }
             catch (Exception)
