@@ -749,9 +749,13 @@ namespace Torritix.D3.UWP.Win32Bridge
                     return;
                 }
 
+                // Kept open, others only reading, from the signature check until msiexec has ended,
+                // so no one can replace or change the checked file in between.
+                using var installer = File.Open(msiInstallerPath, FileMode.Open, FileAccess.Read, FileShare.Read);
                 if (!CertChecker.IsSignedByTorritix(msiInstallerPath))
                 {
                     WriteToLocalSettings("WinSvcInstall", "-3");
+                    installer.Dispose();
                     if (File.Exists(msiInstallerPath)) File.Delete(msiInstallerPath);
                     return;
                 }
@@ -771,6 +775,7 @@ namespace Torritix.D3.UWP.Win32Bridge
                     WriteToLocalSettings("WinSvcInstall", process.ExitCode.ToString());
                 }
 
+                installer.Dispose();
                 File.Delete(msiInstallerPath);
             }
             catch (Exception)
