@@ -154,7 +154,7 @@ namespace Torritix.D3.UWP.Win32Bridge
                     using (RegistryKey key = RegistryKey.OpenBaseKey(RegistryHive.LocalMachine, RegistryView.Registry64)
                         .OpenSubKey(@"SOFTWARE\Microsoft\Windows\CurrentVersion\OOBE\Stats"))
                     {
-                        binData = (byte[])key.GetValue("EndTimeStamp");
+                        binData = (byte[])key?.GetValue("EndTimeStamp");
                     }
 
                     if (binData != null)
@@ -164,6 +164,7 @@ namespace Torritix.D3.UWP.Win32Bridge
                         IntPtr ptr = Marshal.AllocHGlobal(sysTimeStructSize);
                         Marshal.Copy(binData, 0, ptr, sysTimeStructSize);
                         st = (SYSTEMTIME)Marshal.PtrToStructure(ptr, st.GetType());
+                        Marshal.FreeHGlobal(ptr);
                         _ocd = st.Year + "-" + st.Month + "-" + st.Day;
                     }
                     else

@@ -282,12 +282,12 @@ namespace Torritix.Pla.P1.MessageClient
                     // job as well as the send job.
                     _scheduler.ListenerManager.AddJobListener(listener, GroupMatcher<JobKey>.AnyGroup());
 
-                    _scheduler.ScheduleJob(sendMessageJob, trigger);
-                    _scheduler.ScheduleJob(refereshProfile, profileTrigger);
+                    _scheduler.ScheduleJob(sendMessageJob, trigger).GetAwaiter().GetResult();
+                    _scheduler.ScheduleJob(refereshProfile, profileTrigger).GetAwaiter().GetResult();
 
                     // The key is set only after a successful schedule. ScheduleStop clears it.
                     _sendJobKey = sendMessageJob.Key;
-                    _scheduler.Start();
+                    _scheduler.Start().GetAwaiter().GetResult();
                 }
             }
             catch (FolderPathException fpx)
@@ -306,7 +306,8 @@ namespace Torritix.Pla.P1.MessageClient
         public void ScheduleStop()
         {
             // Setting the timer to null lets ScheduleStart arm a new delayed start after a stop.
-            // The old timer object is not stopped or disposed here.
+            // The old timer is disposed first, so a delayed start not yet run never fires.
+            _startTimer?.Dispose();
             _startTimer = null;
             _sendJobKey = null;
             // The scheduler stays referenced after Shutdown. StartTimer_Elapsed checks IsShutdown

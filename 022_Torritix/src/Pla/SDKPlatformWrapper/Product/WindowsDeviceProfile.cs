@@ -314,11 +314,10 @@ namespace Torritix.Pla.SDKPlatformWrapper.Product
                     // The byte array must hold at least 16 bytes, which is the size of SYSTEMTIME;
                     // shorter data makes Marshal.Copy throw, and the catch below logs it.
                     int sizeInfo = Marshal.SizeOf(sysTime);
-                    // The unmanaged buffer is never released with FreeHGlobal, so each call leaks
-                    // 16 bytes.
                     IntPtr ptrEnd = Marshal.AllocHGlobal(sizeInfo);
                     Marshal.Copy(endTimeStamp, 0, ptrEnd, sizeInfo);
                     sysTime = (SYSTEMTIME)Marshal.PtrToStructure(ptrEnd, sysTime.GetType());
+                    Marshal.FreeHGlobal(ptrEnd);
                     // DayOfWeek is ignored; out-of-range fields make the constructor throw, and
                     // the catch below handles it.
                     DateTime oobeEnd = new DateTime(sysTime.Year, sysTime.Month, sysTime.Day, sysTime.Hour, sysTime.Minute, sysTime.Second, sysTime.Milliseconds);
@@ -344,7 +343,8 @@ namespace Torritix.Pla.SDKPlatformWrapper.Product
                 RegistryKey regKey = GetKeyFromKeyName(key, RegistryView.Registry64, isWritable: false)
                    ?? GetKeyFromKeyName(key, RegistryView.Registry32, isWritable: false);
                 if (regKey != null)
-                    return regKey.GetValue(valueName);
+                    using (regKey)
+                        return regKey.GetValue(valueName);
             }
             catch (Exception exReg)
             {
