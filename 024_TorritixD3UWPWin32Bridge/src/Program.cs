@@ -68,6 +68,11 @@ namespace Torritix.D3.UWP.Win32Bridge
         [DllImport("Slwga.dll", CharSet = CharSet.Ansi, CallingConvention = CallingConvention.StdCall)]
         public static extern int SLIsGenuineLocal(ref Guid pAppId, ref _SL_GENUINE_STATE pGenuineState, IntPtr pUIOptions);
 
+        [DllImport("kernel32.dll")]
+        private static extern int GetUserGeoID(int geoClass);
+
+        private const int GEOCLASS_NATION = 16;
+
         static void Main(string[] args)
         {
             if (LocalSettings?.Values["DeviceInfo"] != null && LocalSettings?.Values["DeviceInfo"].ToString() == "DeviceInfo")
@@ -149,7 +154,7 @@ namespace Torritix.D3.UWP.Win32Bridge
                     using (RegistryKey key = RegistryKey.OpenBaseKey(RegistryHive.LocalMachine, RegistryView.Registry64)
                         .OpenSubKey(@"SOFTWARE\Microsoft\Windows\CurrentVersion\OOBE\Stats"))
                     {
-                        binData = (byte[])key.GetValue("EndTimeStamp");
+                        binData = (byte[])key?.GetValue("EndTimeStamp");
                     }
 
                     if (binData != null)
@@ -159,6 +164,7 @@ namespace Torritix.D3.UWP.Win32Bridge
                         IntPtr ptr = Marshal.AllocHGlobal(sysTimeStructSize);
                         Marshal.Copy(binData, 0, ptr, sysTimeStructSize);
                         st = (SYSTEMTIME)Marshal.PtrToStructure(ptr, st.GetType());
+                        Marshal.FreeHGlobal(ptr);
                         _ocd = st.Year + "-" + st.Month + "-" + st.Day;
                     }
                     else
@@ -508,7 +514,7 @@ namespace Torritix.D3.UWP.Win32Bridge
         }
 
         /// <summary>
-        /// Gets country geo id from culture settings.
+        /// Gets country geo id from the user's location setting.
         /// Geo id represents the country/region from which the operating system is being run.
         /// </summary>
         private static string GetGeoId()
@@ -517,7 +523,7 @@ namespace Torritix.D3.UWP.Win32Bridge
             {
                 if (_geoId == string.Empty)
                 {
-                    _geoId = new RegionInfo(CultureInfo.CurrentUICulture.Name).GeoId.ToString();
+                    _geoId = GetUserGeoID(GEOCLASS_NATION).ToString();
                 }
             }
             catch (Exception)
@@ -744,9 +750,13 @@ namespace Torritix.D3.UWP.Win32Bridge
                     return;
                 }
 
+                // Kept open, others only reading, from the signature check until msiexec has ended,
+                // so no one can replace or change the checked file in between.
+                using var installer = File.Open(msiInstallerPath, FileMode.Open, FileAccess.Read, FileShare.Read);
                 if (!CertChecker.IsSignedByTorritix(msiInstallerPath))
                 {
                     WriteToLocalSettings("WinSvcInstall", "-3");
+                    installer.Dispose();
                     if (File.Exists(msiInstallerPath)) File.Delete(msiInstallerPath);
                     return;
                 }
@@ -766,6 +776,7 @@ namespace Torritix.D3.UWP.Win32Bridge
                     WriteToLocalSettings("WinSvcInstall", process.ExitCode.ToString());
                 }
 
+                installer.Dispose();
                 File.Delete(msiInstallerPath);
             }
             catch (Exception)
