@@ -68,7 +68,10 @@ namespace Torritix.D3.Azure.Security.WebApi
         /// <returns>True if it matches other wise false</returns>
         public static bool MessageHmacMatch(SecurityRequest securityRequest, string hmacInput, string secretKey)
         {
-            return GenerateHmac(secretKey, securityRequest.ToNameValueCollection()).Equals(hmacInput);
+            // Looks at every character whatever the first difference, so its time does not tell
+            // how much matches.
+            string hmac = GenerateHmac(secretKey, securityRequest.ToNameValueCollection());
+            return hmacInput != null && hmac.Length == hmacInput.Length && hmac.Zip(hmacInput, (a, b) => a ^ b).Aggregate(0, (diff, x) => diff | x) == 0;
         }
 
         public static string MakeRandomString()
