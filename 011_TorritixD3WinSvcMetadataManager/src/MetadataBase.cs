@@ -32,9 +32,8 @@ namespace Torritix.D3.WinSvc.MetadataManager
             if (this.MustRetrieveEveryTime || string.IsNullOrEmpty(this.ExistingValue))
             {
                 string newValue = await this.GetNewValue();
-                // Compared with Equals, so a null new value throws here; the stored value may be
-                // null.
-                this.ValueHasChanged = !newValue.Equals(this.ExistingValue);
+                // Either value may be null.
+                this.ValueHasChanged = !string.Equals(newValue, this.ExistingValue);
                 return newValue;
             }
 
