@@ -414,5 +414,40 @@ namespace Torritix.D3.Tests
                 File.Delete(calls);
             }
         }
+
+        [Fact]
+        public async Task Register_OfAChangedPluginVersion_TakesATaskWithoutDefaultConfiguration_AndNoTasks()
+        {
+            var (repository, logger) = CreateDatabase();
+            try
+            {
+                var plugin = new GarbageCollectionPlugin(repository, logger);
+                Assert.True(await plugin.Register());
+                var task = (await repository.SelectAsync<Core.Models.PluginTask>()).Single(t => t.Name == typeof(GarbageCollectionPluginRepositoryCleanupTask).FullName);
+                async Task StoreAnOlderVersion()
+                {
+                    var row = (await repository.SelectAsync<Plugin>()).Single(p => p.Name == plugin.Name);
+                    row.Version = "0.9.0.0";
+                    await repository.UpdateAsync(row);
+                }
+
+                // The new version's task has no default configuration: the stored one stays.
+                await StoreAnOlderVersion();
+                plugin.Tasks.Single().DefaultConfiguration = null;
+                Assert.True(await plugin.Register());
+                Assert.Equal(task.ConfigurationId, (await repository.SelectAsync<Core.Models.PluginTask>()).Single(t => t.Id == task.Id).ConfigurationId);
+
+                // The new version has no tasks: the stored task goes.
+                await StoreAnOlderVersion();
+                plugin.Tasks = null;
+                Assert.True(await plugin.Register());
+                Assert.Equal(plugin.Version, (await repository.SelectAsync<Plugin>()).Single(p => p.Name == plugin.Name).Version);
+                Assert.DoesNotContain(await repository.SelectAsync<Core.Models.PluginTask>(), t => t.Id == task.Id);
+            }
+            finally
+            {
+                await repository.DeleteDatabase();
+            }
+        }
     }
 }

@@ -66,9 +66,8 @@ namespace Torritix.D3.WinSvc.Plugins
 			// throw.
 			Version = versionInfo.FileVersion.Trim();
 			MajorVersion = versionInfo.FileMajorPart;
-			// BuildVersion is never set here, so unless a subclass overrides it the stored value
-			// stays 0.
 			MinorVersion = versionInfo.FileMinorPart;
+			BuildVersion = versionInfo.FileBuildPart;
 		}
 
 		/// <summary>
@@ -294,9 +293,8 @@ namespace Torritix.D3.WinSvc.Plugins
 
 			var tasks = new List<Torritix.D3.Core.Models.PluginTask>();
 
-			// Unlike the path for a new plug-in, this path has no null check on Tasks, so a null
-			// Tasks throws here.
-			foreach (PluginTask t in Tasks)
+			// A null Tasks registers no task, as for a new plug-in.
+			foreach (PluginTask t in Tasks ?? Enumerable.Empty<PluginTask>())
 			{
 				IEnumerable<Torritix.D3.Core.Models.PluginTask> existingTasksIe = await Repository.WhereAsync<Torritix.D3.Core.Models.PluginTask>(pt => pt.PluginTaskRefId == existingPlugin.Id && pt.Name.Equals(t.Name, StringComparison.OrdinalIgnoreCase)).ConfigureAwait(false);
 				// SingleOrDefault throws if the store holds two tasks with this name for the same
@@ -323,7 +321,8 @@ namespace Torritix.D3.WinSvc.Plugins
 
 					IEnumerable<PluginTaskConfiguration> existingConfigurationsIe = await Repository.WhereAsync<PluginTaskConfiguration>(ptc => ptc.Id == existingTask.ConfigurationId).ConfigureAwait(false);
 					PluginTaskConfiguration existingConfiguration = existingConfigurationsIe.SingleOrDefault();
-					if (existingConfiguration != null)
+					// A task that now has no default configuration keeps its stored one.
+					if (existingConfiguration != null && task.Configuration != null)
 					{
 						// The stored configuration Id is written onto the DefaultConfiguration
 						// object itself, because Configuration refers to that same object.
