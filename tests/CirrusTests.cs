@@ -242,6 +242,46 @@ namespace Torritix.D3.Tests
             }
         }
 
+        [Fact]
+        public async Task StatusTask_WithTheServiceUnreachable_KeepsEachStatusForTheNextRun()
+        {
+            var repository = CreateDatabase();
+            try
+            {
+                Guid editor = Guid.NewGuid(), game = Guid.NewGuid();
+                repository.Insert(new ClientApplication { Name = "Editor", MessageId = editor, LocalLocation = "11", ApplicationStatus = ClientApplicationStatus.Available });
+                repository.Insert(new ClientApplication { Name = "Game", MessageId = game, LocalLocation = "12", ApplicationStatus = ClientApplicationStatus.Available });
+                repository.Insert(new Download { MessageId = editor.ToString(), FileName = "Editor.msi", Status = DownloadStatus.Failed, DFUpdated = false });
+                repository.Insert(new Install { MessageId = game.ToString(), FileName = "Game.exe", Status = InstallStatus.Failed, DFUpdated = false });
+
+                await WithStandIn(async (server, log) =>
+                {
+                    var loader = CreateLoader(repository, new MemoryRegistry(), new RecordingNgaNotification());
+
+                    // No server answers at the set address: nothing is sent, nothing marked sent.
+                    using (var key = Registry.LocalMachine.CreateSubKey(KeyPath))
+                        key.SetValue(CirrusConstants.ConfigKey.Debug_UseTestServerServices, $"http://127.0.0.1:{TestSupport.FreePort()}/");
+                    loader.SyncExecute(typeof(CirrusPlugin).FullName, typeof(CirrusPluginStatusTask).FullName);
+                    Assert.False((await repository.SelectAsync<Download>()).Single().DFUpdated);
+                    Assert.False((await repository.SelectAsync<Install>()).Single().DFUpdated);
+
+                    // The stand-in answers: the next run sends both.
+                    using (var key = Registry.LocalMachine.CreateSubKey(KeyPath))
+                        key.SetValue(CirrusConstants.ConfigKey.Debug_UseTestServerServices, server.BaseUrl);
+                    loader.SyncExecute(typeof(CirrusPlugin).FullName, typeof(CirrusPluginStatusTask).FullName);
+                    using (var client = new WebClient())
+                    {
+                        var statuses = (JArray)JObject.Parse(client.DownloadString(server.BaseUrl + "fulfillment/reports"))["DownloadStatuses"];
+                        Assert.Equal(new[] { "11 Failed", "12 InstallFailed" }, statuses.Select(t => t.Value<string>("EntitlementId") + " " + t.Value<string>("Status")));
+                    }
+                });
+            }
+            finally
+            {
+                await repository.DeleteDatabase();
+            }
+        }
+
         private sealed class RecordingPlatinumEventSender : IPlatinumEventSender
         {
             public List<PluginContext> Events { get; } = new List<PluginContext>();

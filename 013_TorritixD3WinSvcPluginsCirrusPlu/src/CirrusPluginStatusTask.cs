@@ -52,8 +52,8 @@ namespace Torritix.D3.WinSvc.Plugins.CirrusPlugin
                         var caUpdate = apps.FirstOrDefault(ca => (ca.MessageId.ToString() == dlUpdate.MessageId));
                         if (caUpdate != null)
                         {
-                            // Marked and saved before the service is told, so if the service call
-                            // fails this record is still not sent again.
+                            // Marked and saved before the service is told; a failed call unmarks it
+                            // below, so the next run sends it again.
                             dlUpdate.DFUpdated = true;
                             await Repository.UpdateAsync(dlUpdate).ConfigureAwait(false);
                             // Reassigns the variable that the foreach is already iterating; the
@@ -62,17 +62,27 @@ namespace Torritix.D3.WinSvc.Plugins.CirrusPlugin
                             if (downloads != null && downloads.Any())
                             {
                                 connection = FulfillmentServiceUtils.CreateConnection();
-                                if (dlUpdate.Status == Core.DownloadStatus.Downloading)
-                                { 
-                                    // LocalLocation holds the service-side id and must parse as an
-                                    // int; if it does not, Convert throws and the outer catch ends
-                                    // the whole run.
-                                    connection?.UpdateDownloadStatus(Convert.ToInt32(caUpdate.LocalLocation), EnumDownloadStatus.Downloading);
-                                }
-                                else
+                                try
                                 {
-                                    // Failed, Cancelled and Pending are all reported as Failed.
-                                    connection?.UpdateDownloadStatus(Convert.ToInt32(caUpdate.LocalLocation), EnumDownloadStatus.Failed);
+                                    if (dlUpdate.Status == Core.DownloadStatus.Downloading)
+                                    { 
+                                        // LocalLocation holds the service-side id and must parse as an
+                                        // int; if it does not, Convert throws and the catch below
+                                        // unmarks the record.
+                                        connection?.UpdateDownloadStatus(Convert.ToInt32(caUpdate.LocalLocation), EnumDownloadStatus.Downloading);
+                                    }
+                                    else
+                                    {
+                                        // Failed, Cancelled and Pending are all reported as Failed.
+                                        connection?.UpdateDownloadStatus(Convert.ToInt32(caUpdate.LocalLocation), EnumDownloadStatus.Failed);
+                                    }
+                                }
+                                catch (Exception ex)
+                                {
+                                    // Not sent: unmarked for the next run, and the other records go on.
+                                    dlUpdate.DFUpdated = false;
+                                    await Repository.UpdateAsync(dlUpdate).ConfigureAwait(false);
+                                    Logger.Error(new LogMessage { CmpName = Core.Constants.LocalSettings.CirrusPluginError, ErrCode = "CRSPGN-300", ErrId = Guid.NewGuid().ToString(), ExceptionList = ex.GetInnerExceptionMessages().ToList(), Message = "Error setting download status", MethodBase = MethodBase.GetCurrentMethod() });
                                 }
                             }
                         }    
@@ -99,15 +109,25 @@ namespace Torritix.D3.WinSvc.Plugins.CirrusPlugin
                                 // Reuses the connection from the download pass when there is one.
                                 if (connection == null)
                                     connection = FulfillmentServiceUtils.CreateConnection();
-                                if (instUpdate.Status == Core.InstallStatus.Installing)
+                                try
                                 {
-                                    connection?.UpdateDownloadStatus(Convert.ToInt32(caUpdate.LocalLocation), EnumDownloadStatus.Installing);
+                                    if (instUpdate.Status == Core.InstallStatus.Installing)
+                                    {
+                                        connection?.UpdateDownloadStatus(Convert.ToInt32(caUpdate.LocalLocation), EnumDownloadStatus.Installing);
+                                    }
+                                    else
+                                    {
+                                        // Failed, Cancelled and Pending installs are all reported as
+                                        // InstallFailed.
+                                        connection?.UpdateDownloadStatus(Convert.ToInt32(caUpdate.LocalLocation), EnumDownloadStatus.InstallFailed);
+                                    }
                                 }
-                                else
+                                catch (Exception ex)
                                 {
-                                    // Failed, Cancelled and Pending installs are all reported as
-                                    // InstallFailed.
-                                    connection?.UpdateDownloadStatus(Convert.ToInt32(caUpdate.LocalLocation), EnumDownloadStatus.InstallFailed);
+                                    // Not sent: unmarked for the next run, and the other records go on.
+                                    instUpdate.DFUpdated = false;
+                                    await Repository.UpdateAsync(instUpdate).ConfigureAwait(false);
+                                    Logger.Error(new LogMessage { CmpName = Core.Constants.LocalSettings.CirrusPluginError, ErrCode = "CRSPGN-300", ErrId = Guid.NewGuid().ToString(), ExceptionList = ex.GetInnerExceptionMessages().ToList(), Message = "Error setting download status", MethodBase = MethodBase.GetCurrentMethod() });
                                 }
                             }
                         }
