@@ -78,7 +78,7 @@ namespace Torritix.D3.WinSvc.Plugins.DownloadPlugin
             List<Download> downloads = new List<Download>();
 
             // If the parameter is not a List<Guid>, this cast throws; a null value causes a
-            // NullReferenceException further down, and that one is swallowed below.
+            // NullReferenceException further down, and that one is logged by ExecuteTask as well.
             List<Guid> messageIdList = (List<Guid>)context.Parameters["MessageId"];
 
             try
@@ -113,6 +113,8 @@ namespace Torritix.D3.WinSvc.Plugins.DownloadPlugin
             }
             catch (Exception)
             {
+                // Left to ExecuteTask, which logs it as DWNLDPGN-391.
+                throw;
             }
 
             return result;
