@@ -317,7 +317,16 @@ namespace Torritix.D3.WinSvc.Plugins.DownloadPlugin
                 job.NotificationFlags = NotificationFlags.NotificationDisabled;
 
                 //string url, string localFileName
-                job.AddFile(url, fileName);
+                try
+                {
+                    job.AddFile(url, fileName);
+                }
+                catch (Exception)
+                {
+                    // A job without its file would stay in BITS, suspended, under this name.
+                    job.Cancel();
+                    throw;
+                }
 
                 job.Priority = JobPriority.Foreground;
 
@@ -385,13 +394,14 @@ namespace Torritix.D3.WinSvc.Plugins.DownloadPlugin
                     }
                     else
                     {
-                        // Covers Transferred, Error, Cancelled and any other state. Transferred
-                        // jobs are completed here and the file's hash and signature are checked.
-                        await UpdateBitsJob(displayName, job, d).ConfigureAwait(false);
+                        // Covers Transferred, Error, Cancelled and any other state. The error is
+                        // read first, since a job in error is cancelled below. Transferred jobs are
+                        // completed here and the file's hash and signature are checked.
                         if (job.Error != null)
                         {
                             result.ErrorMessages = new List<string> { job.Error.Description };
                         }
+                        await UpdateBitsJob(displayName, job, d).ConfigureAwait(false);
                         break;
                     }
 
@@ -518,11 +528,7 @@ namespace Torritix.D3.WinSvc.Plugins.DownloadPlugin
             }
             else if (job.State == JobState.Error || job.State == JobState.Cancelled)
             {
-                UpdateBitsJob(displayName, job);
-
-                d.Status = DownloadStatus.Failed;
-                await Repository.UpdateAsync(d).ConfigureAwait(false);
-
+                // The error is read before the job is cancelled, after which BITS no longer has it.
                 if (job.Error != null)
                 {
                     Logger.Info(new LogMessage
@@ -531,6 +537,11 @@ namespace Torritix.D3.WinSvc.Plugins.DownloadPlugin
                         MethodBase = MethodBase.GetCurrentMethod()
                     });
                 }             
+
+                UpdateBitsJob(displayName, job);
+
+                d.Status = DownloadStatus.Failed;
+                await Repository.UpdateAsync(d).ConfigureAwait(false);
             }
             else if (job.State == JobState.Suspended || job.State == JobState.TransientError)
             {
