@@ -2,6 +2,7 @@ using System;
 using System.ComponentModel.Composition;
 using System.Linq;
 using System.Reflection;
+using System.Threading;
 using System.Threading.Tasks;
 using Torritix.CDA.DigitalFulfillment.Contracts;
 using Torritix.CDA.Entitlement.Contracts.Enums;
@@ -28,12 +29,11 @@ namespace Torritix.D3.WinSvc.Plugins.CirrusPlugin
     {
         //Ensure that a Cirrus Polling lcoation in the GUI does not cause an n+1 race condition
 
-        private static bool pollingInProgress = false;
+        private static int pollingInProgress = 0;
         /// <summary>
-        /// Static and set by each constructor, so the most recently built manager decides the
-        /// download id for any poll still in progress.
+        /// Set by the constructor; each manager polls for its own download id.
         /// </summary>
-        private static string _downloadId = "";
+        private readonly string _downloadId = "";
 
         [Import(AllowRecomposition = true)]
         private IPlatinumEventSender _platinumEventSender;
@@ -72,14 +72,13 @@ namespace Torritix.D3.WinSvc.Plugins.CirrusPlugin
         {
             var result = new RulesetResult() { Outcome = Outcome.Inconclusive };
 
-            // The check and the set below are not atomic, so two callers arriving at the same
-            // moment can both get past it.
-            if (pollingInProgress)
+            // Checked and set in one step, so of two callers arriving at the same moment only one
+            // gets past it.
+            if (Interlocked.Exchange(ref pollingInProgress, 1) == 1)
                 return result;
 
             try
             {
-                pollingInProgress = true;
                 Logger.Info(new LogMessage()
                 {
                     Message = "Cirrus Plugin Starting PollForSoftware", 
@@ -114,7 +113,7 @@ namespace Torritix.D3.WinSvc.Plugins.CirrusPlugin
             }
             // Reached on success and after a caught exception alike, so a failed poll never leaves
             // the guard set.
-            pollingInProgress = false;
+            pollingInProgress = 0;
             return result;
         }
 
