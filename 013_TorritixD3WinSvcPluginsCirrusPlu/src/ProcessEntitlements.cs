@@ -60,12 +60,11 @@ namespace Torritix.D3.WinSvc.Plugins.CirrusPlugin
                     MethodBase = MethodInfo.GetCurrentMethod()
                 });
 
-                // The newest rows by Id supply the version and device ID for telemetry. Last
-                // throws on an empty table, and that exception leaves this catch block and reaches
-                // the caller.
-                Application application = repository.Select<Application>().OrderBy(x => x.Id).Last();
-                Guid? systemId = repository.Select<ClientConfiguration>().OrderBy(x => x.Id).Last().DeviceIdentifier;
-                string version = application.Version;
+                // The newest rows by Id supply the version and device ID for telemetry; an empty
+                // table leaves them null.
+                Application application = repository.Select<Application>().OrderBy(x => x.Id).LastOrDefault();
+                Guid? systemId = repository.Select<ClientConfiguration>().OrderBy(x => x.Id).LastOrDefault()?.DeviceIdentifier;
+                string version = application?.Version;
 
                 var pluginContext = new PluginContext
                 {
@@ -110,11 +109,11 @@ namespace Torritix.D3.WinSvc.Plugins.CirrusPlugin
                     foreach (EntitlementDTO entitlement in entitlements)
                     {
                         // FirstOrDefault returns null when no client application has this
-                        // MessageId, and reading LocalLocation then throws; that lands in the
-                        // outer catch and the method returns an empty list. LocalLocation is read
-                        // as an entitlement ID, so only the entitlement it names is requested.
+                        // MessageId; no entitlement is then requested, and the pending downloads
+                        // are still fetched below. LocalLocation is read as an entitlement ID, so
+                        // only the entitlement it names is requested.
                         if (Convert.ToInt32(clientApps.FirstOrDefault(ca => ca.MessageId.ToString() == downloadId)
-                                .LocalLocation) == entitlement.ID)
+                                ?.LocalLocation) == entitlement.ID)
                         {
                             try {
                                 if (connection != null)
@@ -167,7 +166,7 @@ namespace Torritix.D3.WinSvc.Plugins.CirrusPlugin
 
                             if(pendingDownload == null)
                             {
-                                var download = clientApps?.FirstOrDefault(ca => ca.MessageId.ToString() == downloadId);
+                                var download = clientApps?.FirstOrDefault(ca => ca.LocalLocation == entitlement.ID.ToString());
 
                                 if (download == null)
                                 {
@@ -193,13 +192,13 @@ namespace Torritix.D3.WinSvc.Plugins.CirrusPlugin
                             }
 
                             // Re-fetches the whole pending list after the extra requests, filtered
-                            // the same way, and appends it. Downloads already held can appear
-                            // twice, and nothing is added when pendingDownloads is null.
+                            // the same way, and appends the downloads not already held; nothing is
+                            // added when pendingDownloads is null.
                             var additionalDowloads = connection?.GetPendingDownloads();
 
                             additionalDowloads = additionalDowloads?.Where(dd => DigitalDownloadExtension.Validate(dd, entitlements)).ToList();
 
-                            pendingDownloads?.AddRange(additionalDowloads);
+                            pendingDownloads?.AddRange(additionalDowloads.Where(dd => pendingDownloads.All(pd => pd.DigitalDownloadID != dd.DigitalDownloadID)).ToList());
                         }
                     }
                 }
@@ -220,9 +219,9 @@ namespace Torritix.D3.WinSvc.Plugins.CirrusPlugin
                     MethodBase = MethodInfo.GetCurrentMethod()
                 });
 
-                Application application = repository.Select<Application>().OrderBy(x => x.Id).Last();
-                Guid? systemId = repository.Select<ClientConfiguration>().OrderBy(x => x.Id).Last().DeviceIdentifier;
-                string version = application.Version;
+                Application application = repository.Select<Application>().OrderBy(x => x.Id).LastOrDefault();
+                Guid? systemId = repository.Select<ClientConfiguration>().OrderBy(x => x.Id).LastOrDefault()?.DeviceIdentifier;
+                string version = application?.Version;
 
                 var pluginContext = new PluginContext
                 {
@@ -251,8 +250,8 @@ namespace Torritix.D3.WinSvc.Plugins.CirrusPlugin
 
         /// <summary>
         /// Returns the subset of pending downloads already installed. Executables are judged by the
-        /// entitlement's DownloadStatus, everything else by the registry. Any exception, including
-        /// an entitlement that is not found, is logged and the items collected so far are returned.
+        /// entitlement's DownloadStatus (none found: not installed), everything else by the
+        /// registry. Any exception is logged and the items collected so far are returned.
         /// </summary>
         public static List<DigitalDownload> CheckForInstalledSoftware(List<EntitlementDTO> entitlements, List<DigitalDownload> pendingDownloads)
         {
@@ -273,7 +272,7 @@ namespace Torritix.D3.WinSvc.Plugins.CirrusPlugin
                     {
                         var entitlement = EntitlementDTOUtils.FindEntitlementByPackageId(entitlements, download.PackageID);
 
-                        if(entitlement.DownloadStatus == EnumDownloadStatus.Installed)
+                        if(entitlement?.DownloadStatus == EnumDownloadStatus.Installed)
                         {
                             downloadsToSave.Add(download);
                         }
