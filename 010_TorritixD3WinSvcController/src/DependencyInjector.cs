@@ -186,8 +186,9 @@ namespace Torritix.D3.WinSvc.Controller
                     }
                 }
             }
-            catch (Exception)
+            catch (Exception exception)
             {
+                EventLogHelper.WriteEvent("Torritix Digital Delivery : " + exception);
             }
         }
 
