@@ -16,8 +16,11 @@ namespace Torritix.D3.Tests
         public async Task MetadataManager_GathersThisMachinesMetadataAndSavesIt()
         {
             var repository = new ClientDataSQLiteRepository("MetadataTests" + Guid.NewGuid().ToString("N"));
+            var uiCulture = CultureInfo.CurrentUICulture;
             try
             {
+                // A display language of another country than the location (the kernel32 stand-in's, 244).
+                CultureInfo.CurrentUICulture = new CultureInfo("de-DE");
                 repository.CreateDatabaseIfNotExist();
                 repository.InitializeDatabaseTables();
                 repository.Insert(new Application { Name = "Torritix Digital Delivery", Version = "1.0.0.0", InstallDate = DateTime.Now });
@@ -32,7 +35,7 @@ namespace Torritix.D3.Tests
                 Assert.Equal("XPS 13 9310", values[MetadataKeys.MetadataPlatformName]);
                 Assert.Equal("XPS", values[MetadataKeys.MetadataLineOfBusiness]);
                 Assert.Equal("Microsoft Windows 11 Home", values[MetadataKeys.MetadataOsName]);
-                Assert.Equal(new RegionInfo(CultureInfo.CurrentUICulture.Name).GeoId.ToString(), values[MetadataKeys.MetadataGeoId]);
+                Assert.Equal("244", values[MetadataKeys.MetadataGeoId]);
                 Assert.Equal("1.0.0.0", values[MetadataKeys.MetadataClientVersion]);
                 Assert.True(Guid.TryParse(values[MetadataKeys.MetadataUuid], out _));
                 Assert.True(DateTime.TryParse(values[MetadataKeys.MetadataOobeDate], CultureInfo.InvariantCulture, DateTimeStyles.None, out _));
@@ -50,6 +53,7 @@ namespace Torritix.D3.Tests
             }
             finally
             {
+                CultureInfo.CurrentUICulture = uiCulture;
                 await repository.DeleteDatabase();
             }
         }

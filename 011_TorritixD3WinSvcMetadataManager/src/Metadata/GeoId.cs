@@ -1,4 +1,4 @@
-using System.Globalization;
+using System.Runtime.InteropServices;
 using System.Threading.Tasks;
 
 using Torritix.D3.Core.Logging;
@@ -10,6 +10,11 @@ namespace Torritix.D3.WinSvc.MetadataManager.Metadata
     /// </summary>
     public class GeoId : MetadataBase
     {
+        [DllImport("kernel32.dll")]
+        private static extern int GetUserGeoID(int geoClass);
+
+        private const int GEOCLASS_NATION = 16;
+
         /// <summary>
         /// Constructor
         /// </summary>
@@ -22,14 +27,12 @@ namespace Torritix.D3.WinSvc.MetadataManager.Metadata
         }
 
         /// <summary>
-        /// Gets the GEO ID value from RegionInfo.
+        /// Gets the GEO ID value from the user's location setting.
         /// </summary>
         /// <returns>Numeric Geo id as a string</returns>
         protected override Task<string> GetNewValue()
         {
-            // RegionInfo throws on a neutral or invariant UI culture name, and nothing here
-            // catches it, so the exception reaches the base class.
-            return Task.FromResult(new RegionInfo(CultureInfo.CurrentUICulture.Name).GeoId.ToString());
+            return Task.FromResult(GetUserGeoID(GEOCLASS_NATION).ToString());
         }
     }
 }
