@@ -250,6 +250,30 @@ namespace Torritix.D3.Tests
             Assert.False(Directory.Exists(Path.GetDirectoryName(Row(id).LocalLocation)));
         }
 
+        [Fact]
+        public void Install_OfAnMsiPackage_Interactively_GivesMsiexecThePackageFile()
+        {
+            var package = Path.Combine(_data, "downloads", "Tool.msi");
+            File.WriteAllText(package, "a tool package");
+            var id = Guid.NewGuid();
+            _repository.Insert(new ClientApplication
+            {
+                Name = "Tool", MessageId = id, InstallerName = "Tool.msi", IsSilentInstall = false, SilentCommandArgs = string.Empty,
+                InteractiveCommandArgs = "/passive", CustomScript = string.Empty, RegistryKey = string.Empty, ApplicationStatus = ClientApplicationStatus.Available
+            });
+            _loader.SyncExecute(Plugins.DownloadPluginName, Plugins.DownloadPluginTaskName, DownloadContext(id, _server.BaseUrl + "downloads/Tool.msi", "Tool.msi", Sha256(package)));
+            var folder = Path.GetDirectoryName(Row(id).LocalLocation);
+
+            new HsaServerCommunicationProvider(null, null, new Win32Logging()).InitiateInstallProcess(_repository, _loader,
+                new HsaCommunicationMessage { InstallMessage = new InstallMessage { InstallCommand = InstallCommand.Install, MessageId = id } });
+
+            // The interactive install writes the installer's command line to install.cmd and starts
+            // it as the user; msiexec is not here, so the install goes no further.
+            var batch = Path.Combine(folder, "install.cmd");
+            WaitFor(() => File.Exists(batch) && new FileInfo(batch).Length > 0);
+            Assert.Equal("C:\\Windows\\System32\\msiexec.exe /i \"" + Path.Combine(folder, "Tool.msi") + "\" /passive", File.ReadAllText(batch).Trim());
+        }
+
         private sealed class RecordingPlatinumEventSender : IPlatinumEventSender
         {
             private readonly ConcurrentQueue<string> _events;

@@ -332,7 +332,7 @@ namespace Torritix.D3.WinSvc.Plugins.InstallPlugin
             if(fileNameExtension == ".msi")
             {
                 fileName = "C:\\Windows\\System32\\msiexec.exe";
-                string installerPath = install.LocalLocation.Contains(" ") ? "\"" + install.LocalLocation + "\"" : install.LocalLocation;
+                string installerPath = Path.Combine(install.LocalLocation, install.InstallerName);
                 arguments = "/i \"" + installerPath + "\" " + install.InteractiveCommandArgs;
             }
 
