@@ -264,19 +264,25 @@ namespace Torritix.D3.Tests
                 {
                     PrepareMachine();
                     DeleteIcons();
-                    using (var server = new StandInServer(Port, data, log))
+                    using (var server = new StandInServer(Port, data, TextWriter.Synchronized(log)))
                     {
                         server.Start();
                         var loader = CreateLoader(repository, logger);
                         var started = DateTime.UtcNow;
 
                         // The request is made (201) and read back a second later: not complete (417).
-                        Assert.Equal(Outcome.Fail, RunGuidanceTask(loader).Outcome);
+                        // A run in that second finds the poll in progress and does not poll.
+                        var first = Task.Run(() => RunGuidanceTask(loader));
+                        for (var i = 0; i < 200 && !log.ToString().Contains("created (201)"); i++)
+                            await Task.Delay(50);
+                        var skipped = RunGuidanceTask(loader);
+                        Assert.Equal(Outcome.Fail, (await first).Outcome);
                         Assert.Contains($"get-requested-guidance for {serviceTag}: not complete (417)", log.ToString());
                         Assert.Empty(await repository.SelectAsync<ClientApplication>());
                         Assert.Empty(await repository.SelectAsync<Message>());
                         Assert.Empty(await repository.SelectAsync<Notification>());
                         Assert.Equal(0, registry.GetSetting(Constants.RegistrySettings.SWAGuidanceCheckComplete, 0));
+                        Assert.Equal(Outcome.PluginDidntRun, skipped.Outcome);
 
                         // The check was not marked done, so the next run asks again: the request
                         // exists (409, taken as done) and its guidance is now there.

@@ -72,10 +72,11 @@ namespace Torritix.D3.WinSvc.Plugins.SAPlugin
         public async Task<RulesetResult> PollForGuidance()
         {
             RulesetResult result = new RulesetResult() { Outcome = Outcome.Pass };
-            // If another poll is already running, this returns Pass at once without doing any
-            // work. A caller cannot tell a skipped poll from a completed one.
+            // If another poll is already running, this returns PluginDidntRun at once without
+            // doing any work.
             if (_pollingInProgress)
             {
+                result.Outcome = Outcome.PluginDidntRun;
                 return Task.FromResult(result).Result;
             }
             try

@@ -230,10 +230,12 @@ namespace Torritix.D3.WinSvc.Plugins.SAPlugin
                         _guidanceAPI, _repositoryUpdate, _registryHelper, _platinumEventSender, _ngaPluginNotification, _serverValidator)
                     {ServiceTag = serviceTag, Locale = locale};
                     result = await guidanceManager.PollForGuidance();
-                    // This runs even when PollForGuidance returned early because another poll was
-                    // in progress, so the check can be marked complete without guidance being
-                    // fetched.
-                    _registryHelper.SaveSetting(RegistrySettings.SWAGuidanceCheckComplete, 1);
+                    // A poll skipped because another was in progress fetched nothing, so the check
+                    // is not marked complete then.
+                    if (result.Outcome == Outcome.Pass)
+                    {
+                        _registryHelper.SaveSetting(RegistrySettings.SWAGuidanceCheckComplete, 1);
+                    }
 
                     // If forceEntitlementCheck set at first, delete it now
                     if (_registryHelper.GetSetting(RegistrySettings.SWAForceEntitlementCheck, 0) == 1)
