@@ -42,7 +42,8 @@ namespace Torritix.D3.WinSvc.Plugins.SAPlugin.GuidanceAPI
         private readonly IServerValidator _serverValidator;
 
         /// <summary>
-        /// This client, built with the proxy-aware handler, is used only by RequestGuidance.
+        /// This client, built with the proxy-aware handler, is used by RequestGuidance and
+        /// GetRequestedGuidance.
         /// </summary>
         private readonly HttpClient _client;
         private readonly HttpClientHandler _clientHandler;
@@ -177,9 +178,6 @@ namespace Torritix.D3.WinSvc.Plugins.SAPlugin.GuidanceAPI
         {    
             var url = BaseURL + "servicetag/" + serviceTag + "/get-requested-guidance";
             var responseContent = string.Empty;
-            // A new HttpClient is created for each call, so the proxy handler chosen in the
-            // constructor is not applied here.
-            var client = new HttpClient();
 
             var request = new HttpRequestMessage
             {
@@ -196,7 +194,7 @@ namespace Torritix.D3.WinSvc.Plugins.SAPlugin.GuidanceAPI
                 throw new WebException("Failed Certificate Validation", WebExceptionStatus.SecureChannelFailure);
             }
 
-            using (var response = await client.SendAsync(request))
+            using (var response = await _client.SendAsync(request))
             {
                 // The body is read before the status switch, so it is available to every case that
                 // returns.
