@@ -2,6 +2,7 @@ using System;
 using System.Collections.Generic;
 using System.Linq;
 using System.Reflection;
+using System.Threading;
 using System.Threading.Tasks;
 using Torritix.D3.Core;
 using Torritix.D3.Core.Common;
@@ -38,7 +39,7 @@ namespace Torritix.D3.WinSvc.Plugins.SAPlugin
         /// <summary>
         /// Flag to protect the poll for guidance routine from stepping on itself.
         /// </summary>
-        private static bool _pollingInProgress;
+        private static int _pollingInProgress;
 
         public string ServiceTag { get; set; }
         public string Locale { get; set; }
@@ -74,14 +75,13 @@ namespace Torritix.D3.WinSvc.Plugins.SAPlugin
             RulesetResult result = new RulesetResult() { Outcome = Outcome.Pass };
             // If another poll is already running, this returns PluginDidntRun at once without
             // doing any work.
-            if (_pollingInProgress)
+            if (Interlocked.Exchange(ref _pollingInProgress, 1) == 1)
             {
                 result.Outcome = Outcome.PluginDidntRun;
                 return Task.FromResult(result).Result;
             }
             try
             {
-                _pollingInProgress = true;
                 _logger.Info(new LogMessage { Message = "SA Plugin Starting PollForGuidance", MethodBase = MethodBase.GetCurrentMethod() });
                 await GetGuidanceAndUpdateRepository();
             }
@@ -95,7 +95,7 @@ namespace Torritix.D3.WinSvc.Plugins.SAPlugin
             finally
             {
                 // Cleared in finally, so a failed poll does not block every later poll.
-                _pollingInProgress = false;
+                _pollingInProgress = 0;
             }
             return Task.FromResult(result).Result;
         }
