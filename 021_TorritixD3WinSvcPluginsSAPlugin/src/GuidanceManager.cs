@@ -144,8 +144,8 @@ namespace Torritix.D3.WinSvc.Plugins.SAPlugin
                     ex.Message.StartsWith("Conflict"))
                 {
                     success = true; // Next line will still try to get guidance, which exists already due to previous step
-                    // This id goes into the log, and the telemetry event below gets a different
-                    // new Guid. The two records therefore cannot be matched by tracking code.
+                    // This id goes into the log and into the telemetry event below, so the two
+                    // records can be matched by tracking code.
                     string errorTrackingCode = Guid.NewGuid().ToString();
                     _logger.Debug(new LogMessage()
                     {
@@ -160,7 +160,7 @@ namespace Torritix.D3.WinSvc.Plugins.SAPlugin
                     {
                         Parameters = new Dictionary<string, object>()
                         {
-                            {"EventTrackingCode", Guid.NewGuid().ToString()},
+                            {"EventTrackingCode", errorTrackingCode},
                             {"ErrCode", "GDNPGN-106"},
                             {"ExceptionList", ex.GetInnerExceptionMessages().ToList()},
                             {"Message", "SAPlugin PollForGuidance: Conflict - Guidance Request Already Exists for this ServiceTag"},
@@ -185,7 +185,7 @@ namespace Torritix.D3.WinSvc.Plugins.SAPlugin
                     {
                         Parameters = new Dictionary<string, object>()
                         {
-                            {"EventTrackingCode", Guid.NewGuid().ToString()},
+                            {"EventTrackingCode", errorTrackingCode},
                             {"ErrCode", "GDNPGN-111"},
                             {"ExceptionList", ex.GetInnerExceptionMessages().ToList()},
                             {"Message", "SAPlugin PollForGuidance: Error requesting Guidance from web service"},
@@ -214,7 +214,7 @@ namespace Torritix.D3.WinSvc.Plugins.SAPlugin
                 {
                     Parameters = new Dictionary<string, object>()
                     {
-                        {"EventTrackingCode", Guid.NewGuid().ToString()},
+                        {"EventTrackingCode", errorTrackingCode},
                         {"ErrCode", "GDNPGN-101"},
                         {"ExceptionList", ex.GetInnerExceptionMessages().ToList()},
                         {"Message", "SAPlugin PollForGuidance: Error requesting Guidance from web service"},
@@ -272,7 +272,7 @@ namespace Torritix.D3.WinSvc.Plugins.SAPlugin
                     {
                         Parameters = new Dictionary<string, object>()
                         {
-                            {"EventTrackingCode", Guid.NewGuid().ToString()},
+                            {"EventTrackingCode", errorTrackingCode},
                             {"ErrCode", "GDNPGN-107"},
                             {"ExceptionList", ex.GetInnerExceptionMessages().ToList()},
                             {"Message", "SAPlugin PollForGuidance: Error getting requested Guidance from web service"},
@@ -298,7 +298,7 @@ namespace Torritix.D3.WinSvc.Plugins.SAPlugin
                     {
                         Parameters = new Dictionary<string, object>()
                         {
-                            {"EventTrackingCode", Guid.NewGuid().ToString()},
+                            {"EventTrackingCode", errorTrackingCode},
                             {"ErrCode", "GDNPGN-102"},
                             {"ExceptionList", ex.GetInnerExceptionMessages().ToList()},
                             {"Message", "SAPlugin PollForGuidance: Error getting requested Guidance from web service"},
