@@ -12,6 +12,7 @@ using System.Collections.Generic;
 using System.Threading.Tasks;
 using System;
 using Torritix.D3.Core.Common;
+using Torritix.D3.Core.Extensions;
 using Torritix.D3.Core.Models;
 using System.Linq;
 using System.Reflection;
@@ -50,9 +51,8 @@ namespace Torritix.D3.WinSvc.Plugins.NotificationPlugin
             {
                 Outcome = Outcome.Passed
             };
-            // The outcome returned by ArchiveNotifications is ignored, and the result built above
-            // is returned unchanged.
-            await ArchiveNotifications();
+            // The outcome of ArchiveNotifications is returned.
+            result = await ArchiveNotifications();
             return result;
         }
 
@@ -78,8 +78,10 @@ namespace Torritix.D3.WinSvc.Plugins.NotificationPlugin
                     await Repository.UpdateAsync(notification).ConfigureAwait(false);
                 }
             }
-            catch (Exception)
+            catch (Exception e)
             {
+                result.Outcome = Outcome.Failed;
+                Logger.Error(new LogMessage { Message = "Notification Plugin ArchiveNotifications failed", ExceptionList = e.GetInnerExceptionMessages().ToList(), MethodBase = MethodBase.GetCurrentMethod() });
             }
             return result;
         }
