@@ -122,7 +122,9 @@ namespace Torritix.D3.WinSvc.Plugins.InstallPlugin
                 await Repository.UpdateAsync<Install>(installRequest).ConfigureAwait(false);
                 // The callback adds exception details to this request's context only. The same
                 // context object then carries them into the InstallationFailed event sent
-                // afterwards.
+                // afterwards. The shared result's error messages are cleared, so they are this
+                // request's only.
+                result.ErrorMessages = new List<string>();
                 var installResult = await InstallManager.StartInstall(installRequest, result, (exception, errorCode) =>
                 {
                     UpdateEventData(context, exception, errorCode);
@@ -307,8 +309,8 @@ namespace Torritix.D3.WinSvc.Plugins.InstallPlugin
                 }
                 if (!context.Parameters.ContainsKey("Message"))
                 {
-                    // result is shared across all requests in the loop. Its first error message
-                    // may therefore belong to an earlier request.
+                    // result is shared across all requests in the loop; its error messages are
+                    // cleared before each request's install, so they belong to this request.
                     context.Parameters.Add("Message", result?.ErrorMessages.FirstOrDefault());
                 }
                 SendEventTelemetryPlugin("InstallationFailed", context);
