@@ -274,6 +274,23 @@ namespace Torritix.D3.Tests
             Assert.Equal("C:\\Windows\\System32\\msiexec.exe /i \"" + Path.Combine(folder, "Tool.msi") + "\" /passive", File.ReadAllText(batch).Trim());
         }
 
+        [Fact]
+        public void InstallRun_OfARequestWithoutItsClientApplication_GoesOnToTheNextRequest()
+        {
+            // Two queued requests whose files are missing; the first has no client application.
+            var orphan = Guid.NewGuid();
+            var listed = Guid.NewGuid();
+            foreach (var id in new[] { orphan, listed })
+            {
+                _repository.Insert(new Install { MessageId = id.ToString(), Name = "Tool", LocalLocation = Path.Combine(_target, id.ToString()), DownloadFileName = "Tool.exe", InstallerName = "Tool.exe", Status = InstallStatus.Pending, CreateDate = DateTime.UtcNow });
+            }
+            _repository.Insert(new ClientApplication { Name = "Tool", MessageId = listed, ApplicationStatus = ClientApplicationStatus.Available });
+
+            _loader.SyncExecute(Plugins.InstallPluginName, Plugins.InstallPluginTaskName);
+
+            Assert.Equal(ClientApplicationStatus.InstallFailed, _repository.Select<ClientApplication>().Single(a => a.MessageId == listed).ApplicationStatus);
+        }
+
         private sealed class RecordingPlatinumEventSender : IPlatinumEventSender
         {
             private readonly ConcurrentQueue<string> _events;
