@@ -291,6 +291,25 @@ namespace Torritix.D3.Tests
             Assert.Equal(ClientApplicationStatus.InstallFailed, _repository.Select<ClientApplication>().Single(a => a.MessageId == listed).ApplicationStatus);
         }
 
+        [Fact]
+        public void InstallRun_OfAnInstallerThatFails_IsReportedFailed()
+        {
+            var id = Guid.NewGuid();
+            var folder = Path.Combine(_target, id.ToString());
+            Directory.CreateDirectory(folder);
+            var compiled = new CSharpCodeProvider().CompileAssemblyFromSource(new CompilerParameters { GenerateExecutable = true, OutputAssembly = Path.Combine(folder, "Setup.exe") },
+                "class Setup { static int Main() { return 1603; } }");
+            Assert.Empty(compiled.Errors);
+            _repository.Insert(new Install
+            {
+                MessageId = id.ToString(), Name = "Setup", LocalLocation = folder, DownloadFileName = "Setup.exe", InstallerName = "Setup.exe", IsSilentInstall = true,
+                SilentCommandArgs = string.Empty, InteractiveCommandArgs = string.Empty, CustomScript = string.Empty, Status = InstallStatus.Pending, CreateDate = DateTime.UtcNow
+            });
+
+            Assert.Equal(Outcome.Failed, _loader.SyncExecute(Plugins.InstallPluginName, Plugins.InstallPluginTaskName).Outcome);
+            Assert.Equal(InstallStatus.InstallFailed, _repository.Select<Install>().Single(i => i.MessageId == id.ToString()).Status);
+        }
+
         private sealed class RecordingPlatinumEventSender : IPlatinumEventSender
         {
             private readonly ConcurrentQueue<string> _events;
