@@ -250,6 +250,66 @@ namespace Torritix.D3.Tests
             Assert.False(Directory.Exists(Path.GetDirectoryName(Row(id).LocalLocation)));
         }
 
+        [Fact]
+        public void Install_OfAnMsiPackage_Interactively_GivesMsiexecThePackageFile()
+        {
+            var package = Path.Combine(_data, "downloads", "Tool.msi");
+            File.WriteAllText(package, "a tool package");
+            var id = Guid.NewGuid();
+            _repository.Insert(new ClientApplication
+            {
+                Name = "Tool", MessageId = id, InstallerName = "Tool.msi", IsSilentInstall = false, SilentCommandArgs = string.Empty,
+                InteractiveCommandArgs = "/passive", CustomScript = string.Empty, RegistryKey = string.Empty, ApplicationStatus = ClientApplicationStatus.Available
+            });
+            _loader.SyncExecute(Plugins.DownloadPluginName, Plugins.DownloadPluginTaskName, DownloadContext(id, _server.BaseUrl + "downloads/Tool.msi", "Tool.msi", Sha256(package)));
+            var folder = Path.GetDirectoryName(Row(id).LocalLocation);
+
+            new HsaServerCommunicationProvider(null, null, new Win32Logging()).InitiateInstallProcess(_repository, _loader,
+                new HsaCommunicationMessage { InstallMessage = new InstallMessage { InstallCommand = InstallCommand.Install, MessageId = id } });
+
+            // The interactive install writes the installer's command line to install.cmd and starts
+            // it as the user; msiexec is not here, so the install goes no further.
+            var batch = Path.Combine(folder, "install.cmd");
+            WaitFor(() => File.Exists(batch) && new FileInfo(batch).Length > 0);
+            Assert.Equal("C:\\Windows\\System32\\msiexec.exe /i \"" + Path.Combine(folder, "Tool.msi") + "\" /passive", File.ReadAllText(batch).Trim());
+        }
+
+        [Fact]
+        public void InstallRun_OfARequestWithoutItsClientApplication_GoesOnToTheNextRequest()
+        {
+            // Two queued requests whose files are missing; the first has no client application.
+            var orphan = Guid.NewGuid();
+            var listed = Guid.NewGuid();
+            foreach (var id in new[] { orphan, listed })
+            {
+                _repository.Insert(new Install { MessageId = id.ToString(), Name = "Tool", LocalLocation = Path.Combine(_target, id.ToString()), DownloadFileName = "Tool.exe", InstallerName = "Tool.exe", Status = InstallStatus.Pending, CreateDate = DateTime.UtcNow });
+            }
+            _repository.Insert(new ClientApplication { Name = "Tool", MessageId = listed, ApplicationStatus = ClientApplicationStatus.Available });
+
+            _loader.SyncExecute(Plugins.InstallPluginName, Plugins.InstallPluginTaskName);
+
+            Assert.Equal(ClientApplicationStatus.InstallFailed, _repository.Select<ClientApplication>().Single(a => a.MessageId == listed).ApplicationStatus);
+        }
+
+        [Fact]
+        public void InstallRun_OfAnInstallerThatFails_IsReportedFailed()
+        {
+            var id = Guid.NewGuid();
+            var folder = Path.Combine(_target, id.ToString());
+            Directory.CreateDirectory(folder);
+            var compiled = new CSharpCodeProvider().CompileAssemblyFromSource(new CompilerParameters { GenerateExecutable = true, OutputAssembly = Path.Combine(folder, "Setup.exe") },
+                "class Setup { static int Main() { return 1603; } }");
+            Assert.Empty(compiled.Errors);
+            _repository.Insert(new Install
+            {
+                MessageId = id.ToString(), Name = "Setup", LocalLocation = folder, DownloadFileName = "Setup.exe", InstallerName = "Setup.exe", IsSilentInstall = true,
+                SilentCommandArgs = string.Empty, InteractiveCommandArgs = string.Empty, CustomScript = string.Empty, Status = InstallStatus.Pending, CreateDate = DateTime.UtcNow
+            });
+
+            Assert.Equal(Outcome.Failed, _loader.SyncExecute(Plugins.InstallPluginName, Plugins.InstallPluginTaskName).Outcome);
+            Assert.Equal(InstallStatus.InstallFailed, _repository.Select<Install>().Single(i => i.MessageId == id.ToString()).Status);
+        }
+
         private sealed class RecordingPlatinumEventSender : IPlatinumEventSender
         {
             private readonly ConcurrentQueue<string> _events;

@@ -2,6 +2,7 @@ using System;
 using System.Collections.Generic;
 using System.Linq;
 using System.Reflection;
+using System.Threading;
 using System.Threading.Tasks;
 using Torritix.D3.Core;
 using Torritix.D3.Core.Common;
@@ -38,7 +39,7 @@ namespace Torritix.D3.WinSvc.Plugins.SAPlugin
         /// <summary>
         /// Flag to protect the poll for guidance routine from stepping on itself.
         /// </summary>
-        private static bool _pollingInProgress;
+        private static int _pollingInProgress;
 
         public string ServiceTag { get; set; }
         public string Locale { get; set; }
@@ -72,15 +73,15 @@ namespace Torritix.D3.WinSvc.Plugins.SAPlugin
         public async Task<RulesetResult> PollForGuidance()
         {
             RulesetResult result = new RulesetResult() { Outcome = Outcome.Pass };
-            // If another poll is already running, this returns Pass at once without doing any
-            // work. A caller cannot tell a skipped poll from a completed one.
-            if (_pollingInProgress)
+            // If another poll is already running, this returns PluginDidntRun at once without
+            // doing any work.
+            if (Interlocked.Exchange(ref _pollingInProgress, 1) == 1)
             {
+                result.Outcome = Outcome.PluginDidntRun;
                 return Task.FromResult(result).Result;
             }
             try
             {
-                _pollingInProgress = true;
                 _logger.Info(new LogMessage { Message = "SA Plugin Starting PollForGuidance", MethodBase = MethodBase.GetCurrentMethod() });
                 await GetGuidanceAndUpdateRepository();
             }
@@ -94,7 +95,7 @@ namespace Torritix.D3.WinSvc.Plugins.SAPlugin
             finally
             {
                 // Cleared in finally, so a failed poll does not block every later poll.
-                _pollingInProgress = false;
+                _pollingInProgress = 0;
             }
             return Task.FromResult(result).Result;
         }
@@ -143,8 +144,8 @@ namespace Torritix.D3.WinSvc.Plugins.SAPlugin
                     ex.Message.StartsWith("Conflict"))
                 {
                     success = true; // Next line will still try to get guidance, which exists already due to previous step
-                    // This id goes into the log, and the telemetry event below gets a different
-                    // new Guid. The two records therefore cannot be matched by tracking code.
+                    // This id goes into the log and into the telemetry event below, so the two
+                    // records can be matched by tracking code.
                     string errorTrackingCode = Guid.NewGuid().ToString();
                     _logger.Debug(new LogMessage()
                     {
@@ -159,7 +160,7 @@ namespace Torritix.D3.WinSvc.Plugins.SAPlugin
                     {
                         Parameters = new Dictionary<string, object>()
                         {
-                            {"EventTrackingCode", Guid.NewGuid().ToString()},
+                            {"EventTrackingCode", errorTrackingCode},
                             {"ErrCode", "GDNPGN-106"},
                             {"ExceptionList", ex.GetInnerExceptionMessages().ToList()},
                             {"Message", "SAPlugin PollForGuidance: Conflict - Guidance Request Already Exists for this ServiceTag"},
@@ -184,7 +185,7 @@ namespace Torritix.D3.WinSvc.Plugins.SAPlugin
                     {
                         Parameters = new Dictionary<string, object>()
                         {
-                            {"EventTrackingCode", Guid.NewGuid().ToString()},
+                            {"EventTrackingCode", errorTrackingCode},
                             {"ErrCode", "GDNPGN-111"},
                             {"ExceptionList", ex.GetInnerExceptionMessages().ToList()},
                             {"Message", "SAPlugin PollForGuidance: Error requesting Guidance from web service"},
@@ -213,7 +214,7 @@ namespace Torritix.D3.WinSvc.Plugins.SAPlugin
                 {
                     Parameters = new Dictionary<string, object>()
                     {
-                        {"EventTrackingCode", Guid.NewGuid().ToString()},
+                        {"EventTrackingCode", errorTrackingCode},
                         {"ErrCode", "GDNPGN-101"},
                         {"ExceptionList", ex.GetInnerExceptionMessages().ToList()},
                         {"Message", "SAPlugin PollForGuidance: Error requesting Guidance from web service"},
@@ -271,7 +272,7 @@ namespace Torritix.D3.WinSvc.Plugins.SAPlugin
                     {
                         Parameters = new Dictionary<string, object>()
                         {
-                            {"EventTrackingCode", Guid.NewGuid().ToString()},
+                            {"EventTrackingCode", errorTrackingCode},
                             {"ErrCode", "GDNPGN-107"},
                             {"ExceptionList", ex.GetInnerExceptionMessages().ToList()},
                             {"Message", "SAPlugin PollForGuidance: Error getting requested Guidance from web service"},
@@ -297,7 +298,7 @@ namespace Torritix.D3.WinSvc.Plugins.SAPlugin
                     {
                         Parameters = new Dictionary<string, object>()
                         {
-                            {"EventTrackingCode", Guid.NewGuid().ToString()},
+                            {"EventTrackingCode", errorTrackingCode},
                             {"ErrCode", "GDNPGN-102"},
                             {"ExceptionList", ex.GetInnerExceptionMessages().ToList()},
                             {"Message", "SAPlugin PollForGuidance: Error getting requested Guidance from web service"},
