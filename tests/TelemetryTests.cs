@@ -181,6 +181,14 @@ namespace Torritix.D3.Tests
                     var profile = Path.Combine(platinumFolder + Environment.UserName + "/", ApiKey, "profile.xml");
                     Assert.True(File.Exists(profile));
                     Assert.DoesNotContain("7TQK2M3", File.ReadAllText(profile));
+
+                    // A parameter with a null value goes out empty, in a WinSvc as in a UWP event.
+                    foreach (var nameKey in new[] { "WinSvcEventName", "UWPEventName" })
+                    {
+                        CreateLoader(repository, logger).SyncExecute(typeof(TelemetryPlugin).FullName, typeof(TelemetryPluginTask).FullName,
+                            new PluginContext { Parameters = { { nameKey, "NullValueIn" + nameKey }, { "Reason", null } } });
+                        Assert.Equal("", (await WaitForEvent(server.BaseUrl, "NullValueIn" + nameKey, 30))?["EV"].Value<string>("Reason"));
+                    }
                 }
             }
             finally

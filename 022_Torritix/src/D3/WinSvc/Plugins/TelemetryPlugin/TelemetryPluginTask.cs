@@ -197,8 +197,8 @@ namespace Torritix.D3.WinSvc.Plugins.TelemetryPlugin
                 {
                     if (item.Key != "WinSvcEventName")
                     {
-                        // A null parameter value throws here, and the whole event is lost.
-                        var value = item.Value.ToString();
+                        // A null parameter value is sent as an empty one.
+                        var value = item.Value?.ToString();
                         if (item.Key.Equals("ExceptionList"))
                         {
                             value = JsonConvert.SerializeObject(item.Value);
@@ -226,7 +226,7 @@ namespace Torritix.D3.WinSvc.Plugins.TelemetryPlugin
                 {
                     if (item.Key != "UWPEventName")
                     {
-                        var value = item.Value.ToString();
+                        var value = item.Value?.ToString();
                         if (item.Key.Equals("ExceptionList"))
                         {
                             value = JsonConvert.SerializeObject(item.Value);
