@@ -189,6 +189,13 @@ namespace Torritix.D3.Tests
                             new PluginContext { Parameters = { { nameKey, "NullValueIn" + nameKey }, { "Reason", null } } });
                         Assert.Equal("", (await WaitForEvent(server.BaseUrl, "NullValueIn" + nameKey, 30))?["EV"].Value<string>("Reason"));
                     }
+
+                    // After Quit, a heartbeat goes out through a new client, not the disposed one.
+                    var disposed = platinum.Client;
+                    platinum.Quit();
+                    platinum.HeartBeat();
+                    Assert.NotSame(disposed, platinum.Client);
+                    Assert.NotNull(await WaitForEvent(server.BaseUrl, "HB", 30));
                 }
             }
             finally

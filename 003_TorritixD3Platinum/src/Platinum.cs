@@ -178,6 +178,7 @@ namespace Torritix.D3.Platinum
                     if (_client != null)
                     {
                         _client.Dispose();
+                        _client = null;
                     }
                 }, "PlatinumQuit");
         }

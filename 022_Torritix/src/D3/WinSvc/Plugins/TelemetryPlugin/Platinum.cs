@@ -339,6 +339,7 @@ namespace Torritix.D3.WinSvc.Plugins.TelemetryPlugin
                 {
                     _client.ScheduleStop();
                     _client.Dispose();
+                    _client = null;
                 }
             }, "PlatinumQuit");
         }
