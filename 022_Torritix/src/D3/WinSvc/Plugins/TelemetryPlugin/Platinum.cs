@@ -51,8 +51,8 @@ namespace Torritix.D3.WinSvc.Plugins.TelemetryPlugin
 
             string currentUser = PluginConfiguration.GetCurrentUserName();
 
-            // With no logged-in user, _config stays null and no client is built; any later
-            // UpdateConfig on this instance would fail on the null config.
+            // With no logged-in user, _config stays null and no client is built; InitClient on this
+            // instance then builds none either.
             if (string.IsNullOrEmpty(currentUser))
             {
                 return;
@@ -101,7 +101,7 @@ namespace Torritix.D3.WinSvc.Plugins.TelemetryPlugin
             {
                 // Double-checked: the outer test skips the lock in the common case, the inner one
                 // stops two threads from both creating a client.
-                if (_client == null || _isRestart)
+                if ((_client == null || _isRestart) && _config != null)
                 {
                     lock (_instanceLock)
                     {
@@ -274,7 +274,7 @@ namespace Torritix.D3.WinSvc.Plugins.TelemetryPlugin
             ImpersonationHelper.RunImpersonated(() =>
             {
                 InitClient();
-                _client.HeartbeatAsync();
+                _client?.HeartbeatAsync();
             }, nameof(HeartBeat));
         }
 
@@ -283,7 +283,7 @@ namespace Torritix.D3.WinSvc.Plugins.TelemetryPlugin
             ImpersonationHelper.RunImpersonated(() =>
             {
                 InitClient();
-                _client.OneTimePingAsync();
+                _client?.OneTimePingAsync();
             }, nameof(OneTimePing));
         }
 
@@ -292,7 +292,7 @@ namespace Torritix.D3.WinSvc.Plugins.TelemetryPlugin
             ImpersonationHelper.RunImpersonated(() =>
             {
                 InitClient();
-                _client.LogEventAsync(eventTag);
+                _client?.LogEventAsync(eventTag);
             }, "LogPlatinumEvent");
         }
 
@@ -301,7 +301,7 @@ namespace Torritix.D3.WinSvc.Plugins.TelemetryPlugin
             ImpersonationHelper.RunImpersonated(() =>
             {
                 InitClient();
-                _client.LogEventAsync(eventTag, eventValue);
+                _client?.LogEventAsync(eventTag, eventValue);
             }, "LogPlatinumEvent");
         }
 
@@ -310,7 +310,7 @@ namespace Torritix.D3.WinSvc.Plugins.TelemetryPlugin
             ImpersonationHelper.RunImpersonated(() =>
             {
                 InitClient();
-                _client.LogEventAsync(eventTag, metadataValuePairs);
+                _client?.LogEventAsync(eventTag, metadataValuePairs);
             }, "LogPlatinumEvent");
         }
 
@@ -396,7 +396,7 @@ namespace Torritix.D3.WinSvc.Plugins.TelemetryPlugin
         /// </summary>
         public static void StartPlatinum()
         {
-            _client.ScheduleStart();
+            _client?.ScheduleStart();
             _scheduler.Shutdown();
         }
 
