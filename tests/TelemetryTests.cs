@@ -11,6 +11,8 @@ using System.Threading.Tasks;
 using BackendServer;
 using Newtonsoft.Json;
 using Newtonsoft.Json.Linq;
+using Quartz;
+using Quartz.Impl;
 using Torritix.D3.Core.Common;
 using Torritix.D3.Core.Logging;
 using Torritix.D3.Core.Models;
@@ -259,6 +261,66 @@ namespace Torritix.D3.Tests
                 platinum?.Quit();
                 await repository.DeleteDatabase();
                 Directory.Delete(data, true);
+                Directory.Delete(platinumFolder, true);
+            }
+        }
+
+        [Fact]
+        public async Task ProxyErrors_RestartTheScheduledClientWithItsSchedule_ThenArmTheDelayedRestart()
+        {
+            var port = TestSupport.FreePort();
+            var platinumFolder = SetSettings(port);
+            var logger = new Win32Logging();
+            var repository = CreateDatabase();
+            var options = PlatinumBatchOptions.GetInstance(new PlatinumBatchOptions());
+            var delayedStart = options.DelayedStartInSeconds;
+            var schedulers = new StdSchedulerFactory();
+            // In front of the back end, a proxy that asks for credentials: each call gets a 407.
+            var proxy = new HttpListener();
+            proxy.Prefixes.Add($"http://127.0.0.1:{port}/");
+            proxy.Start();
+            _ = Task.Run(() =>
+            {
+                while (proxy.IsListening)
+                {
+                    var context = proxy.GetContext();
+                    context.Response.StatusCode = 407;
+                    context.Response.Close();
+                }
+            });
+            Platinum platinum = null;
+            IScheduler restartScheduler = null;
+            try
+            {
+                options.DelayedStartInSeconds = 1;
+                RestartClient(repository, logger).Quit();
+                // As PlatinumFactory makes it: the client runs its schedule (started once the delay
+                // has passed).
+                platinum = new Platinum(repository, logger, true);
+                for (var i = 0; i < 40 && (await schedulers.GetScheduler("TorritixPlatinumScheduler"))?.IsStarted != true; i++)
+                {
+                    await Task.Delay(250);
+                }
+
+                // The real-time send fails and is queued; the client is rebuilt and runs its
+                // schedule again, whose batch job then fails too and arms the restart job.
+                platinum.LogEvent("ThroughAProxy");
+                for (var i = 0; i < 40 && restartScheduler == null; i++)
+                {
+                    await Task.Delay(250);
+                    restartScheduler = await schedulers.GetScheduler("D3PlatinumResetScheduler");
+                }
+                Assert.NotNull(restartScheduler);
+                Assert.True(await restartScheduler.CheckExists(new JobKey("restartplatinumjob", "plajobs")));
+            }
+            finally
+            {
+                options.DelayedStartInSeconds = delayedStart;
+                if (restartScheduler != null)
+                    await restartScheduler.Shutdown();
+                platinum?.Quit();
+                proxy.Close();
+                await repository.DeleteDatabase();
                 Directory.Delete(platinumFolder, true);
             }
         }

@@ -120,9 +120,10 @@ namespace Torritix.D3.WinSvc.Plugins.TelemetryPlugin
                                 _client.ScheduleStart();
                             }
 
-                            // Records whether this client was started with its schedule; the
-                            // proxy-failure handler only arms the delayed restart when it was.
-                            ShouldStartScheduler = shouldStartPlatinum;
+                            // Records whether this client runs with its schedule (a restart keeps the
+                            // flag of the client it replaces); the proxy-failure handler only arms
+                            // the delayed restart, or starts the schedule again, when it does.
+                            ShouldStartScheduler = shouldStartPlatinum || (_isRestart && ShouldStartScheduler);
                             _isRestart           = false;
                         }
                     }
@@ -157,7 +158,8 @@ namespace Torritix.D3.WinSvc.Plugins.TelemetryPlugin
 
         private void ClientExceptionEvent(object sender, ExceptionReachedEventArgs e)
         {
-            // Exact type matches are used, so subclasses of these exception types fall through to
+            // Exact type matches are used (except for the SchedulerException below, which Quartz
+            // may hand over as a subclass), so subclasses of these exception types fall through to
             // the generic PT-454 log.
             if (e.ExceptionDetails.GetType() == typeof(FolderPathException))
             {
@@ -175,11 +177,11 @@ namespace Torritix.D3.WinSvc.Plugins.TelemetryPlugin
 
             if (e.ExceptionDetails.GetType() == typeof(JobExecutionException))
             {
-                if (e.ExceptionDetails.InnerException?.GetType() == typeof(SchedulerException))
+                if (e.ExceptionDetails.InnerException is SchedulerException)
                 {
                     // Only a ProxySettingException nested as JobExecutionException, then
-                    // SchedulerException, then the proxy error takes this path; other job failures
-                    // are logged as PT-454.
+                    // SchedulerException (or Quartz's JobExecutionProcessException), then the proxy
+                    // error takes this path; other job failures are logged as PT-454.
                     if (e.ExceptionDetails.InnerException.InnerException?.GetType() == typeof(ProxySettingException))
                     {
                         UpdateConfig();
@@ -233,6 +235,10 @@ namespace Torritix.D3.WinSvc.Plugins.TelemetryPlugin
             {
                 UpdateConfig();
                 ReStartPlatinum();
+                if (ShouldStartScheduler)
+                {
+                    _client?.ScheduleStart();
+                }
                 return;
             }
 
@@ -248,8 +254,8 @@ namespace Torritix.D3.WinSvc.Plugins.TelemetryPlugin
         }
 
         /// <summary>
-        /// Leaves UserProxy unchanged when no system proxy is found, so a proxy set earlier stays
-        /// on the config.
+        /// Clears UserProxy when no system proxy is found, so a proxy set earlier does not stay on
+        /// the config.
         /// </summary>
         private void UpdateConfig()
         {
@@ -262,6 +268,10 @@ namespace Torritix.D3.WinSvc.Plugins.TelemetryPlugin
                                     };
 
                 _config.UserProxy = proxySettings;
+            }
+            else
+            {
+                _config.UserProxy = null;
             }
         }
 
