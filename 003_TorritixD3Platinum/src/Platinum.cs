@@ -98,7 +98,7 @@ namespace Torritix.D3.Platinum
                 });
             }
             else if (e.ExceptionDetails.GetType() == typeof(JobExecutionException) &&
-                     e.ExceptionDetails.InnerException?.GetType() == typeof(SchedulerException) &&
+                     e.ExceptionDetails.InnerException is SchedulerException &&
                      e.ExceptionDetails.InnerException.InnerException?.GetType() ==
                      typeof(ProxySettingException))
             {
@@ -110,10 +110,12 @@ namespace Torritix.D3.Platinum
                 });
 
 
-                //Re-init client
+                //Re-init client with the current system proxy, started as InitClient starts it
                 _client.Clear();
+                _config.UserProxy = IsProxyEnabled() ? new ProxySettings {Proxy = _proxy} : null;
                 _client = QueueMessageClient.GetInstance(_config, null);
                 _client.ExceptionEvent += ClientExceptionEvent;
+                _client.ScheduleStart();
             }
             else
             {
@@ -131,7 +133,7 @@ namespace Torritix.D3.Platinum
             ImpersonationHelper.RunImpersonated(() =>
             {
                 InitClient();
-                _client.HeartbeatAsync();
+                _client?.HeartbeatAsync();
             }, "HeartBeat");
         }
 
@@ -140,7 +142,7 @@ namespace Torritix.D3.Platinum
             ImpersonationHelper.RunImpersonated(() =>
             {
                 InitClient();
-                _client.OneTimePingAsync();
+                _client?.OneTimePingAsync();
             }, "OneTimePing");
         }
 
@@ -149,7 +151,7 @@ namespace Torritix.D3.Platinum
             ImpersonationHelper.RunImpersonated(() =>
             {
                 InitClient();
-                _client.LogEventAsync(eventTag);
+                _client?.LogEventAsync(eventTag);
             }, "LogPlatinumEvent");
         }
 
@@ -158,7 +160,7 @@ namespace Torritix.D3.Platinum
             ImpersonationHelper.RunImpersonated(() =>
             {
                 InitClient();
-                _client.LogEventAsync(eventTag, eventValue);
+                _client?.LogEventAsync(eventTag, eventValue);
             }, "LogPlatinumEvent");
         }
 
@@ -167,7 +169,7 @@ namespace Torritix.D3.Platinum
             ImpersonationHelper.RunImpersonated(() =>
             {
                 InitClient();
-                _client.LogEventAsync(eventTag, metadataValuePairs);
+                _client?.LogEventAsync(eventTag, metadataValuePairs);
             }, "LogPlatinumEvent");
         }
 
