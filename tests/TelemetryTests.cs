@@ -11,6 +11,8 @@ using System.Threading.Tasks;
 using BackendServer;
 using Newtonsoft.Json;
 using Newtonsoft.Json.Linq;
+using Quartz;
+using Quartz.Impl;
 using Torritix.D3.Core.Common;
 using Torritix.D3.Core.Logging;
 using Torritix.D3.Core.Models;
@@ -181,6 +183,21 @@ namespace Torritix.D3.Tests
                     var profile = Path.Combine(platinumFolder + Environment.UserName + "/", ApiKey, "profile.xml");
                     Assert.True(File.Exists(profile));
                     Assert.DoesNotContain("7TQK2M3", File.ReadAllText(profile));
+
+                    // A parameter with a null value goes out empty, in a WinSvc as in a UWP event.
+                    foreach (var nameKey in new[] { "WinSvcEventName", "UWPEventName" })
+                    {
+                        CreateLoader(repository, logger).SyncExecute(typeof(TelemetryPlugin).FullName, typeof(TelemetryPluginTask).FullName,
+                            new PluginContext { Parameters = { { nameKey, "NullValueIn" + nameKey }, { "Reason", null } } });
+                        Assert.Equal("", (await WaitForEvent(server.BaseUrl, "NullValueIn" + nameKey, 30))?["EV"].Value<string>("Reason"));
+                    }
+
+                    // After Quit, a heartbeat goes out through a new client, not the disposed one.
+                    var disposed = platinum.Client;
+                    platinum.Quit();
+                    platinum.HeartBeat();
+                    Assert.NotSame(disposed, platinum.Client);
+                    Assert.NotNull(await WaitForEvent(server.BaseUrl, "HB", 30));
                 }
             }
             finally
@@ -282,6 +299,66 @@ namespace Torritix.D3.Tests
             var fields = MessageTransformer.EventValueToFields("{}");
 
             Assert.Empty(JObject.Parse(MessageTransformer.FieldsToMessage(fields)));
+        }
+
+        [Fact]
+        public async Task ProxyErrors_RestartTheScheduledClientWithItsSchedule_ThenArmTheDelayedRestart()
+        {
+            var port = TestSupport.FreePort();
+            var platinumFolder = SetSettings(port);
+            var logger = new Win32Logging();
+            var repository = CreateDatabase();
+            var options = PlatinumBatchOptions.GetInstance(new PlatinumBatchOptions());
+            var delayedStart = options.DelayedStartInSeconds;
+            var schedulers = new StdSchedulerFactory();
+            // In front of the back end, a proxy that asks for credentials: each call gets a 407.
+            var proxy = new HttpListener();
+            proxy.Prefixes.Add($"http://127.0.0.1:{port}/");
+            proxy.Start();
+            _ = Task.Run(() =>
+            {
+                while (proxy.IsListening)
+                {
+                    var context = proxy.GetContext();
+                    context.Response.StatusCode = 407;
+                    context.Response.Close();
+                }
+            });
+            Platinum platinum = null;
+            IScheduler restartScheduler = null;
+            try
+            {
+                options.DelayedStartInSeconds = 1;
+                RestartClient(repository, logger).Quit();
+                // As PlatinumFactory makes it: the client runs its schedule (started once the delay
+                // has passed).
+                platinum = new Platinum(repository, logger, true);
+                for (var i = 0; i < 40 && (await schedulers.GetScheduler("TorritixPlatinumScheduler"))?.IsStarted != true; i++)
+                {
+                    await Task.Delay(250);
+                }
+
+                // The real-time send fails and is queued; the client is rebuilt and runs its
+                // schedule again, whose batch job then fails too and arms the restart job.
+                platinum.LogEvent("ThroughAProxy");
+                for (var i = 0; i < 40 && restartScheduler == null; i++)
+                {
+                    await Task.Delay(250);
+                    restartScheduler = await schedulers.GetScheduler("D3PlatinumResetScheduler");
+                }
+                Assert.NotNull(restartScheduler);
+                Assert.True(await restartScheduler.CheckExists(new JobKey("restartplatinumjob", "plajobs")));
+            }
+            finally
+            {
+                options.DelayedStartInSeconds = delayedStart;
+                if (restartScheduler != null)
+                    await restartScheduler.Shutdown();
+                platinum?.Quit();
+                proxy.Close();
+                await repository.DeleteDatabase();
+                Directory.Delete(platinumFolder, true);
+            }
         }
     }
 }

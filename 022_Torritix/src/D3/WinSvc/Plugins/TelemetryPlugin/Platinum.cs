@@ -51,8 +51,8 @@ namespace Torritix.D3.WinSvc.Plugins.TelemetryPlugin
 
             string currentUser = PluginConfiguration.GetCurrentUserName();
 
-            // With no logged-in user, _config stays null and no client is built; any later
-            // UpdateConfig on this instance would fail on the null config.
+            // With no logged-in user, _config stays null and no client is built; InitClient on this
+            // instance then builds none either.
             if (string.IsNullOrEmpty(currentUser))
             {
                 return;
@@ -101,7 +101,7 @@ namespace Torritix.D3.WinSvc.Plugins.TelemetryPlugin
             {
                 // Double-checked: the outer test skips the lock in the common case, the inner one
                 // stops two threads from both creating a client.
-                if (_client == null || _isRestart)
+                if ((_client == null || _isRestart) && _config != null)
                 {
                     lock (_instanceLock)
                     {
@@ -120,9 +120,10 @@ namespace Torritix.D3.WinSvc.Plugins.TelemetryPlugin
                                 _client.ScheduleStart();
                             }
 
-                            // Records whether this client was started with its schedule; the
-                            // proxy-failure handler only arms the delayed restart when it was.
-                            ShouldStartScheduler = shouldStartPlatinum;
+                            // Records whether this client runs with its schedule (a restart keeps the
+                            // flag of the client it replaces); the proxy-failure handler only arms
+                            // the delayed restart, or starts the schedule again, when it does.
+                            ShouldStartScheduler = shouldStartPlatinum || (_isRestart && ShouldStartScheduler);
                             _isRestart           = false;
                         }
                     }
@@ -157,7 +158,8 @@ namespace Torritix.D3.WinSvc.Plugins.TelemetryPlugin
 
         private void ClientExceptionEvent(object sender, ExceptionReachedEventArgs e)
         {
-            // Exact type matches are used, so subclasses of these exception types fall through to
+            // Exact type matches are used (except for the SchedulerException below, which Quartz
+            // may hand over as a subclass), so subclasses of these exception types fall through to
             // the generic PT-454 log.
             if (e.ExceptionDetails.GetType() == typeof(FolderPathException))
             {
@@ -175,11 +177,11 @@ namespace Torritix.D3.WinSvc.Plugins.TelemetryPlugin
 
             if (e.ExceptionDetails.GetType() == typeof(JobExecutionException))
             {
-                if (e.ExceptionDetails.InnerException?.GetType() == typeof(SchedulerException))
+                if (e.ExceptionDetails.InnerException is SchedulerException)
                 {
                     // Only a ProxySettingException nested as JobExecutionException, then
-                    // SchedulerException, then the proxy error takes this path; other job failures
-                    // are logged as PT-454.
+                    // SchedulerException (or Quartz's JobExecutionProcessException), then the proxy
+                    // error takes this path; other job failures are logged as PT-454.
                     if (e.ExceptionDetails.InnerException.InnerException?.GetType() == typeof(ProxySettingException))
                     {
                         UpdateConfig();
@@ -233,6 +235,10 @@ namespace Torritix.D3.WinSvc.Plugins.TelemetryPlugin
             {
                 UpdateConfig();
                 ReStartPlatinum();
+                if (ShouldStartScheduler)
+                {
+                    _client?.ScheduleStart();
+                }
                 return;
             }
 
@@ -248,8 +254,8 @@ namespace Torritix.D3.WinSvc.Plugins.TelemetryPlugin
         }
 
         /// <summary>
-        /// Leaves UserProxy unchanged when no system proxy is found, so a proxy set earlier stays
-        /// on the config.
+        /// Clears UserProxy when no system proxy is found, so a proxy set earlier does not stay on
+        /// the config.
         /// </summary>
         private void UpdateConfig()
         {
@@ -263,6 +269,10 @@ namespace Torritix.D3.WinSvc.Plugins.TelemetryPlugin
 
                 _config.UserProxy = proxySettings;
             }
+            else
+            {
+                _config.UserProxy = null;
+            }
         }
 
         #endregion
@@ -274,7 +284,7 @@ namespace Torritix.D3.WinSvc.Plugins.TelemetryPlugin
             ImpersonationHelper.RunImpersonated(() =>
             {
                 InitClient();
-                _client.HeartbeatAsync();
+                _client?.HeartbeatAsync();
             }, nameof(HeartBeat));
         }
 
@@ -283,7 +293,7 @@ namespace Torritix.D3.WinSvc.Plugins.TelemetryPlugin
             ImpersonationHelper.RunImpersonated(() =>
             {
                 InitClient();
-                _client.OneTimePingAsync();
+                _client?.OneTimePingAsync();
             }, nameof(OneTimePing));
         }
 
@@ -292,7 +302,7 @@ namespace Torritix.D3.WinSvc.Plugins.TelemetryPlugin
             ImpersonationHelper.RunImpersonated(() =>
             {
                 InitClient();
-                _client.LogEventAsync(eventTag);
+                _client?.LogEventAsync(eventTag);
             }, "LogPlatinumEvent");
         }
 
@@ -301,7 +311,7 @@ namespace Torritix.D3.WinSvc.Plugins.TelemetryPlugin
             ImpersonationHelper.RunImpersonated(() =>
             {
                 InitClient();
-                _client.LogEventAsync(eventTag, eventValue);
+                _client?.LogEventAsync(eventTag, eventValue);
             }, "LogPlatinumEvent");
         }
 
@@ -310,7 +320,7 @@ namespace Torritix.D3.WinSvc.Plugins.TelemetryPlugin
             ImpersonationHelper.RunImpersonated(() =>
             {
                 InitClient();
-                _client.LogEventAsync(eventTag, metadataValuePairs);
+                _client?.LogEventAsync(eventTag, metadataValuePairs);
             }, "LogPlatinumEvent");
         }
 
@@ -339,6 +349,7 @@ namespace Torritix.D3.WinSvc.Plugins.TelemetryPlugin
                 {
                     _client.ScheduleStop();
                     _client.Dispose();
+                    _client = null;
                 }
             }, "PlatinumQuit");
         }
@@ -395,7 +406,7 @@ namespace Torritix.D3.WinSvc.Plugins.TelemetryPlugin
         /// </summary>
         public static void StartPlatinum()
         {
-            _client.ScheduleStart();
+            _client?.ScheduleStart();
             _scheduler.Shutdown();
         }
 
