@@ -341,7 +341,7 @@ namespace Torritix.D3.Tests
                 // The real-time send fails and is queued; the client is rebuilt and runs its
                 // schedule again, whose batch job then fails too and arms the restart job.
                 platinum.LogEvent("ThroughAProxy");
-                for (var i = 0; i < 120 && restartScheduler == null; i++)
+                for (var i = 0; i < 40 && restartScheduler == null; i++)
                 {
                     await Task.Delay(250);
                     restartScheduler = await schedulers.GetScheduler("D3PlatinumResetScheduler");
