@@ -9,7 +9,7 @@ namespace Torritix.D3.WinSvc.Security
     /// <summary>
     /// The device's signature on a message-sync request (MessageSyncRequest.Hash, sent as D3Hmac to
     /// get-client-response). The shared secret is derived from the device id, so the server can
-    /// derive it too; the hash is 001's HMAC over ClientID and Entropy (the request's RandomString).
+    /// derive it too; the hash is ClientServerCommunication's HMAC over ClientID and Entropy (the request's RandomString).
     /// </summary>
     public static class HmacHelper
     {

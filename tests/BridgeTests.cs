@@ -15,7 +15,7 @@ using Xunit;
 namespace Torritix.D3.Tests
 {
     /// <summary>
-    /// The UWP bridge (024) run through its own Main, the client's part played by writing the
+    /// The UWP bridge run through its own Main, the client's part played by writing the
     /// LocalSettings stand-in file (LocalSettings.txt beside the program).
     /// </summary>
     public class BridgeTests

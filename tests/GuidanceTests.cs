@@ -26,7 +26,7 @@ using Xunit;
 namespace Torritix.D3.Tests
 {
     /// <summary>
-    /// The SA plug-in (021) run as the service runs it (Loader.SyncExecute) against the guidance
+    /// The SA plug-in run as the service runs it (Loader.SyncExecute) against the guidance
     /// stand-in. The plug-in reaches the stand-in through the code's own debug settings:
     /// Debug_UseSWAServerEnv=LocalMock (the code's local mock base, 127.0.0.1:4010) and
     /// Debug_DisableCertValidation=1 (the stand-in is plain HTTP). The machine is one just out of
@@ -121,7 +121,7 @@ namespace Torritix.D3.Tests
         }
 
         /// <summary>
-        /// The repository keeps the database name in a static (005): the injector's repository is
+        /// The repository keeps the database name in a static (Repository.SQLite): the injector's repository is
         /// made first, so the test database made after it is the one every repository opens.
         /// </summary>
         private static ClientDataSQLiteRepository CreateDatabase()

@@ -210,7 +210,7 @@ namespace Torritix.D3.Tests
         }
 
         /// <summary>
-        /// The rows the guidance check stores for one application (021 RepositoryUpdate): a guided
+        /// The rows the guidance check stores for one application (SAPlugin's RepositoryUpdate): a guided
         /// message with its icon manifest item, the client application, its guidance and a
         /// notification.
         /// </summary>

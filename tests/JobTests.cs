@@ -57,7 +57,7 @@ namespace Torritix.D3.Tests
         }
 
         /// <summary>
-        /// The repository keeps the database name in a static (005): the injector's repository is
+        /// The repository keeps the database name in a static (Repository.SQLite): the injector's repository is
         /// made first, so the test database made after it is the one every repository opens. The
         /// injector's loader registers every plug-in beside the tests on its first use, into the
         /// database open then: a scratch one, so that a test's database holds only the plug-ins

@@ -28,7 +28,7 @@ namespace Torritix.D3.Tests
     using Platinum = Torritix.D3.WinSvc.Plugins.TelemetryPlugin.Platinum;
 
     /// <summary>
-    /// The telemetry plug-in (022) and the Pla SDK against the back-end stand-in: the device
+    /// The telemetry plug-in and the Pla SDK against the back-end stand-in: the device
     /// profile comes from the WMI stand-in, the files are protected by Mono's ProtectedData.
     /// </summary>
     [Collection("Database")]

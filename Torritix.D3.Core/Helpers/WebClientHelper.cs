@@ -5,7 +5,7 @@ using System.Threading.Tasks;
 namespace Torritix.D3.Core.Helpers
 {
     /// <summary>
-    /// Downloads a file over HTTP(S) to a local path (the guidance icons, 021 RepositoryUpdate).
+    /// Downloads a file over HTTP(S) to a local path (the guidance icons, SAPlugin's RepositoryUpdate).
     /// </summary>
     public class WebClientHelper : IDisposable
     {

@@ -29,7 +29,7 @@ namespace Torritix.D3.Core.Models
         public DataType DataType { get; set; }
 
         /// <summary>
-        /// Maps DataType to a CLR type; Number and Int map to double (018 reads its Int fields as
+        /// Maps DataType to a CLR type; Number and Int map to double (MessageSyncPlugin reads its Int fields as
         /// double), Date to DateTime. Any other value gives null.
         /// </summary>
         public Type ValueType()

@@ -1,4 +1,4 @@
-// Stand-in for the fulfilment service of the Cirrus plug-in (013 FulfillmentConnection): entitlements and pending downloads of data/fulfillment/devices.json for the service tag in X-Torritix-STP, the files of data/fulfillment/files/, the app config, and every download request and status report recorded (log, and GET /fulfillment/reports).
+// Stand-in for the fulfilment service of the Cirrus plug-in (CirrusPlugin's FulfillmentConnection): entitlements and pending downloads of data/fulfillment/devices.json for the service tag in X-Torritix-STP, the files of data/fulfillment/files/, the app config, and every download request and status report recorded (log, and GET /fulfillment/reports).
 using System;
 using System.Collections.Generic;
 using System.Globalization;

@@ -1,4 +1,4 @@
-// Stand-in for the guidance service of the SA plug-in (021 GuidanceAPI): request-guidance, get-requested-guidance and the icons, answered from data/guidance/.
+// Stand-in for the guidance service of the SA plug-in (SAPlugin's GuidanceAPI): request-guidance, get-requested-guidance and the icons, answered from data/guidance/.
 using System;
 using System.Collections.Generic;
 using System.IO;

@@ -1,4 +1,4 @@
-// Stand-in for the back end's request signature check: the HMAC the client signs with (001 HMACHelper.GenerateHmac), computed here on the server side.
+// Stand-in for the back end's request signature check: the HMAC the client signs with (ClientServerCommunication's HMACHelper.GenerateHmac), computed here on the server side.
 using System;
 using System.Collections.Generic;
 using System.Linq;

@@ -1,4 +1,4 @@
-// Stand-in for the maker's installer download server (024 bridge, WinSvcInstall): serves the files of data/installers/{version}/.
+// Stand-in for the maker's installer download server (the UWP bridge, WinSvcInstall): serves the files of data/installers/{version}/.
 using System;
 using System.IO;
 

@@ -1,4 +1,4 @@
-// Stand-in for the message-sync back end (001 ServerApi, 018): endpoint lookup (HMAC), the Event Hub publish over REST, and get-client-response with the server messages of data/messagesync/envelopes.json.
+// Stand-in for the message-sync back end (ClientServerCommunication's ServerApi, MessageSyncPlugin): endpoint lookup (HMAC), the Event Hub publish over REST, and get-client-response with the server messages of data/messagesync/envelopes.json.
 using System;
 using System.Globalization;
 using System.Linq;
@@ -22,7 +22,7 @@ namespace BackendServer
 
         /// <summary>
         /// Endpoint lookup: D3AuthorizationKey is the API key, D3Hmac the HMAC of the body's
-        /// ClientID and Entropy (the fields of 001 SecurityRequest.ToNameValueCollection) with the
+        /// ClientID and Entropy (the fields of ClientServerCommunication's SecurityRequest.ToNameValueCollection) with the
         /// secret key. Answers one EndPointInfo: the Event Hub on this server (http, so the client's
         /// AMQP send fails and its REST fallback posts here), a SAS token for the client as
         /// publisher, and this server as GetClientResponseURL.
@@ -105,7 +105,7 @@ namespace BackendServer
         /// <summary>
         /// Get-client-response: D3Hmac is the request's Hash, the HMAC of ClientID and Entropy (the
         /// request's RandomString) keyed with the device's shared secret (hex SHA-256 of the client
-        /// id; 027 Torritix.D3.WinSvc.Security.HmacHelper). Answers the envelopes of
+        /// id; Torritix.D3.WinSvc.Security.HmacHelper). Answers the envelopes of
         /// data/messagesync/envelopes.json meant for this client (no ClientIds, or this client among
         /// them). A message's Properties and ManifestItems are Core's [Serializable] NeonField and
         /// ManifestItem, which the client's JSON formatter reads by their fields, so they are written

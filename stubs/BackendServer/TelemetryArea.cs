@@ -1,4 +1,4 @@
-// Stand-in for the telemetry back end of the Pla SDK (022 QueueMessageClient): GetEndpointInfo (PlatinumHmac), the Event Hub's real-time and batch publish over REST; every event received is recorded (log, and GET /telemetry/events).
+// Stand-in for the telemetry back end of the Pla SDK (its QueueMessageClient): GetEndpointInfo (PlatinumHmac), the Event Hub's real-time and batch publish over REST; every event received is recorded (log, and GET /telemetry/events).
 using System;
 using System.Collections.Generic;
 using System.Globalization;
@@ -27,7 +27,7 @@ namespace BackendServer
 
         /// <summary>
         /// PlatinumAuthorizationKey is the API key, PlatinumHmac the HMAC of the body's Entropy and
-        /// SerialNumber (022 SecurityRequest.ToNameValueCollection) with the secret key. Answers one
+        /// SerialNumber (Pla's SecurityRequest.ToNameValueCollection) with the secret key. Answers one
         /// EndPointInfo: the Event Hub on this server, a SAS token for the device as publisher, and
         /// the protocols of data/telemetry/settings.json (HTTPS: there is no AMQP here).
         /// </summary>
