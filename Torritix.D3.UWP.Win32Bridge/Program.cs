@@ -653,7 +653,7 @@ namespace Torritix.D3.UWP.Win32Bridge
 
         private static void VerifyWindowsService()
         {
-            string message = "8801C71E-EBFC-49DF-B3F8-5A045E963D4F";
+            string pipeName = "8801C71E-EBFC-49DF-B3F8-5A045E963D4F";
 
             bool serviceExist = false;
             WindowsServiceMonitor monitor = null;
@@ -685,9 +685,9 @@ namespace Torritix.D3.UWP.Win32Bridge
                     {
                         try
                         {
-                            using (var anonPipeClient = new NamedPipeClientStream(".", message, PipeDirection.Out))
+                            using (var pipeClient = new NamedPipeClientStream(".", pipeName, PipeDirection.Out))
                             {
-                                anonPipeClient.Connect(1);
+                                pipeClient.Connect(1);
                             }
                         }
                         catch (Exception)
