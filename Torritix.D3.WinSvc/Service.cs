@@ -1669,13 +1669,13 @@ namespace Torritix.D3.WinSvc
             var versionField = nfEnumerable?.OrderByDescending(nf => nf.NeonRefId).FirstOrDefault();
             if (versionField is null) return;
 
-            var m = (await ClientDataRepository.WhereAsync<Message>(m =>
+            var message = (await ClientDataRepository.WhereAsync<Message>(m =>
                 m.Id == versionField.NeonRefId).ConfigureAwait(false)).FirstOrDefault();
 
-            if (m is not null)
+            if (message is not null)
             {
-                m.MessageStatus = ServerMessageStatus.VersionUpdated;
-                await EntityUpdateHelper.UpdateMessageEntityAsync(ClientDataRepository, m).ConfigureAwait(false);
+                message.MessageStatus = ServerMessageStatus.VersionUpdated;
+                await EntityUpdateHelper.UpdateMessageEntityAsync(ClientDataRepository, message).ConfigureAwait(false);
             }
         }
 
