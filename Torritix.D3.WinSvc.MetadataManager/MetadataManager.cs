@@ -57,7 +57,7 @@ namespace Torritix.D3.WinSvc.MetadataManager
             // Object-initializer members are assigned in the order written, so ValueHasChanged is
             // read only after GetValue has been awaited inside Field. Any flag GetValue sets is
             // therefore seen here, and moving that line above Field would lose this ordering.
-            var obj1 = new global::Torritix.D3.Core.Models.Metadata
+            var serviceTagRecord = new global::Torritix.D3.Core.Models.Metadata
             {
                 // The record Id is the stored field's MetadataRefId, not the field's own Id.
                 // Because the query kept only MetadataRefId > 0, a found field gives a positive Id
@@ -82,7 +82,7 @@ namespace Torritix.D3.WinSvc.MetadataManager
                 Scope = MetadataScope.InstanceScope
             };
              // Unchanged values are dropped here, so SaveMetadata never rewrites them.
-             if (obj1.ValueHasChanged) { result.Add(obj1); }
+             if (serviceTagRecord.ValueHasChanged) { result.Add(serviceTagRecord); }
             #endregion
 
             #region Motherboard Id
@@ -95,7 +95,7 @@ namespace Torritix.D3.WinSvc.MetadataManager
 
             // Same single-field record shape as the service tag, with instance scope and a string
             // value.
-            var obj2 = new global::Torritix.D3.Core.Models.Metadata
+            var motherboardIdRecord = new global::Torritix.D3.Core.Models.Metadata
             {
                 Id = platformMotherboardId?.MetadataRefId ?? default(int),
                 Scope = MetadataScope.InstanceScope,
@@ -114,7 +114,7 @@ namespace Torritix.D3.WinSvc.MetadataManager
                 ValueHasChanged = motherboardId.ValueHasChanged
             };
             // Only a record whose ValueHasChanged is true is added to the result.
-            if (obj2.ValueHasChanged) { result.Add(obj2); }
+            if (motherboardIdRecord.ValueHasChanged) { result.Add(motherboardIdRecord); }
             #endregion
 
             #region UUID
@@ -124,7 +124,7 @@ namespace Torritix.D3.WinSvc.MetadataManager
 			// The reader is given the stored value, or null when the field has never been saved.
 			var uuid = new global::Torritix.D3.WinSvc.MetadataManager.Metadata.Uuid(platformUuid?.Value, Logger);
 
-            var obj3 = new global::Torritix.D3.Core.Models.Metadata
+            var uuidRecord = new global::Torritix.D3.Core.Models.Metadata
             {
                 Id = platformUuid?.MetadataRefId ?? default(int),
                 Scope = MetadataScope.InstanceScope,
@@ -143,7 +143,7 @@ namespace Torritix.D3.WinSvc.MetadataManager
                 ValueHasChanged = uuid.ValueHasChanged
             };
             // Only a record whose ValueHasChanged is true is added to the result.
-            if (obj3.ValueHasChanged) { result.Add(obj3); }
+            if (uuidRecord.ValueHasChanged) { result.Add(uuidRecord); }
             #endregion
 
             #region Platform Name
@@ -154,7 +154,7 @@ namespace Torritix.D3.WinSvc.MetadataManager
 
             // ValueHasChanged is assigned last, after GetValue has run inside Field, following the
             // same ordering rule as the service tag record.
-            var obj4 = new global::Torritix.D3.Core.Models.Metadata
+            var platformNameRecord = new global::Torritix.D3.Core.Models.Metadata
             {
                 Id = platformNodeName?.MetadataRefId ?? default(int),
                 Scope = MetadataScope.InstanceScope,
@@ -173,7 +173,7 @@ namespace Torritix.D3.WinSvc.MetadataManager
                 ValueHasChanged = newPlatformName.ValueHasChanged
             };
             // Adds the platform name record only when its flag is set.
-            if (obj4.ValueHasChanged) { result.Add(obj4); }
+            if (platformNameRecord.ValueHasChanged) { result.Add(platformNameRecord); }
             #endregion
 
             #region Line of business
@@ -182,7 +182,7 @@ namespace Torritix.D3.WinSvc.MetadataManager
             var lineOfBusiness = data.FirstOrDefault(x => x.Name.Equals(global::Torritix.D3.Core.Constants.Metadata.MetadataLineOfBusiness, System.StringComparison.OrdinalIgnoreCase));
 			var newLineOfBusiness = new global::Torritix.D3.WinSvc.MetadataManager.Metadata.LineOfBusiness(lineOfBusiness?.Value, Logger);
 
-            var obj5 = new global::Torritix.D3.Core.Models.Metadata
+            var lineOfBusinessRecord = new global::Torritix.D3.Core.Models.Metadata
             {
                 Id = lineOfBusiness?.MetadataRefId ?? default(int),
                 Scope = MetadataScope.InstanceScope,
@@ -201,14 +201,14 @@ namespace Torritix.D3.WinSvc.MetadataManager
                 ValueHasChanged = newLineOfBusiness.ValueHasChanged
             };
             // Adds the line-of-business record only when its flag is set.
-            if (obj5.ValueHasChanged) { result.Add(obj5); }
+            if (lineOfBusinessRecord.ValueHasChanged) { result.Add(lineOfBusinessRecord); }
             #endregion
 
             #region OS Name
             // Finds the stored OS name field, ignoring case; no match gives record Id 0.
             var platformOsName = data.FirstOrDefault(x => x.Name.Equals(global::Torritix.D3.Core.Constants.Metadata.MetadataOsName, System.StringComparison.OrdinalIgnoreCase));
 			var newOsName = new global::Torritix.D3.WinSvc.MetadataManager.Metadata.OsName(platformOsName?.Value, Logger);
-            var obj6 = new global::Torritix.D3.Core.Models.Metadata
+            var osNameRecord = new global::Torritix.D3.Core.Models.Metadata
             {
                 Id = platformOsName?.MetadataRefId ?? default(int),
                 Scope = MetadataScope.InstanceScope,
@@ -227,7 +227,7 @@ namespace Torritix.D3.WinSvc.MetadataManager
                 ValueHasChanged = newOsName.ValueHasChanged
             };
             // Adds the OS name record only when its flag is set.
-            if (obj6.ValueHasChanged) { result.Add(obj6); }
+            if (osNameRecord.ValueHasChanged) { result.Add(osNameRecord); }
             #endregion
 
             #region Language Culture
@@ -235,7 +235,7 @@ namespace Torritix.D3.WinSvc.MetadataManager
             var platformLanguageCulture = data.FirstOrDefault(x => x.Name.Equals(global::Torritix.D3.Core.Constants.Metadata.MetadataLanguageCulture, System.StringComparison.OrdinalIgnoreCase));
 			var newLanguageCulture = new global::Torritix.D3.WinSvc.MetadataManager.Metadata.LanguageCulture(platformLanguageCulture?.Value, Logger);
 
-            var obj7 = new global::Torritix.D3.Core.Models.Metadata
+            var languageCultureRecord = new global::Torritix.D3.Core.Models.Metadata
             {
                 Id = platformLanguageCulture?.MetadataRefId ?? default(int),
                 Scope = MetadataScope.InstanceScope,
@@ -254,7 +254,7 @@ namespace Torritix.D3.WinSvc.MetadataManager
                 ValueHasChanged = newLanguageCulture.ValueHasChanged
             };
             // Adds the language culture record only when its flag is set.
-            if (obj7.ValueHasChanged) { result.Add(obj7); }
+            if (languageCultureRecord.ValueHasChanged) { result.Add(languageCultureRecord); }
             #endregion
 
             #region Platform OOBE Date
@@ -263,7 +263,7 @@ namespace Torritix.D3.WinSvc.MetadataManager
             var platformOobeDate = data.FirstOrDefault(x => x.Name.Equals(global::Torritix.D3.Core.Constants.Metadata.MetadataOobeDate, System.StringComparison.OrdinalIgnoreCase));
 			var newOobeDate = new global::Torritix.D3.WinSvc.MetadataManager.Metadata.OobeDate(platformOobeDate?.Value, Logger);
 
-            var obj8 = new global::Torritix.D3.Core.Models.Metadata
+            var oobeDateRecord = new global::Torritix.D3.Core.Models.Metadata
             {
                 Id = platformOobeDate?.MetadataRefId ?? default(int),
                 Scope = MetadataScope.InstanceScope,
@@ -284,7 +284,7 @@ namespace Torritix.D3.WinSvc.MetadataManager
                 ValueHasChanged = newOobeDate.ValueHasChanged
             };
             // Adds the date record only when its flag is set.
-            if (obj8.ValueHasChanged) { result.Add(obj8); }
+            if (oobeDateRecord.ValueHasChanged) { result.Add(oobeDateRecord); }
             #endregion
 
             #region Platform Display Resolutions
@@ -293,7 +293,7 @@ namespace Torritix.D3.WinSvc.MetadataManager
             var platformDisplayResolution = data.FirstOrDefault(x => x.Name.Equals(global::Torritix.D3.Core.Constants.Metadata.MetadataDisplayResolution, System.StringComparison.OrdinalIgnoreCase));
 			var newDisplayResolution = new global::Torritix.D3.WinSvc.MetadataManager.Metadata.DisplayResolution(platformDisplayResolution?.Value, Logger);
 
-            var obj9 = new global::Torritix.D3.Core.Models.Metadata
+            var displayResolutionRecord = new global::Torritix.D3.Core.Models.Metadata
             {
                 Id = platformDisplayResolution?.MetadataRefId ?? default(int),
                 Scope = MetadataScope.InstanceScope,
@@ -312,7 +312,7 @@ namespace Torritix.D3.WinSvc.MetadataManager
                 ValueHasChanged = newDisplayResolution.ValueHasChanged
             };
             // Adds the display resolution record only when its flag is set.
-            if (obj9.ValueHasChanged) { result.Add(obj9); }
+            if (displayResolutionRecord.ValueHasChanged) { result.Add(displayResolutionRecord); }
             #endregion            
 
             #region Platform GEO ID
@@ -320,7 +320,7 @@ namespace Torritix.D3.WinSvc.MetadataManager
             var platformGeoId = data.FirstOrDefault(x => x.Name.Equals(global::Torritix.D3.Core.Constants.Metadata.MetadataGeoId, System.StringComparison.OrdinalIgnoreCase));
 			var newGeoID = new global::Torritix.D3.WinSvc.MetadataManager.Metadata.GeoId(platformGeoId?.Value, Logger);
 
-            var obj10 = new global::Torritix.D3.Core.Models.Metadata
+            var geoIdRecord = new global::Torritix.D3.Core.Models.Metadata
             {
                 Id = platformGeoId?.MetadataRefId ?? default(int),
                 Scope = MetadataScope.InstanceScope,
@@ -340,7 +340,7 @@ namespace Torritix.D3.WinSvc.MetadataManager
                 ValueHasChanged = newGeoID.ValueHasChanged
             };
             // Adds the GEO ID record only when its flag is set.
-            if (obj10.ValueHasChanged) { result.Add(obj10); }
+            if (geoIdRecord.ValueHasChanged) { result.Add(geoIdRecord); }
             #endregion
 
             #region Client Version
@@ -349,7 +349,7 @@ namespace Torritix.D3.WinSvc.MetadataManager
 			// stored value and logger.
 			var newClientVersion = new global::Torritix.D3.WinSvc.MetadataManager.Metadata.ClientVersion(platformClientVersion?.Value, Repository, Logger);
 
-            var obj11 = new global::Torritix.D3.Core.Models.Metadata
+            var clientVersionRecord = new global::Torritix.D3.Core.Models.Metadata
             {
                 Id = platformClientVersion?.MetadataRefId ?? default(int),
                 Scope = MetadataScope.InstanceScope,
@@ -370,7 +370,7 @@ namespace Torritix.D3.WinSvc.MetadataManager
                 ValueHasChanged = newClientVersion.ValueHasChanged
             };
             // Adds the client version record only when its flag is set.
-            if (obj11.ValueHasChanged) { result.Add(obj11); }
+            if (clientVersionRecord.ValueHasChanged) { result.Add(clientVersionRecord); }
             #endregion
 
             #region OS Version
@@ -378,7 +378,7 @@ namespace Torritix.D3.WinSvc.MetadataManager
             var platformOsVersion = data.FirstOrDefault(x => x.Name.Equals(global::Torritix.D3.Core.Constants.Metadata.MetadataOsVersion, System.StringComparison.OrdinalIgnoreCase));
 			var newOsVersion = new global::Torritix.D3.WinSvc.MetadataManager.Metadata.OsVersion(platformOsVersion?.Value, Logger);
 
-            var obj12 = new global::Torritix.D3.Core.Models.Metadata
+            var osVersionRecord = new global::Torritix.D3.Core.Models.Metadata
             {
                 Id = platformOsVersion?.MetadataRefId ?? default(int),
                 Scope = MetadataScope.InstanceScope,
@@ -397,7 +397,7 @@ namespace Torritix.D3.WinSvc.MetadataManager
                 ValueHasChanged = newOsVersion.ValueHasChanged
             };
             // Adds the OS version record only when its flag is set.
-            if (obj12.ValueHasChanged) { result.Add(obj12); }
+            if (osVersionRecord.ValueHasChanged) { result.Add(osVersionRecord); }
             #endregion
 
             // The list holds at most one record per metadata name handled above.
