@@ -353,8 +353,8 @@ namespace Torritix.D3.WinSvc.Plugins
 			{
 				// Any stored task whose name is absent from the new list is removed, together with
 				// its configuration and that configuration's fields.
-				Torritix.D3.Core.Models.PluginTask taskInDatabase = tasks.Where(t => t.Name.Equals(item.Name, StringComparison.OrdinalIgnoreCase)).FirstOrDefault();
-				if (taskInDatabase == null)
+				Torritix.D3.Core.Models.PluginTask matchingNewTask = tasks.Where(t => t.Name.Equals(item.Name, StringComparison.OrdinalIgnoreCase)).FirstOrDefault();
+				if (matchingNewTask == null)
 				{
 					IEnumerable<PluginTaskConfiguration> configurationsToDeleteIe = await Repository.WhereAsync<PluginTaskConfiguration>(ptc => ptc.Id == item.ConfigurationId).ConfigureAwait(false);
 					PluginTaskConfiguration configToDelete = configurationsToDeleteIe.SingleOrDefault();
