@@ -161,7 +161,7 @@ namespace Torritix.D3.WinSvc.Plugins.MessageSyncPlugin
         {
             var metadataDto = new ClientMessageChangedMetadata();
 
-            var metadata = await repository.WhereAsync<Metadata>(md => md.Id <= 12).ConfigureAwait(false);
+            var metadata = await repository.WhereAsync<Metadata>(md => md.Id <= Constants.MessageSync.MaxMetadataCountPerRequest).ConfigureAwait(false);
             if (metadata == null || !metadata.Any())
             {
                 return metadataDto;
@@ -210,7 +210,7 @@ namespace Torritix.D3.WinSvc.Plugins.MessageSyncPlugin
 
             pluginsDto.InstalledPlugIns = new List<PluginModel>();
 
-            var noOfPlugins = pluginsList.Count <= 50 ? pluginsList.Count : 50;
+            var noOfPlugins = pluginsList.Count <= Constants.MessageSync.MaxPluginsCountPerRequest ? pluginsList.Count : Constants.MessageSync.MaxPluginsCountPerRequest;
             
             for (int i=0; i< noOfPlugins; i++)
             {
@@ -279,9 +279,9 @@ namespace Torritix.D3.WinSvc.Plugins.MessageSyncPlugin
             changedMessagesDto.ServerMessageStatuses = new List<MessageModel>();
 
             //If the no. of messages exceed 50, Update the UpdatedDate of message for next request
-            if (messageList.Count >= 50)
+            if (messageList.Count >= Constants.MessageSync.MaximumMessageCountPerRequest)
             {
-                for (int i = 0; i < 50; i++)
+                for (int i = 0; i < Constants.MessageSync.MaximumMessageCountPerRequest; i++)
                 {
                     var item = changedMessages[i];
                     var msgModel = new MessageModel
@@ -292,7 +292,7 @@ namespace Torritix.D3.WinSvc.Plugins.MessageSyncPlugin
 
                     changedMessagesDto.ServerMessageStatuses.Add(msgModel);
                 }
-                for (int i = 50; i < messageList.Count; i++)
+                for (int i = Constants.MessageSync.MaximumMessageCountPerRequest; i < messageList.Count; i++)
                 {
                     var item = changedMessages[i];
                     item.UpdateDate = currentSyncStartDateTime.AddMinutes(1);
@@ -350,14 +350,14 @@ namespace Torritix.D3.WinSvc.Plugins.MessageSyncPlugin
                     var errorListBytes = System.Text.Encoding.Unicode.GetByteCount(errorListJson);
                     
                     //Ignore error if size exceeds 50 KB
-                    if (errorByteCount > 51200)
+                    if (errorByteCount > Constants.MessageSync.MaxErrorSize)
                     {
-                        _logger.Debug(new LogMessage { Message = $"ErrorId: {error.Id} Size: {errorByteCount / 1024}KB exceeds MaxErrorSize: {51200 / 1024}KB", MethodBase = MethodBase.GetCurrentMethod() });
-                        _logger.Debug(new LogMessage { Message = $"Ignore ErrorId: {error.Id} as it exceeds MaxErrorSize({51200 / 1024}KB)", MethodBase = MethodBase.GetCurrentMethod() });
+                        _logger.Debug(new LogMessage { Message = $"ErrorId: {error.Id} Size: {errorByteCount / 1024}KB exceeds MaxErrorSize: {Constants.MessageSync.MaxErrorSize / 1024}KB", MethodBase = MethodBase.GetCurrentMethod() });
+                        _logger.Debug(new LogMessage { Message = $"Ignore ErrorId: {error.Id} as it exceeds MaxErrorSize({Constants.MessageSync.MaxErrorSize / 1024}KB)", MethodBase = MethodBase.GetCurrentMethod() });
                         continue;
                     }
                     //If the total byte count of new error and existing error list exceeds 100 KB, then exit the loop to pick maximum no of errors possible in a request.
-                    if (errorListBytes + errorByteCount > 102400)
+                    if (errorListBytes + errorByteCount > Constants.MessageSync.MaxErrorsSizePerRequest)
                     {
                         maxErrorIdInRequest = changedErrors[i - 1].Id;
                         break;
