@@ -58,9 +58,9 @@ namespace Torritix.D3.ClientServerCommunication
 
         public string GetEventHubUri(string securityApiResponse)
         {
-            EndPointInfo eventHupUrl = GetEventHubEndPoint(securityApiResponse);
-            string eventHubUri = eventHupUrl.NamespaceUrl.Replace("sb:", "https:");
-            eventHubUri = eventHubUri + eventHupUrl.EventHubName + "/publishers/" + eventHupUrl.Publisher + "/messages";
+            EndPointInfo eventHubEndPoint = GetEventHubEndPoint(securityApiResponse);
+            string eventHubUri = eventHubEndPoint.NamespaceUrl.Replace("sb:", "https:");
+            eventHubUri = eventHubUri + eventHubEndPoint.EventHubName + "/publishers/" + eventHubEndPoint.Publisher + "/messages";
             return eventHubUri;
         }
 

@@ -184,11 +184,11 @@ namespace Torritix.D3.ClientServerCommunication
                 {
                     Torritix.D3.Azure.Entities.EndPointInfo epInfo = JsonConvert.DeserializeObject<List<Torritix.D3.Azure.Entities.EndPointInfo>>(strResults).First();
 
-                    using (HttpClient httpClientEventHub = HttpHelper.MakeClient(epInfo.GetClientResponseURL, apiKeyConfig.Value, request.Hash, timeOut))
+                    using (HttpClient clientResponseClient = HttpHelper.MakeClient(epInfo.GetClientResponseURL, apiKeyConfig.Value, request.Hash, timeOut))
                     {                            
 
                         string getClientResponsePath = ConfigurationManager.AppSettings[Constants.GetClientResponse.GetClientResponsepath];
-                        data = await httpClientEventHub.PostAsJsonAsync(getClientResponsePath, request).ConfigureAwait(false);
+                        data = await clientResponseClient.PostAsJsonAsync(getClientResponsePath, request).ConfigureAwait(false);
                         if (data.IsSuccessStatusCode)
                         {
                             List<ServerMessageEnvelope> dataWrapper = data.Content.ReadAsAsync<List<ServerMessageEnvelope>>().Result;
