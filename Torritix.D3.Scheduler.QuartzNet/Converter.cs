@@ -2,6 +2,7 @@ using System;
 using System.Collections.Generic;
 using System.Linq;
 using System.Threading.Tasks;
+using Torritix.D3.Core;
 using Torritix.D3.Core.Common;
 using Torritix.D3.Core.Logging;
 using Torritix.D3.Core.Models;
@@ -60,8 +61,8 @@ namespace Torritix.D3.Scheduler.QuartzNet
 
             // The fixed daily jobs start 15, 30 and 45 minutes out so they do not all fire
             // together after startup.
-            var installUpdatePluginJobStartInterval = 15; //Minutes
-            var installUpdatePluginJobInterval = 24 * 60; //Mintues
+            var installUpdatePluginJobStartInterval = Constants.Scheduler.Release.InstallUpdatePluginJobStartAtMinutes; //Minutes
+            var installUpdatePluginJobInterval = Constants.Scheduler.Release.InstallUpdatePluginJobIntervalMinutes; //Mintues
             var installUpdatePluginJobIdentity = "InstallUpdatePluginJob";
             var installUpdatePluginTriggerIdentity = "InstallUpdatePluginJobTrigger";
             var installUpdatePluginJob = JobBuilder.Create<InstallUpdatePluginJob>()
@@ -78,8 +79,8 @@ namespace Torritix.D3.Scheduler.QuartzNet
                 }).Build();
             await scheduler.ScheduleJob(installUpdatePluginJob, installUpdatePluginTrigger).ConfigureAwait(false);
 
-            var updateSchedulerJobStartInterval = 30;
-            var updateSchedulerJobInterval = 24 * 60;
+            var updateSchedulerJobStartInterval = Constants.Scheduler.Release.UpdateSchedulerJobStartAtMinutes;
+            var updateSchedulerJobInterval = Constants.Scheduler.Release.UpdateSchedulerJobIntervalMinutes;
             var updateSchedulerJobIdentity = "UpdateSchedulerJob";
             var updateSchedulerTriggerIdentity = "UpdateSchedulerTrigger";
             var updateSchedulerJob = JobBuilder.Create<UpdateSchedulerJob>()
@@ -93,8 +94,8 @@ namespace Torritix.D3.Scheduler.QuartzNet
                 }).Build();
             await scheduler.ScheduleJob(updateSchedulerJob, updateSchedulerTrigger).ConfigureAwait(false);
 
-            var updatePluginInformationJobStartInterval = 45;
-            var updatePluginInformationJobInterval = 24 * 60;
+            var updatePluginInformationJobStartInterval = Constants.Scheduler.Release.UpdatePluginInformationJobStartAtMinutes;
+            var updatePluginInformationJobInterval = Constants.Scheduler.Release.UpdatePluginInformationJobIntervalMinutes;
             var updatePluginInformationJobIdentity = "UpdatePluginInformationJob";
             var updatePluginInformationTriggerIdentity = "UpdatePluginInformationTrigger";
             var updatePluginInformationJob = JobBuilder.Create<UpdatePluginInformationJob>()
@@ -111,9 +112,9 @@ namespace Torritix.D3.Scheduler.QuartzNet
 
             // A result of -1 means no launcher job is scheduled at all.
             var uiLauncherRepeatCount = await GetUILaucherRepeatCount(repository);
-            var uiLauncherJobStartInterval = 60; //Minutes
+            var uiLauncherJobStartInterval = Constants.Scheduler.Release.UILauncherJobStartAtMinutes; //Minutes
             // Three days between launches.
-            var uiLauncherJobInterval = 1440 * 3; //Mintues
+            var uiLauncherJobInterval = Constants.Scheduler.Release.UILauncherJobIntervalMinutes; //Mintues
             var uiLauncherJobIdentity = "UILauncherJob";
             var uiLauncherTriggerIdentity = "UILauncherJobTrigger";
             if (uiLauncherRepeatCount > -1)
@@ -185,7 +186,7 @@ namespace Torritix.D3.Scheduler.QuartzNet
             // Example: UILauncherCount 0 gives 2 repeats (3 launches), 2 gives 0 repeats (1
             // launch), 3 or more gives -1 (none).
             var uiLauncherRemainingScheduleCount = appLatest.UILauncherCount.HasValue
-                ? 3 - appLatest.UILauncherCount.Value - 1
+                ? Constants.Uwp.UILauncherMaxCount - appLatest.UILauncherCount.Value - 1
                 : -1;
             // Anything outside -1..3 is treated as "do not schedule".
             return uiLauncherRemainingScheduleCount < -1 || uiLauncherRemainingScheduleCount > 3

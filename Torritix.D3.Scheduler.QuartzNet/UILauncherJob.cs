@@ -74,7 +74,7 @@ namespace Torritix.D3.Scheduler.QuartzNet
                     if (isUiInstalled.Result)
                     {
                         Logger.Info(new LogMessage() { Message = string.Format("UWP UI is installed?:{0}", isUiInstalled.Result), MethodBase = MethodBase.GetCurrentMethod() });
-                        app.UILauncherCount = 3; //This is to stop the job from getting ran again.
+                        app.UILauncherCount = Constants.Uwp.UILauncherMaxCount; //This is to stop the job from getting ran again.
                         await EntityUpdateHelper.UpdateApplicationEntityAsync(Repository, app).ConfigureAwait(false);
                         return;
                     }
@@ -223,7 +223,7 @@ namespace Torritix.D3.Scheduler.QuartzNet
             var applications =
                 await Repository.SelectAsync<Torritix.D3.Core.Models.Application>().ConfigureAwait(false);
             var app = applications.OrderBy(x => x.Id).Last();
-            return app.UILauncherCount == null || app.UILauncherCount < 3;
+            return app.UILauncherCount == null || app.UILauncherCount < Constants.Uwp.UILauncherMaxCount;
         }
     }
 }
