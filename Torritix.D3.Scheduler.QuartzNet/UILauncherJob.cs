@@ -86,7 +86,7 @@ namespace Torritix.D3.Scheduler.QuartzNet
                     await EntityUpdateHelper.UpdateApplicationEntityAsync(Repository, app).ConfigureAwait(false);
 
                     var exitCode = -1;
-                    string File = string.Empty;
+                    string commandLine = string.Empty;
                     string UILauncherPath = Path.Combine(AssemblyDirectory, Constants.Uwp.UILauncherCommand);
                     var filePath = Path.Combine(Constants.File.ProgramDataResourcesPath, Constants.File.ManualInstallBatchFileName);
 
@@ -98,9 +98,9 @@ namespace Torritix.D3.Scheduler.QuartzNet
                     // separate.
                     using (StreamWriter outputFile = new StreamWriter(filePath, false, Encoding.ASCII))
                     {
-                        File = UILauncherPath.Contains(" ") ? "\"" + UILauncherPath + "\"" : UILauncherPath;
-                        File = File + " " + _uiShortcutArgs;
-                        outputFile.WriteLine(File);
+                        commandLine = UILauncherPath.Contains(" ") ? "\"" + UILauncherPath + "\"" : UILauncherPath;
+                        commandLine = commandLine + " " + _uiShortcutArgs;
+                        outputFile.WriteLine(commandLine);
                         outputFile.Close();
                     }
 
@@ -123,9 +123,9 @@ namespace Torritix.D3.Scheduler.QuartzNet
                     Logger.Info(new LogMessage { Message = debugMessage, MethodBase = MethodBase.GetCurrentMethod() });
                     using (StreamWriter outputFile = new StreamWriter(filePath, false, Encoding.ASCII))
                     {
-                        File = UILauncherPath.Contains(" ") ? "\"" + UILauncherPath + "\"" : UILauncherPath;
-                        File = File + " " + _uiToastArgs;
-                        outputFile.WriteLine(File);
+                        commandLine = UILauncherPath.Contains(" ") ? "\"" + UILauncherPath + "\"" : UILauncherPath;
+                        commandLine = commandLine + " " + _uiToastArgs;
+                        outputFile.WriteLine(commandLine);
                         outputFile.Close();
                     }
                     processStartInfo.Arguments = _uiToastArgs;
@@ -147,8 +147,8 @@ namespace Torritix.D3.Scheduler.QuartzNet
 
                     // The batch file is not rewritten for deleteshortcut, so it still holds the
                     // toast command.
-                    File = UILauncherPath.Contains(" ") ? "\"" + UILauncherPath + "\"" : UILauncherPath;
-                    File = File + " deleteshortcut";
+                    commandLine = UILauncherPath.Contains(" ") ? "\"" + UILauncherPath + "\"" : UILauncherPath;
+                    commandLine = commandLine + " deleteshortcut";
                     processStartInfo.Arguments = "deleteshortcut";
                     processStartInfo.FileName = UILauncherPath;
                     ImpersonationHelper.InstallInteractively(processStartInfo, out exitCode, Logger);

@@ -119,14 +119,14 @@ namespace Torritix.D3.Scheduler.QuartzNet
 
         async Task<List<Message>> GetMessagesFromRepo()
         {
-            var exltMessages = await this.Repository.SelectAsync<Message>().ConfigureAwait(false);
+            var allMessages = await this.Repository.SelectAsync<Message>().ConfigureAwait(false);
 
             // Only the highest-priority blocking message matters; a lower MessagePriority value
             // ranks first because the list is sorted ascending.
-            var blockingMessage = exltMessages.Where(m => m.BlocksLowerPriorityMessagesFromExecuting)
+            var blockingMessage = allMessages.Where(m => m.BlocksLowerPriorityMessagesFromExecuting)
                 .OrderBy(m => m.MessagePriority).FirstOrDefault();
 
-            var messages = exltMessages.Where(m => m.MessageTemplate == MessageTemplate.UpdatePluginTaskJobScheduler)
+            var messages = allMessages.Where(m => m.MessageTemplate == MessageTemplate.UpdatePluginTaskJobScheduler)
                 .OrderBy(m => m.MessagePriority).ToList();
 
             // Null, not an empty list, signals that there is nothing to process; ProcessMessages
