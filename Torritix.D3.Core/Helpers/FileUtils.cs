@@ -22,21 +22,21 @@ namespace Torritix.D3.Core.Helpers
           path.SafeCreateDirectory();
 
         System.Security.Principal.WindowsIdentity.GetCurrent();
-        System.Security.Principal.IdentityReference translate1 = new System.Security.Principal.SecurityIdentifier(System.Security.Principal.WellKnownSidType.BuiltinUsersSid, null).Translate(typeof(System.Security.Principal.NTAccount));
-        DirectorySecurity accessControl1 = System.IO.Directory.GetAccessControl(path);
-        accessControl1.AddAccessRule(new FileSystemAccessRule(translate1, FileSystemRights.ReadAndExecute, InheritanceFlags.ObjectInherit | InheritanceFlags.ContainerInherit, PropagationFlags.None, AccessControlType.Allow));
-        System.IO.Directory.SetAccessControl(path, accessControl1);
-        System.Security.Principal.IdentityReference translate2 = new System.Security.Principal.SecurityIdentifier(System.Security.Principal.WellKnownSidType.LocalSystemSid, null).Translate(typeof(System.Security.Principal.NTAccount));
-        accessControl1.AddAccessRule(new FileSystemAccessRule(translate2, FileSystemRights.FullControl, InheritanceFlags.ObjectInherit | InheritanceFlags.ContainerInherit, PropagationFlags.None, AccessControlType.Allow));
-        System.IO.Directory.SetAccessControl(path, accessControl1);
-        System.Security.Principal.IdentityReference translate3 = new System.Security.Principal.SecurityIdentifier(System.Security.Principal.WellKnownSidType.BuiltinAdministratorsSid, null).Translate(typeof(System.Security.Principal.NTAccount));
-        accessControl1.AddAccessRule(new FileSystemAccessRule(translate3, FileSystemRights.FullControl, InheritanceFlags.ObjectInherit | InheritanceFlags.ContainerInherit, PropagationFlags.None, AccessControlType.Allow));
-        System.IO.Directory.SetAccessControl(path, accessControl1);
+        System.Security.Principal.IdentityReference usersAccount = new System.Security.Principal.SecurityIdentifier(System.Security.Principal.WellKnownSidType.BuiltinUsersSid, null).Translate(typeof(System.Security.Principal.NTAccount));
+        DirectorySecurity directorySecurity = System.IO.Directory.GetAccessControl(path);
+        directorySecurity.AddAccessRule(new FileSystemAccessRule(usersAccount, FileSystemRights.ReadAndExecute, InheritanceFlags.ObjectInherit | InheritanceFlags.ContainerInherit, PropagationFlags.None, AccessControlType.Allow));
+        System.IO.Directory.SetAccessControl(path, directorySecurity);
+        System.Security.Principal.IdentityReference systemAccount = new System.Security.Principal.SecurityIdentifier(System.Security.Principal.WellKnownSidType.LocalSystemSid, null).Translate(typeof(System.Security.Principal.NTAccount));
+        directorySecurity.AddAccessRule(new FileSystemAccessRule(systemAccount, FileSystemRights.FullControl, InheritanceFlags.ObjectInherit | InheritanceFlags.ContainerInherit, PropagationFlags.None, AccessControlType.Allow));
+        System.IO.Directory.SetAccessControl(path, directorySecurity);
+        System.Security.Principal.IdentityReference administratorsAccount = new System.Security.Principal.SecurityIdentifier(System.Security.Principal.WellKnownSidType.BuiltinAdministratorsSid, null).Translate(typeof(System.Security.Principal.NTAccount));
+        directorySecurity.AddAccessRule(new FileSystemAccessRule(administratorsAccount, FileSystemRights.FullControl, InheritanceFlags.ObjectInherit | InheritanceFlags.ContainerInherit, PropagationFlags.None, AccessControlType.Allow));
+        System.IO.Directory.SetAccessControl(path, directorySecurity);
         // Reloads the ACL after the added rules are saved, then cuts inheritance from the parent
         // and drops the inherited entries, leaving only the explicit rules added above.
-        DirectorySecurity accessControl4 = System.IO.Directory.GetAccessControl(path);
-        accessControl4.SetAccessRuleProtection(true, false);
-        System.IO.Directory.SetAccessControl(path, accessControl4);
+        DirectorySecurity reloadedSecurity = System.IO.Directory.GetAccessControl(path);
+        reloadedSecurity.SetAccessRuleProtection(true, false);
+        System.IO.Directory.SetAccessControl(path, reloadedSecurity);
       }
       catch (Exception)
       {
