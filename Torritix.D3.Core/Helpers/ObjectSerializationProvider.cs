@@ -22,7 +22,7 @@ namespace Torritix.D3.Core.Helpers
             try
             {
                 XmlWriterSettings options = new XmlWriterSettings { OmitXmlDeclaration = true, Encoding = Encoding.UTF8 };
-                XmlSerializer x = new XmlSerializer(typeof(T));
+                XmlSerializer serializer = new XmlSerializer(typeof(T));
 
                 using (StringWriter textWriter = new StringWriter())
                 {
@@ -30,7 +30,7 @@ namespace Torritix.D3.Core.Helpers
                     {
                         XmlSerializerNamespaces namespaces = new XmlSerializerNamespaces();
                         namespaces.Add(string.Empty, string.Empty);
-                        x.Serialize(xmlWriter, dataToSerialize, namespaces);
+                        serializer.Serialize(xmlWriter, dataToSerialize, namespaces);
                         return textWriter.ToString();
                     }
                 }

@@ -395,13 +395,13 @@ namespace Torritix.D3.Core.Helpers
             // Read or write access is combined with a WOW64 flag that picks the view.
             var access = (KeyAccess)((uint)(isWritable ? KeyAccess.KeyWrite : KeyAccess.KeyRead) | (uint)(view == RegistryView.Registry32 ? KeyAccess.KeyWow6432Key : KeyAccess.KeyWow6464Key));
 
-            IntPtr zero = IntPtr.Zero;
-            int num = RegOpenKeyEx(keyOffset, subKeyName, 0u, access, ref zero);
+            IntPtr keyHandle = IntPtr.Zero;
+            int errorCode = RegOpenKeyEx(keyOffset, subKeyName, 0u, access, ref keyHandle);
             // Zero is the success code; the returned handle then belongs to the SafeRegistryHandle
             // and is closed with it.
-            if (num == 0)
+            if (errorCode == 0)
             {
-                return RegistryKey.FromHandle(new SafeRegistryHandle(zero, true));
+                return RegistryKey.FromHandle(new SafeRegistryHandle(keyHandle, true));
             }
 
             return null;
