@@ -133,7 +133,7 @@ namespace Torritix.D3.Core.ServerValidation
             ServicePointManagerSecurityProtocol.UseDefault(keepExisting: true);
             // Only absolute https URLs reach this point, because the check above rejects any other
             // scheme.
-            HttpWebRequest serverRequest = (HttpWebRequest)WebRequest.CreateHttp(serverUri);
+            HttpWebRequest serverRequest = WebRequest.CreateHttp(serverUri);
             // The callback is set on this request alone, so certificate checks elsewhere in the
             // process are unaffected.
             serverRequest.ServerCertificateValidationCallback = new RemoteCertificateValidationCallback(_SslCertVerifier.Verify);
