@@ -59,12 +59,12 @@ namespace Torritix.Pla.P1.MessageClient
         /// <summary>
         /// Returns the id stored on the first line of the file, creating and saving a new one when
         /// the file is missing, empty or unreadable. The flag is true when a valid id was read,
-        /// despite its name, and false means a new id must be written.
+        /// and false means a new id must be written.
         /// </summary>
         internal static Guid GetDeviceApplicationIdFromFile(string filePath)
         {
             Guid guid = Guid.Empty;
-            bool isFileContentCorrupt = false;
+            bool isFileContentValid = false;
             lock (_deviceAppLock)
             {
                 if (File.Exists(filePath))
@@ -75,7 +75,7 @@ namespace Torritix.Pla.P1.MessageClient
                         if (lines.Length != 0)
                         {
                             guid = new Guid(lines[0]);
-                            isFileContentCorrupt = true;
+                            isFileContentValid = true;
                         }
                     }
                     catch (Exception)
@@ -83,11 +83,11 @@ namespace Torritix.Pla.P1.MessageClient
                         // An unparsable first line deletes the file, so a fresh id replaces it
                         // below and later calls return that same id.
                         File.Delete(filePath);
-                        isFileContentCorrupt = false;
+                        isFileContentValid = false;
                     }
                 }
 
-                if (isFileContentCorrupt == false)
+                if (isFileContentValid == false)
                 {
                     guid = Guid.NewGuid();
                     SecureFileHelper.CreateSecureDirectory(Path.GetDirectoryName(filePath));
@@ -254,8 +254,8 @@ namespace Torritix.Pla.P1.MessageClient
 
                 // Files sitting directly in the root are counted here and subtracted below, so
                 // only files inside the date folders count toward the cap.
-                var dateFolderCount = rootDicInfo.GetFiles("*", SearchOption.TopDirectoryOnly).Length;
-                if (rootDicInfo.GetFiles("*", SearchOption.AllDirectories).Length - dateFolderCount >= allowedMaxMsgCount)
+                var rootFileCount = rootDicInfo.GetFiles("*", SearchOption.TopDirectoryOnly).Length;
+                if (rootDicInfo.GetFiles("*", SearchOption.AllDirectories).Length - rootFileCount >= allowedMaxMsgCount)
                 {
                     DeleteOldestFile(rootFolderPath);
                 }

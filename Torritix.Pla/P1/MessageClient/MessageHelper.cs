@@ -209,11 +209,11 @@ namespace Torritix.Pla.P1.MessageClient
             Profile profile = null;
             try
             {
-                DeviceProfile profile1 = DeviceProfileHelper.GetProfile();
+                DeviceProfile deviceProfile = DeviceProfileHelper.GetProfile();
 
                 profile = new Profile
                 {
-                    Device = profile1,
+                    Device = deviceProfile,
                     lastSavedDateTime = DateTime.UtcNow.ToString("yyyy-MM-dd HH:mm:ss.fff")
                 };
                 FileHelper.SaveSettings(profile, path);
