@@ -145,7 +145,7 @@ namespace Torritix.Pla.SDKPlatformWrapper.Product
                 }
                 // With the check at retryCount > 3, the throw happens only after the fifth empty
                 // read.
-                if (retry == false && retryCount > 3)
+                if (retry == false && retryCount > MaxRetryCount)
                 {
                     throw new DeviceProfileQueryException("Failed to retrieve device profile details. Manufacturer detail is null");
                 }
@@ -185,7 +185,7 @@ namespace Torritix.Pla.SDKPlatformWrapper.Product
                 {
                     retry = true;
                 }
-                if (retry == false && retryCount > 3)
+                if (retry == false && retryCount > MaxRetryCount)
                 {
                     throw new DeviceProfileQueryException("Failed to retrieve device profile detail. Device Serial number is null");
                 }
@@ -222,7 +222,7 @@ namespace Torritix.Pla.SDKPlatformWrapper.Product
                 {
                     retry = true;
                 }
-                if (retry == false && retryCount > 3)
+                if (retry == false && retryCount > MaxRetryCount)
                 {
                     throw new DeviceProfileQueryException("Failed to retrieve device profile details. Device service tag is null");
                 }
@@ -265,7 +265,7 @@ namespace Torritix.Pla.SDKPlatformWrapper.Product
                 {
                     retry = true;
                 }
-                if (retry == false && retryCount > 3)
+                if (retry == false && retryCount > MaxRetryCount)
                 {
                     throw new DeviceProfileQueryException("Failed to retrieve device profile derails. Device OS detail is null");
                 }
@@ -403,8 +403,8 @@ namespace Torritix.Pla.SDKPlatformWrapper.Product
 
 
             string subkey = keyName.Substring(pf + 1, keyName.Length - pf - 1);
-            KeyAccess regSubKeySAM = (KeyAccess)((isWritable ? KeyAccess.KeyWrite : KeyAccess.KeyRead)
-                | (view == RegistryView.Registry32 ? KeyAccess.KeyWow6432Key : KeyAccess.KeyWow6464Key));
+            KeyAccess regSubKeySAM = (isWritable ? KeyAccess.KeyWrite : KeyAccess.KeyRead)
+                | (view == RegistryView.Registry32 ? KeyAccess.KeyWow6432Key : KeyAccess.KeyWow6464Key);
             IntPtr hKey = IntPtr.Zero;
             if (RegOpenKeyEx(pfKey, subkey, 0, regSubKeySAM, ref hKey) == 0)
                 return RegistryKey.FromHandle(new SafeRegistryHandle(hKey, true));
