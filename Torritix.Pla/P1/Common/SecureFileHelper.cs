@@ -111,8 +111,7 @@ namespace Torritix.Pla.P1.Common
             // or link put at the path since, so the open never writes through a link; the caller
             // owns the returned stream and must dispose it.
             File.Delete(path);
-            var createdFile = File.Open(path, FileMode.CreateNew);
-            return createdFile;
+            return File.Open(path, FileMode.CreateNew);
 
         }
 

@@ -65,9 +65,7 @@ namespace Torritix.Pla.P1.MessageClient
         /// </summary>
         public static DeviceProfile GetProfile()
         {
-            var deviceProfile = QueueMessageClient.GetInstance().SDKPlatformClient.GetDeviceProfile();
-
-            return deviceProfile;
+            return QueueMessageClient.GetInstance().SDKPlatformClient.GetDeviceProfile();
         }
     }
 }

@@ -57,8 +57,7 @@ namespace Torritix.Pla.P1.MessageClient
             webClient.DefaultRequestHeaders.Add("PlatinumAuthorizationKey", apiKey);
             webClient.DefaultRequestHeaders.Add("PlatinumHmac", hmac);
             webClient.BaseAddress = new Uri(webSvcEndPoint);
-            var rTimeout = new TimeSpan(0, 0, timeOut);
-            webClient.Timeout = rTimeout;
+            webClient.Timeout = new TimeSpan(0, 0, timeOut);
             webClient.DefaultRequestHeaders.Accept.Add(new MediaTypeWithQualityHeaderValue("application/json"));
             return webClient;
         }
@@ -66,8 +65,7 @@ namespace Torritix.Pla.P1.MessageClient
         private static HttpClient MakeEventHubClient(string eventHubUri, EndPointInfo endpoint, int timeOut, ProxySettings proxySetting)
         {
             HttpClient webClient = MakeHttpClient(eventHubUri, proxySetting);
-            var rTimeout = new TimeSpan(0, 0, timeOut);
-            webClient.Timeout = rTimeout;
+            webClient.Timeout = new TimeSpan(0, 0, timeOut);
             webClient.DefaultRequestHeaders.TryAddWithoutValidation(AUTHORIZATION_HEADER, endpoint.Token);
             webClient.DefaultRequestHeaders.Accept.Add(new MediaTypeWithQualityHeaderValue("application/json"));
             webClient.DefaultRequestHeaders.Add(EVENT_SENDING_PROTOCOL_KEY, HTTP_PROTOCOL);
@@ -419,8 +417,7 @@ namespace Torritix.Pla.P1.MessageClient
                 // credential.
                 EventHubsConnectionStringBuilder connectionStringBuilder = new EventHubsConnectionStringBuilder(new Uri(endpoint.NamespaceUrl), endpoint.EventHubName + "/Publishers/" + endpoint.Publisher, endpoint.Token, endpoint.TokenTimeToLive);
                 connectionStringBuilder.SharedAccessSignature = endpoint.Token;
-                var eventHubClient = EventHubClient.CreateFromConnectionString(connectionStringBuilder.ToString());
-                return eventHubClient;
+                return EventHubClient.CreateFromConnectionString(connectionStringBuilder.ToString());
             }
             catch (Exception)
             {

@@ -27,12 +27,10 @@ namespace Torritix.Pla.SDKPlatformWrapper.Product
             {
                 // The text is encoded as UTF-8, so UnprotectData must decode with UTF-8 to get the
                 // same string back.
-                byte[] encryptedData = ProtectedData.Protect(
+                return ProtectedData.Protect(
                     userData: Encoding.UTF8.GetBytes(data),
                     optionalEntropy: null,
                     scope: dataProtectionScope);
-
-                return encryptedData;
             }
             catch(Exception e)
             {
