@@ -142,10 +142,9 @@ namespace Torritix.D3.WinSvc.Plugins.CirrusPlugin.DTOExtensions
             // application specific checks
             if (dd.Category == DownloadCategory.Application)
             {
-                // The flag is true when something is missing, despite its name. For example, a
-                // missing SilentParameters alone gives summaryMissing "SilentParameters " and
-                // rejection.
-                bool valid = false;
+                // The flag is true when something is missing. For example, a missing
+                // SilentParameters alone gives summaryMissing "SilentParameters " and rejection.
+                bool instructionMissing = false;
                 string summaryMissing = string.Empty;
 
                 var instructionList = new List<InstructType>()
@@ -159,11 +158,11 @@ namespace Torritix.D3.WinSvc.Plugins.CirrusPlugin.DTOExtensions
                     if (string.IsNullOrEmpty(dd.GetInstructionValue(instruction)))
                     {
                         summaryMissing += instruction + " ";
-                        valid = true;
+                        instructionMissing = true;
                     }
                 }
 
-                if (valid)
+                if (instructionMissing)
                 {
                     _logger.Error(new LogMessage
                     {
