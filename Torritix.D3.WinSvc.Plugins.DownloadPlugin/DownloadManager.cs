@@ -76,7 +76,7 @@ namespace Torritix.D3.WinSvc.Plugins.DownloadPlugin
             // Parsed before the lookup because ClientApplication.MessageId is compared as a Guid;
             // a missing application just leaves FileDisplayName null.
             Guid messageId = Guid.Parse(d.MessageId);
-            ClientApplication by = (await Repository.WhereAsync<ClientApplication>(t => t.MessageId == messageId)).FirstOrDefault();
+            ClientApplication clientApplication = (await Repository.WhereAsync<ClientApplication>(t => t.MessageId == messageId)).FirstOrDefault();
             // The same context object is reused for the completion or failure event, so both
             // events share one EventTrackingCode.
             var context = new PluginContext
@@ -86,7 +86,7 @@ namespace Torritix.D3.WinSvc.Plugins.DownloadPlugin
                     { "EventTrackingCode", Guid.NewGuid().ToString() },
                     { "Url", d.Url },
                     { "Filename", d.FileName },
-                    { "FileDisplayName", by?.Name }
+                    { "FileDisplayName", clientApplication?.Name }
                 }
             };
 
@@ -570,14 +570,14 @@ namespace Torritix.D3.WinSvc.Plugins.DownloadPlugin
             {
                 BitsJobs jobs = BitsManager.EnumJobs();
 
-                foreach (Download d1 in d)
+                foreach (Download download in d)
                 {
                     foreach (KeyValuePair<Guid, BitsJob> jobPair in jobs)
                     {
                         var job = jobPair.Value;
                         // The name is rebuilt for each job; every job is compared, so duplicate
                         // names are all suspended.
-                        string jobName = BITSJobNamePrefix + d1.MessageId;
+                        string jobName = BITSJobNamePrefix + download.MessageId;
 
                         if (job.DisplayName == jobName)
                         {
@@ -589,8 +589,8 @@ namespace Torritix.D3.WinSvc.Plugins.DownloadPlugin
                                     MethodBase = MethodBase.GetCurrentMethod()
                                 });
                                 job.Suspend();
-                                d1.Status = DownloadStatus.Paused;
-                                await Repository.UpdateAsync(d1).ConfigureAwait(false);
+                                download.Status = DownloadStatus.Paused;
+                                await Repository.UpdateAsync(download).ConfigureAwait(false);
                             }
                         }
                     }
@@ -681,12 +681,12 @@ namespace Torritix.D3.WinSvc.Plugins.DownloadPlugin
             {
                 BitsJobs jobs = BitsManager.EnumJobs();
 
-                foreach (Download d1 in d)
+                foreach (Download download in d)
                 {
                     foreach (KeyValuePair<Guid, BitsJob> jobPair in jobs)
                     {
                         var job = jobPair.Value;
-                        string jobName = BITSJobNamePrefix + d1.MessageId;
+                        string jobName = BITSJobNamePrefix + download.MessageId;
 
                         if (job.DisplayName == jobName)
                         {
@@ -698,9 +698,9 @@ namespace Torritix.D3.WinSvc.Plugins.DownloadPlugin
                                     MethodBase = MethodBase.GetCurrentMethod()
                                 });
                                 job.Cancel();
-                                d1.Status = DownloadStatus.Unknown;
+                                download.Status = DownloadStatus.Unknown;
 
-                                await Repository.UpdateAsync(d1).ConfigureAwait(false);
+                                await Repository.UpdateAsync(download).ConfigureAwait(false);
                             }
                         }
                     }
