@@ -28,9 +28,9 @@ namespace Torritix.D3.WinSvc.Plugins.DownloadPlugin
         public DownloadPluginCancelDownloadsTask(IClientDataRepository repository, IWin32Logging logger, IPlatinumEventSender platinumEventSender)
         : base(repository, logger)
         {
-            // The template value is a cast of -1, and the null interval means this task has no
-            // schedule, so it runs only when it is triggered.
-            this.DefaultConfiguration.MessageTemplate = (MessageTemplate)(-1);
+            // The null interval means this task has no schedule, so it runs only when it is
+            // triggered.
+            this.DefaultConfiguration.MessageTemplate = MessageTemplate.NonDefined;
             this.DefaultConfiguration.ExecutingInterval = null;
             this.DefaultConfiguration.MinimumMessageSyncInterval = null;
             this._platinumEventSender = platinumEventSender;

@@ -27,7 +27,7 @@ namespace Torritix.D3.WinSvc.Plugins.DownloadPlugin
         : base(repository, logger)
         {
             // Without an executing interval this task runs only when it is triggered.
-            this.DefaultConfiguration.MessageTemplate = (MessageTemplate)(-1);
+            this.DefaultConfiguration.MessageTemplate = MessageTemplate.NonDefined;
             this.DefaultConfiguration.ExecutingInterval = null;
             this.DefaultConfiguration.MinimumMessageSyncInterval = null;
             this._platinumEventSender = platinumEventSender;

@@ -29,7 +29,7 @@ namespace Torritix.D3.WinSvc.Plugins.DownloadPlugin
         public DownloadPluginTask(IClientDataRepository repository, IWin32Logging logger, IPlatinumEventSender platinumEventSender)
         : base(repository, logger)
         {
-            this.DefaultConfiguration.MessageTemplate = (MessageTemplate)(-1);
+            this.DefaultConfiguration.MessageTemplate = MessageTemplate.NonDefined;
             // TimeSpan.FromDays(1.0).TotalMinutes is 1440, so the interval is given in minutes and
             // equals one day.
             this.DefaultConfiguration.ExecutingInterval = TimeSpan.FromDays(1.0).TotalMinutes;
