@@ -62,8 +62,8 @@ namespace Torritix.D3.WinSvc.Plugins.GarbageCollectionPlugin
             {
                 for (int i = 0; i < resultsToClean; i++)
                 {
-                    var pluginLog = sortedErrors[errorCount - 1 - i];
-                    Repository.Delete<Error>(pluginLog);
+                    var error = sortedErrors[errorCount - 1 - i];
+                    Repository.Delete<Error>(error);
                 }
             }
 
