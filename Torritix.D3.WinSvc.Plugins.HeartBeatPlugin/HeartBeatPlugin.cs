@@ -31,9 +31,7 @@ namespace Torritix.D3.WinSvc.Plugins.HeartBeatPlugin
         public HeartBeatPluginTask(IClientDataRepository repository, IWin32Logging logger, IPlatinumEventSender platinumEventSender) 
             : base(repository, logger)
         {
-            // Casting -1 gives a value outside the named MessageTemplate members, so it matches no
-            // template.
-            DefaultConfiguration.MessageTemplate = (MessageTemplate)(-1);
+            DefaultConfiguration.MessageTemplate = MessageTemplate.NonDefined;
             // TimeSpan.FromDays(15).TotalMinutes gives 21600, so the interval is in minutes: 15
             // days × 24 × 60.
             DefaultConfiguration.ExecutingInterval = TimeSpan.FromDays(15).TotalMinutes;
