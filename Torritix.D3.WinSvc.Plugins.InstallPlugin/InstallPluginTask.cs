@@ -145,7 +145,7 @@ namespace Torritix.D3.WinSvc.Plugins.InstallPlugin
                     await Repository.UpdateAsync<ClientApplication>(clientApplication).ConfigureAwait(false);
                 }
 
-                SendEventDownloaded(installRequest, context, result);
+                SendEventInstalled(installRequest, context, result);
             }
 
             return result;
@@ -277,7 +277,7 @@ namespace Torritix.D3.WinSvc.Plugins.InstallPlugin
         /// The outcome event is chosen by the final Install status. Only Installed counts as
         /// completed; any other status is reported as a failure.
         /// </summary>
-        private void SendEventDownloaded(Install installRequest, PluginContext context, RulesetResult result)
+        private void SendEventInstalled(Install installRequest, PluginContext context, RulesetResult result)
         {
             if (installRequest.Status == InstallStatus.Installed)
             {
